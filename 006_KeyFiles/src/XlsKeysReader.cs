@@ -45,8 +45,8 @@ public class XlsKeysReader : IKeyFileReader
 		{
 			if (reader.IsDBNull(1) || reader.IsDBNull(2))
 				continue;
-			// GetString throws if the cell holds a number rather than text.
-			var sno = int.Parse(reader.GetString(1), System.Globalization.CultureInfo.InvariantCulture);
+			// The cell may hold a number rather than text, so it is read as a value.
+			var sno = int.Parse(Convert.ToString(reader.GetValue(1), System.Globalization.CultureInfo.InvariantCulture)!, System.Globalization.CultureInfo.InvariantCulture);
 			var key = reader.GetString(2);
 
 			var k = new MeterKey
