@@ -85,8 +85,8 @@ public class ElvacoRawReader : IRawTelegramReader
 
                 t = new(timestamp, content, 0, SignalType.Percent)
                     {
-                        FrameFormat = FrameFormat.WmBusWithCrc,
-                        WrittenFormat = FrameFormat.WmBusWithCrc
+                        FrameFormat = FrameFormat.Wired,
+                        WrittenFormat = FrameFormat.Wired
                     };
                 
             }

@@ -26,8 +26,8 @@ public static class LobaroMessageParser
             // Only "A" and "B" are recognised. Any other value, including null, maps to Unknown.
             var ff = dataObj.MbusData.FrameFormat switch
             {
-                "A" => FrameFormat.WMBusFrameFormatA,
-                "B" => FrameFormat.WMBusFrameFormatB,
+                "A" => FrameFormat.FormatA,
+                "B" => FrameFormat.FormatB,
                 _ => FrameFormat.Unknown,
             };
 
