@@ -1,7 +1,6 @@
 using MilaTix.Helpers;
 using MilaTix.PayloadPluginBase.DataTypes;
 using MeterBus.APL;
-using MeterBus.BasicAnalytics;
 using MeterBus.Encryption;
 using MeterBus.Types;
 using MeterBus.Wired;
@@ -47,7 +46,7 @@ public static class TestBuilder
         byte[] decryptionIV = new byte[16];
         bool manualPreEncryption = false;
 
-        if (frame.EncryptionMode != EncryptionMode.NoEncryption)
+        if (frame.EncryptionMode != EncryptionMode.Unencrypted)
         {
             try
             {
@@ -83,17 +82,17 @@ public static class TestBuilder
             {
                 switch (frame.EncryptionMode)
                 {
-                    case EncryptionMode.CipherModelement_TPL_Mode_5:
-                    case EncryptionMode.Encrypted_mode_7_with_AES_CBC_IV:
-                    case EncryptionMode.Encrypted_mode_7_with_AES_CBC_no_IV:
-                    case EncryptionMode.Encrypted_mode_13_with_AES_CBC_IV:
-                    case EncryptionMode.Encrypted_mode_13_with_AES_CBC_no_IV:
+                    case EncryptionMode.Mode5:
+                    case EncryptionMode.Mode7:
+                    case EncryptionMode.Mode9:
+                    case EncryptionMode.Mode10:
+                    case EncryptionMode.ProprietaryRealData:
                         sb.AppendLine(CultureInfo.InvariantCulture, $"    string decryptedPayload = \"{Convert.ToHexString(frame.GetDecryptedPayload().Span)}\";");
                         break;
                     // For this mode the unencrypted payload is written, not GetDecryptedPayload.
                     // The generated test also sets FrameContent back before HandlePayload, which
                     // the other encrypted modes do not do.
-                    case EncryptionMode.AESCTR16bit_4bit_read:
+                    case EncryptionMode.EllAesCtr:
                         sb.AppendLine(CultureInfo.InvariantCulture, $"    string decryptedPayload = \"{Convert.ToHexString(frame.GetUnEncryptedPayload().Span)}\";");
                         break;
                 }
@@ -137,22 +136,22 @@ public static class TestBuilder
             // Use the parser matching the raw format, ParseNoCRC otherwise
             switch (rawFormat)
             {
-                case FrameFormat.WirelessFormatA:
+                case FrameFormat.FormatA:
                     sb.AppendLine("    Frame parsed = MeterBus.Wireless.Parser.ParseFrameA(Convert.FromHexString(hexData), timestamp);");
                     break;
-                case FrameFormat.WirelessFormatB:
+                case FrameFormat.FormatB:
                     sb.AppendLine("    Frame parsed = MeterBus.Wireless.Parser.ParseFrameB(Convert.FromHexString(hexData), timestamp);");
                     break;
-                case FrameFormat.WirelessMBusTChallenge:
+                case FrameFormat.FormatC:
                     sb.AppendLine("    Frame parsed = MeterBus.Wireless.Parser.ParseFrameC(Convert.FromHexString(hexData), timestamp);");
                     break;
-                case FrameFormat.WiredFormat:
+                case FrameFormat.Wired:
                     sb.AppendLine("    Frame parsed = MeterBus.Wired.Parser.Parse(Convert.FromHexString(hexData), timestamp);");
                     break;
-                case FrameFormat.ElvacoLoRa:
+                case FrameFormat.ElvacoLora:
                     sb.AppendLine("    Frame parsed = MeterBus.Wireless.Parser.ParseElvacoLora(Convert.FromHexString(hexData), timestamp);");
                     break;
-                case FrameFormat.ElvacoEdge:
+                case FrameFormat.ElvacoWirelessOverWired:
                     sb.AppendLine("    Frame parsed = MeterBus.Wireless.Parser.ParseElvacoEdge(Convert.FromHexString(hexData), timestamp);");
                     break;
                 default:
@@ -170,7 +169,7 @@ public static class TestBuilder
                 // The re-encrypted data can be decrypted with the zeroed key
                 sb.AppendLine("    Assert.True(MeterBus.Encryption.Decryptor.Decrypt(parsed, Convert.FromHexString(hexKey)));");
             }
-            else if (frame.EncryptionMode == EncryptionMode.AESCTR16bit_4bit_read)
+            else if (frame.EncryptionMode == EncryptionMode.EllAesCtr)
             {
                 // These generated lines mark the frame as not decryptable, inject the payload
                 // captured above and rerun payload handling. This lets the remaining assertions
@@ -182,7 +181,7 @@ public static class TestBuilder
                 sb.AppendLine("    parsed.HandlePayload();");
                 sb.AppendLine("    // Manual decryption done");
             }
-            else if (frame.EncryptionMode != EncryptionMode.NoEncryption)
+            else if (frame.EncryptionMode != EncryptionMode.Unencrypted)
             {
                 sb.AppendLine("    // Manual decryption");
                 sb.AppendLine("    parsed.IsDecryptable = false;");

@@ -16,7 +16,7 @@ namespace MeterBus.APL
         byte[]? cmac = null, 
         int? messageLength = null, 
         int? keyInformation = null,
-        MessageAuthenticationStatus macStatus = MessageAuthenticationStatus.NotChecked)
+        MessageAuthenticationStatus macStatus = MessageAuthenticationStatus.Unverified)
         {
             FragmentationControl = fragmentationControl;
             MessageControl = messageControl;

@@ -21,7 +21,7 @@ namespace MeterBus.APL
 
             // Compact frames must carry no header, so any other content type is rejected without
             // touching the frame.
-            if (frame.FrameContent != ContentType.NoHeader)
+            if (frame.FrameContent != ContentType.CompactFrame)
                 return false;   // Has header or not applicable - cannot use compact frame
 
             // The format describes the layout of the payload, which carries no field headers of

@@ -35,27 +35,27 @@ public class Parser
         switch (ci)
         {
             case 0x72:
-                frame.FrameContent = ContentType.CJT1855;
+                frame.FrameContent = ContentType.FullFrame;
                 ParseLongHeader(remaining);
                 break;
             case 0x73:
-                frame.FrameContent = ContentType.CI4;
+                frame.FrameContent = ContentType.CompactFrame;
                 ParseLongHeader(remaining);
                 break;
             case 0x6B:
-                frame.FrameContent = ContentType.CJT1856;
+                frame.FrameContent = ContentType.FormatFrame;
                 ParseLongHeader(remaining);
                 break;
             case 0x7A:
-                frame.FrameContent = ContentType.CJT1855;
+                frame.FrameContent = ContentType.FullFrame;
                 ParseShortHeader(remaining);
                 break;
             case 0x7B:
-                frame.FrameContent = ContentType.CI4;
+                frame.FrameContent = ContentType.CompactFrame;
                 ParseShortHeader(remaining);
                 break;
             case 0x6A:
-                frame.FrameContent = ContentType.CJT1856;
+                frame.FrameContent = ContentType.FormatFrame;
                 ParseShortHeader(remaining);
                 break;
             // AFL and ELL layers wrap another layer and call Parse again on what follows, so they
@@ -70,20 +70,20 @@ public class Parser
                 ParseAFL(remaining);
                 return;
             case 0x78:
-                frame.FrameContent = ContentType.CJT1855;
+                frame.FrameContent = ContentType.FullFrame;
                 // Only sets the mode if no outer layer chose one, so a 0x8C ELL that already
                 // marked the frame keeps its value.
-                frame.EncryptionMode ??= EncryptionMode.UnEncryptedData;
+                frame.EncryptionMode ??= EncryptionMode.Unencrypted;
                 frame.SetUnEncryptedPayload(remaining.ToArray());
                 break;
             case 0x79:
-                frame.FrameContent = ContentType.CI4;
-                frame.EncryptionMode ??= EncryptionMode.UnEncryptedData;
+                frame.FrameContent = ContentType.CompactFrame;
+                frame.EncryptionMode ??= EncryptionMode.Unencrypted;
                 frame.SetUnEncryptedPayload(remaining.ToArray());
                 break;
             case 0x69:
-                frame.FrameContent = ContentType.CJT1856;
-                frame.EncryptionMode ??= EncryptionMode.UnEncryptedData;
+                frame.FrameContent = ContentType.FormatFrame;
+                frame.EncryptionMode ??= EncryptionMode.Unencrypted;
                 // A leading 0x2F 0x2F pair is stripped so the payload starts at real data; a lone
                 // 0x2F byte is kept.
                 if (remaining.Length > 1 && remaining[0] == 0x2F && remaining[1] == 0x2F)
@@ -187,7 +187,7 @@ public class Parser
         // consumed minus one; e.g. control word plus MCL gives i = 4 and a length of 3.
         if (fragment_length + 1 != i)
             throw new BadAuthenticationFragmentationLayerLengthException("Mismatch in frame AFL");
-        frame.AFL = new AutheticationFragmentationData(fcl, mclContainer, messageCounter, mac_1, mac_container, kdf_selection, MessageAuthenticationStatus.Unknown);
+        frame.AFL = new AutheticationFragmentationData(fcl, mclContainer, messageCounter, mac_1, mac_container, kdf_selection, MessageAuthenticationStatus.Unverified);
         // The inner layer begins right after the AFL and is parsed as a fresh CI.
         Parse(data.Slice(fragment_length + 1));
     }
@@ -221,7 +221,7 @@ public class Parser
                 // Encrypted ELL data starts after the SN, so the CRC bytes stay inside the
                 // encrypted payload.
                 frame.SetEncryptedPayload(data.Slice(6).ToArray());
-                frame.EncryptionMode = EncryptionMode.EN13757_ELLStaticIV4_2;
+                frame.EncryptionMode = EncryptionMode.EllAesCtr;
                 frame.IsDecryptable = true;
                 break;
             default:
@@ -241,7 +241,7 @@ public class Parser
         var ell = new ExtendedLinkLayerData { ACC = data[1], CC = (ExtendedLinkLayerData.CommunicationControl)data[0] };
         frame.Acc = ell.ACC; // Caution: This will overwrite the Transport Layer access counter in EN 13757-7 (0x78 and 0x7A cases)
         frame.TransportData = ell;
-        frame.EncryptionMode = EncryptionMode.UnEncryptedData;
+        frame.EncryptionMode = EncryptionMode.Unencrypted;
         Parse(data.Slice(2));
     }
 
@@ -256,7 +256,7 @@ public class Parser
         if (frame.Manufacturer != null)
         {
             var radioModule = new RadioModule { Serial = frame.Serial.GetValueOrDefault(), Manufacturer = frame.Manufacturer, UniqueAddress = frame.UniqueAddress, Version = frame.Version.GetValueOrDefault(), Device = frame.Device.GetValueOrDefault() };
-            frame.MutableRadio = radioModule;
+            frame.Radio = radioModule;
         }
         // The manufacturer code is little endian in bytes 4..5.
         frame.ManufacturerCode = (data[5] << 8) + data[4];
@@ -330,7 +330,7 @@ public class Parser
             // Here data[2], the config low byte, is taken as the encrypted byte count.
             RequireLength(data, 4 + data[2], "Not enough data for encrypted payload");
             frame.SetEncryptedPayload(data.Slice(4, data[2]).ToArray());
-            frame.EncryptionMode = EncryptionMode.DMEAES128;
+            frame.EncryptionMode = EncryptionMode.ProprietaryRealData;
         }
         else
         {
@@ -371,7 +371,7 @@ public class Parser
                         {
                             frame.IsDecryptable = true;
                             frame.SetEncryptedPayload(data.Slice(4).ToArray());
-                            frame.EncryptionMode = EncryptionMode.BMT_DM_ELL_DIFFERENTIALIV_1010;
+                            frame.EncryptionMode = EncryptionMode.ProprietaryBMeters;
                             break;
                         }
                         else goto default;
@@ -426,7 +426,7 @@ public class Parser
         };
 
         frame.TransportData = mode10;
-        frame.EncryptionMode = EncryptionMode.EN13757_Mode10;
+        frame.EncryptionMode = EncryptionMode.Mode10;
 
         int i = 6;
 
@@ -507,7 +507,7 @@ public class Parser
 
     private void ExtractMode9(ReadOnlySpan<byte> data, byte acc, uint config)
     {
-        frame.EncryptionMode = EncryptionMode.EN13757_CBC_IV_F;
+        frame.EncryptionMode = EncryptionMode.Mode9;
 
         // Ensure compliance with EN13757-7 which mandates that config word extension bit is not used
         if ((config & 0x8000) > 0)
@@ -683,7 +683,7 @@ public class Parser
         frame.SetEncryptedPayload(data.Slice(headerLength, mode7.EncryptedBlocks * 16).ToArray());
         if (data.Length > headerLength + mode7.EncryptedBlocks * 16)
             frame.SetUnEncryptedPayload(data.Slice(headerLength + mode7.EncryptedBlocks * 16).ToArray());
-        frame.EncryptionMode = EncryptionMode.EN13757_Mode7;
+        frame.EncryptionMode = EncryptionMode.Mode7;
     }
 
     private void ExtractMode5(ReadOnlySpan<byte> data, byte acc, byte status, uint config)
@@ -734,7 +734,7 @@ public class Parser
         frame.SetEncryptedPayload(data.Slice(4).ToArray());
         if (frame.GetEncryptedPayload().Length > nBytesToCrypt)
             frame.SetUnEncryptedPayload(data.Slice(4 + nBytesToCrypt).ToArray());
-        frame.EncryptionMode = EncryptionMode.EN13757_Mode5;
+        frame.EncryptionMode = EncryptionMode.Mode5;
         frame.TransportData = mode5;
     }
 
@@ -755,7 +755,7 @@ public class Parser
             BiDir = (config & 0x8000) != 0
         };
         frame.TransportData = mode5;
-        frame.EncryptionMode = EncryptionMode.UnEncryptedData;
+        frame.EncryptionMode = EncryptionMode.Unencrypted;
 
         if (data.Length > 5 && data[4] == 0x2F && data[5] == 0x2F)
             frame.SetUnEncryptedPayload(data.Slice(6).ToArray());

@@ -32,19 +32,19 @@ namespace MeterBus.Encryption
             {
                 switch (frame.EncryptionMode)
                 {
-                case EncryptionMode.ProfileA:
+                case EncryptionMode.Mode5:
                     return DecryptProfileA(frame, aesKey);
-                case EncryptionMode.ProfileB:
+                case EncryptionMode.Mode7:
                     return DecryptProfileB(frame, aesKey);
                     case EncryptionMode.Mode9:
                         return DecryptMode9(frame, aesKey);
                     case EncryptionMode.Mode10:
                         return DecryptMode10(frame, aesKey);
-                    case EncryptionMode.AesCtr:
+                    case EncryptionMode.EllAesCtr:
                         return DecryptAesCtr(frame, aesKey);
-                    case EncryptionMode.RealData:
+                    case EncryptionMode.ProprietaryRealData:
                         return DecryptRealData(frame, aesKey);
-                    case EncryptionMode.None:
+                    case EncryptionMode.Unencrypted:
                     return true;
                     
                 }
@@ -461,11 +461,11 @@ namespace MeterBus.Encryption
                 if (frame.AFL.CMAC.SequenceEqual(calc.AsSpan(0, frame.AFL.CMAC.Length)))
                 {
                     if(frame.AFL is AutheticationFragmentationData afData)
-                        afData.SetMessageAuthenticationStatus(MessageAuthenticationStatus.Successful);
+                        afData.SetMessageAuthenticationStatus(MessageAuthenticationStatus.Verified);
                     return true;
                 }
                 if (frame.AFL is AutheticationFragmentationData afData2)
-                    afData2.SetMessageAuthenticationStatus(MessageAuthenticationStatus.Failed);
+                    afData2.SetMessageAuthenticationStatus(MessageAuthenticationStatus.Invalid);
                 return false;
             }
             return null;

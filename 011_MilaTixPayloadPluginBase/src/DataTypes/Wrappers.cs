@@ -268,7 +268,19 @@ namespace MilaTix.PayloadPluginBase.DataTypes
         /// </summary>
         Increments = 0x200,
         Decrements = 0x201,
-        SignedDifference = 0x202
+        SignedDifference = 0x202,
+
+        /// <summary>
+        /// Decoder flags without a VIFE code of their own; they sit above the manufacturer
+        /// specific range, clear of every code cast directly from a VIFE.
+        /// </summary>
+        VendorSpecific_AddInvertedValue = 0x203,
+        L1_PHASE = 0x204,
+        L2_PHASE = 0x205,
+        L3_PHASE = 0x206,
+        FlowTemperatureSigned = 0x207,
+        ReturnTemperatureSigned = 0x208,
+        EnergyBackwardAccumulation = 0x209
     }
 
     public static class ValueExtensionExtensions

@@ -1,15 +1,16 @@
-namespace MilaTix.Mioty;
+namespace MeterBus;
 
 using MeterBus.Types;
 using MilaTix.PayloadPluginBase.DataTypes;
 using DataConverters;
+using System.Globalization;
 using System.Linq;
 
-public class MiotyField<TValue> : IField, IEquatable<MiotyField<TValue>>
+public class Field<TValue> : IField, IEquatable<Field<TValue>>
 {
 	private readonly SortedSet<ValueExtension> _extensions;
 	private readonly bool _isbitfield;
-	private static readonly ValueExtension[] compactExtensions = [ValueExtension.ManufacturerSpecificProfile, ValueExtension.DifferenceStorageProfile, ValueExtension.ManufacturerAndDifferenceStorageProfile, ValueExtension.StatusStorageProfile, ValueExtension.ManufacturerAndStatusStorageProfile, ValueExtension.DifferenceAndStatusStorageProfile, ValueExtension.ManufacturerAndDifferenceAndStatusStorageProfile];
+	private static readonly ValueExtension[] compactExtensions = [ValueExtension.CompactProfile, ValueExtension.CompactProfileInverse, ValueExtension.CompactProfileWithRegisters];
 
 	public TValue Value { get; set; }
 	public string Description { get; }
@@ -28,7 +29,11 @@ public class MiotyField<TValue> : IField, IEquatable<MiotyField<TValue>>
 	/// Value gives an empty string.
 	/// </summary>
 	public string ValueString => this switch { { TextRepresentation: var representation } when representation is not null => representation, { Value: byte[] arr } => arr.Encode16(), _ => Value?.ToString() ?? "", };
-	public string FunctionString => Function switch { FieldFunction.Instantaneous => "Instantaneous value", FieldFunction.Maximum => "Maximum value", FieldFunction.Minimum => "Minimum value", FieldFunction.AtError => "Value during error state", _ => "Unknown value" };
+	/// <summary>
+	/// As ValueString, but formattable values use the invariant culture.
+	/// </summary>
+	public string InvariantValueString => this switch { { TextRepresentation: var representation } when representation is not null => representation, { Value: byte[] arr } => arr.Encode16(), { Value: IFormattable f } => f.ToString(null, CultureInfo.InvariantCulture), _ => Value?.ToString() ?? "", };
+	public string FunctionString => Function switch { FieldFunction.Instantaneous => "Instantaneous value", FieldFunction.Maximum => "Maximum value", FieldFunction.Minimum => "Minimum value", FieldFunction.ValueDuringErrorState => "Value during error state", _ => "Unknown value" };
 	public bool IsCurrentValue { get; set; }
 	public bool IsDueDate { get; set; }
 	public DateTime? TimeStamp { get; set; }
@@ -41,7 +46,7 @@ public class MiotyField<TValue> : IField, IEquatable<MiotyField<TValue>>
 	public bool IsBitfield => _isbitfield;
 	public string TextRepresentation { get; set; }
 
-	public MiotyField(TValue value = default, string description = null, string unit = null, int subUnit = 0, long storage = 0, int index = 0, int tariff = 0, int function = 0, decimal multiplier = 1, ValueExtension[] extensions = null, EN13757TimeSpan offset = null, bool bitfield = false)
+	public Field(TValue value = default, string description = null, string unit = null, int subUnit = 0, long storage = 0, int index = 0, int tariff = 0, int function = 0, decimal multiplier = 1, ValueExtension[] extensions = null, EN13757TimeSpan offset = null, bool bitfield = false)
 	{
 		Value = value;
 		Description = description;
@@ -61,26 +66,31 @@ public class MiotyField<TValue> : IField, IEquatable<MiotyField<TValue>>
 		_isbitfield = bitfield;
 	}
 
+	public Field(TValue value, string description, string unit, int subUnit, long storage, int index, int tariff, FieldFunction function, decimal multiplier = 1, ValueExtension[] extensions = null, EN13757TimeSpan offset = null, bool bitfield = false)
+		: this(value, description, unit, subUnit, storage, index, tariff, (int)function, multiplier, extensions, offset, bitfield)
+	{
+	}
+
 	/// <summary>
 	/// Null arguments keep the current values, so this cannot clear a property to null. Value,
 	/// TimeStamp, IsCurrentValue, IsDueDate and the bitfield flag carry over, but
 	/// TextRepresentation does not. An Offset that is not an EN13757TimeSpan becomes null in the
 	/// clone.
 	/// </summary>
-	public MiotyField<TValue> FieldClone(string description = null, string unit = null, int? subUnit = null, long? storage = null, int? index = null, int? tariff = null, int? function = null, decimal? multiplier = null, ValueExtension[] extensions = null, EN13757TimeSpan offset = null) => new(Value, description ?? Description, unit ?? Unit, subUnit ?? SubUnit, storage ?? Storage, index ?? Index, tariff ?? Tariff, function ?? (int)Function, multiplier ?? Multiplier, extensions ?? [.. _extensions], offset ?? Offset as EN13757TimeSpan, IsBitfield)
+	public Field<TValue> FieldClone(string description = null, string unit = null, int? subUnit = null, long? storage = null, int? index = null, int? tariff = null, int? function = null, decimal? multiplier = null, ValueExtension[] extensions = null, EN13757TimeSpan offset = null) => new(Value, description ?? Description, unit ?? Unit, subUnit ?? SubUnit, storage ?? Storage, index ?? Index, tariff ?? Tariff, function ?? (int)Function, multiplier ?? Multiplier, extensions ?? [.. _extensions], offset ?? Offset as EN13757TimeSpan, IsBitfield)
 	{
 		TimeStamp = TimeStamp,
 		IsCurrentValue = IsCurrentValue,
 		IsDueDate = IsDueDate,
 	};
 
-	public override bool Equals(object obj) => Equals(obj as MiotyField<TValue>);
+	public override bool Equals(object obj) => Equals(obj as Field<TValue>);
 	/// <summary>
 	/// Multiplier, TimeStamp, IsCurrentValue, IsDueDate, TextRepresentation and the bitfield flag
 	/// are left out of equality. Extensions compare as sets, so order is ignored. Offsets that are
 	/// not EN13757TimeSpan both compare as null.
 	/// </summary>
-	public bool Equals(MiotyField<TValue> other) => other is not null && EqualityComparer<TValue>.Default.Equals(Value, other.Value) && Description == other.Description && Unit == other.Unit && SubUnit == other.SubUnit && Storage == other.Storage && Index == other.Index && Tariff == other.Tariff && Offset as EN13757TimeSpan == other.Offset as EN13757TimeSpan && Function == other.Function && _extensions?.SetEquals(other.ValueExtensions) == true;
+	public bool Equals(Field<TValue> other) => other is not null && EqualityComparer<TValue>.Default.Equals(Value, other.Value) && Description == other.Description && Unit == other.Unit && SubUnit == other.SubUnit && Storage == other.Storage && Index == other.Index && Tariff == other.Tariff && Offset as EN13757TimeSpan == other.Offset as EN13757TimeSpan && Function == other.Function && _extensions?.SetEquals(other.ValueExtensions) == true;
 
 	public override int GetHashCode()
 	{
@@ -108,6 +118,6 @@ public class MiotyField<TValue> : IField, IEquatable<MiotyField<TValue>>
 	/// Goes through EqualityComparer so two null operands compare equal and a single null compares
 	/// unequal without throwing.
 	/// </summary>
-	public static bool operator ==(MiotyField<TValue> field1, MiotyField<TValue> field2) => EqualityComparer<MiotyField<TValue>>.Default.Equals(field1, field2);
-	public static bool operator !=(MiotyField<TValue> field1, MiotyField<TValue> field2) => !(field1 == field2);
+	public static bool operator ==(Field<TValue> field1, Field<TValue> field2) => EqualityComparer<Field<TValue>>.Default.Equals(field1, field2);
+	public static bool operator !=(Field<TValue> field1, Field<TValue> field2) => !(field1 == field2);
 }
