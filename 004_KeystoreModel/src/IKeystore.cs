@@ -1,0 +1,9 @@
+namespace Keystore.Model
+{
+    /// <summary>
+    /// A store of meter keys.
+    /// </summary>
+    public interface IKeystore
+    {
+    }
+}
