@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Threading;
 using EN13757SnifferWindows.Services;
 using LogicNP.CryptoLicensing;
 using Microsoft.Extensions.Configuration;

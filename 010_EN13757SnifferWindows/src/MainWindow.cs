@@ -1,69 +1,10 @@
-using com.milesight.fm.parser;
 using DataConverters;
-using MilaTix.DefaultPlugins.Payload;
 using MilaTix.Mioty;
-using MilaTix.Mioty.Exceptions;
-using MilaTix.PayloadPluginBase;
 using MilaTix.PayloadPluginBase.DataTypes;
-using DlmsNetwork;
-using EN13757GUI;
-using EN13757GUI.Models;
-using KeyFiles.Interactive.Abstraction;
-using KeyFiles.Types;
-using KeyFiles.Types.Keys;
-using MeterBus.Exporters;
-using Microsoft.Extensions.Hosting;
-using MQTTnet;
-using MQTTnet.Extensions.ManagedClient;
-using MQTTnet.Formatter;
-using Newtonsoft.Json;
-using PayloadCollector.Apps;
-using PayloadCollector.Exporters;
-using PayloadCollector.Models.Plugins;
-using PayloadCollector.Models.Settings;
-using PayloadCollector.Support;
-using PayloadCollector.Support.Exceptions;
-using PayloadCollector.Windows;
-using PayloadCollectorQt.Controls;
-using PayloadCollectorQt.Dialogs;
-using PayloadCollectorQt.IR;
-using PayloadCollectorQt.Models;
-using PayloadCollectorQt.Models.IR;
-using PayloadCollectorQt.Models.Licensing;
-using PayloadCollectorQt.Models.SigfoxCloud;
-using PayloadCollectorQt.Models.ThingPark;
-using PayloadCollectorQt.Mvvm;
 using System;
 using System.ComponentModel;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Text;
 using System.Windows;
-using System.Windows.Input;
-using System.Windows.Markup;
-using FrameAnalysing = MilaTix.PayloadPluginBase.DataTypes.FrameAnalysing;
-using LTOHSSVK = PayloadCollectorQt.Models.LTOHSSVK;
-using LTOHSSK = PayloadCollectorQt.Models.LTOHSSK;
-using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
-using Application = System.Windows.Application;
-using Button = System.Windows.Controls.Button;
-using Clipboard = System.Windows.Clipboard;
-using ComboBox = System.Windows.Controls.ComboBox;
-using ContextMenu = System.Windows.Controls.ContextMenu;
-using DataFormats = System.Windows.DataFormats;
-using DataGrid = System.Windows.Controls.DataGrid;
-using DragEventArgs = System.Windows.DragEventArgs;
-using DragDropEffects = System.Windows.DragDropEffects;
 using MessageBox = System.Windows.MessageBox;
-using MouseEventArgs = System.Windows.Input.MouseEventArgs;
-using Point = System.Windows.Point;
-using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
-using UserControl = System.Windows.Controls.UserControl;
-using MilaTix.Unb;
-using Microsoft.Win32;
-using ModemParameterType = MilaTix.Unb.ModemParameterType;
-using System.Windows.Controls;
 
 namespace EN13757SnifferWindows
 {
@@ -116,11 +57,11 @@ namespace EN13757SnifferWindows
                                 await AddFrame(frame.ReceptionTime ?? dialog.TimeStamp,
                                     frameData,
                                     frame.RSSI is null ? null : (int)Math.Round((double)frame.RSSI),
-                                    null, 
+                                    frame.SNR, 
                                     null, 
                                     null, 
                                     fFormat, 
-                                    MbusMode.Unknown, 
+                                    frame.MbusMode, 
                                     fFormat);
                             }
 
@@ -133,16 +74,16 @@ namespace EN13757SnifferWindows
                         case FrameDataType.WirelessNoCrc:
                             // For an explicitly chosen format, the same FrameFormat is passed in
                             // both format slots, and the M-Bus mode stays Unknown.
-                            await AddFrame(dialog.TimeStamp, data, null, null, null, null, FrameFormat.WirelessNoCrc, MbusMode.Unknown, FrameFormat.WirelessNoCrc);
+                            await AddFrame(dialog.TimeStamp, data, null, null, null, null, FrameFormat.NoCRC, MbusMode.Unknown, FrameFormat.NoCRC);
                             break;
                         case FrameDataType.WirelessFormatA:
-                            await AddFrame(dialog.TimeStamp, data, null, null, null, null, FrameFormat.WirelessFormatA, MbusMode.Unknown, FrameFormat.WirelessFormatA);
+                            await AddFrame(dialog.TimeStamp, data, null, null, null, null, FrameFormat.FormatA, MbusMode.Unknown, FrameFormat.FormatA);
                             break;
                         case FrameDataType.WirelessFormatB:
-                            await AddFrame(dialog.TimeStamp, data, null, null, null, null, FrameFormat.WirelessFormatB, MbusMode.Unknown, FrameFormat.WirelessFormatB);
+                            await AddFrame(dialog.TimeStamp, data, null, null, null, null, FrameFormat.FormatB, MbusMode.Unknown, FrameFormat.FormatB);
                             break;
                         case FrameDataType.WirelessFormatC:
-                            await AddFrame(dialog.TimeStamp, data, null, null, null, null, FrameFormat.WirelessFormatC, MbusMode.Unknown, FrameFormat.WirelessFormatC);
+                            await AddFrame(dialog.TimeStamp, data, null, null, null, null, FrameFormat.FormatC, MbusMode.Unknown, FrameFormat.FormatC);
                             break;
                         case FrameDataType.Wired:
                             await AddFrame(dialog.TimeStamp, data, null, null, null, null, FrameFormat.Wired, MbusMode.Unknown, FrameFormat.Wired);

@@ -4,25 +4,14 @@ using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using BasicAnalytics;
 using CsvHelper;
 using CsvHelper.Configuration;
 using CsvHelper.TypeConversion;
-using DataFiles;
 using EN13757SnifferWindows.Models;
-using EN13757SnifferWindows.Services;
-using Frames;
 using Microsoft.Win32;
-using OxyPlot;
-using OxyPlot.Annotations;
-using OxyPlot.Axes;
-using OxyPlot.Series;
 
 namespace EN13757SnifferWindows {
     /// <summary>
@@ -76,13 +65,13 @@ namespace EN13757SnifferWindows {
                         frm.Meter?.Notes ?? "",
                         frm.RSSI,
                         (e.Parameter as string) switch {
-                            "grouped" => MoMResultType.Single,
-                            "raw"     => MoMResultType.All,
+                            "grouped" => MoMResultType.Grouped,
+                            "raw"     => MoMResultType.Raw,
                             _         => throw new NotImplementedException("Readings export type"),
                         }
                     )).Select(fot => new MoMTelegramToWrite(fot, (e.Parameter as string) switch {
-                            "grouped" => MoMResultType.Single,
-                            "raw"     => MoMResultType.All,
+                            "grouped" => MoMResultType.Grouped,
+                            "raw"     => MoMResultType.Raw,
                             _         => throw new NotImplementedException("Readings export type"),
                         })).OrderBy(m => String.Join(sep, m.Datastring.Split(sep).Take(2))).ThenBy(m => m.Created);
 

@@ -146,6 +146,8 @@ public partial class TelegramDetailsWindow : Window
                 {
                     MarkdownTextBox.Text = builder.MarkdownReport;
                     MarkdownTab.Visibility = Visibility.Visible;
+                    ValidationTestTextBox.Text = MeterBus.TestBuilder.BuildValidationTest(mbf, Frame.RawFormat, Frame.GetRawFrame(), Frame.Timestamp);
+                    ValidationTestTab.Visibility = Visibility.Visible;
                 }
             }
             catch (Exception err)

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Windows.Data;
 using Keystore.Model;
-using MigraDoc.DocumentObjectModel;
 
 namespace EN13757SnifferWindows.ViewModels;
 
@@ -45,7 +44,7 @@ internal class KeysViewModel : ViewModelBase
     private void UpdateSearchParams()
     {
         // An empty or null string turns filtering off, so every key is shown.
-        _doSearch = !_searchString.IsValueNullOrEmpty();
+        _doSearch = !string.IsNullOrEmpty(_searchString);
         _searches.Clear();
 
         var tokens = _searchString.Split(SEARCH_SEPERATORS, StringSplitOptions.RemoveEmptyEntries);
