@@ -201,16 +201,16 @@ namespace FrameReceivers
 						// unknown codes map to Unknown.
 						FrameFormat frameFormat = p[^4] switch
 						{
-							1 => FrameA,
-							2 => FrameB,
+							1 => FormatA,
+							2 => FormatB,
 							_ => FrameFormat.Unknown
 						};
 
 						MbusMode mbusMode = p[^5] switch
 						{
-							1 => S,
-							2 => T,
-							3 => C,
+							1 => ModeS1,
+							2 => ModeT1,
+							3 => ModeC1,
 							_ => MbusMode.Unknown
 						};
 
@@ -245,15 +245,15 @@ namespace FrameReceivers
 						var crc = CRC13757.Calculate(p.AsSpan(0, p.Length - 2));
 						var frameformat = p[^4] switch
 						{
-							1 => FrameA,
-							2 => FrameB,
+							1 => FormatA,
+							2 => FormatB,
 							_ => FrameFormat.Unknown
 						};
 						var mbusMode = p[^5] switch
 						{
-							1 => S,
-							2 => T,
-							3 => C,
+							1 => ModeS1,
+							2 => ModeT1,
+							3 => ModeC1,
 							_ => MbusMode.Unknown
 						};
 						if (p[p.Length - 1] + (p[p.Length - 2] << 8) == (int)crc)

@@ -35,9 +35,9 @@ namespace FrameReceivers
 			var rssi = (int)(sbyte)e[^3];
 			var mode = e[^2] switch
 			{
-				0X53 /*'S'*/ => MbusMode.S,
-				0X54 /*'T'*/ => MbusMode.T,
-				0X43 /*'C'*/ => MbusMode.C,
+				0X53 /*'S'*/ => MbusMode.ModeS1,
+				0X54 /*'T'*/ => MbusMode.ModeT1,
+				0X43 /*'C'*/ => MbusMode.ModeC1,
 				_ => MbusMode.Unknown
 			};
 
