@@ -516,7 +516,14 @@ internal static class RecordDecoder
         {
             if (coding == 0x0D && data.Length > 1)
             {
-                return rec.Make(DataDecoders.DecodeTypeM(data[1..], timestamp ?? default));
+                try
+                {
+                    return rec.Make(DataDecoders.DecodeTypeM(data[1..], timestamp ?? default));
+                }
+                catch (ArgumentOutOfRangeException e)
+                {
+                    throw new BadDateFormatException("Type M date outside the DateTime range", e);
+                }
             }
             if (rec.Description == "Date" ? coding != 0x02 : coding is not (0x03 or 0x04 or 0x06))
             {
