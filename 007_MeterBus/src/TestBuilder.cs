@@ -196,7 +196,7 @@ public static class TestBuilder
         {
             // The format frame of the source frame is written out because a compact frame is
             // parsed against it.
-            sb.AppendLine(CultureInfo.InvariantCulture, $"    Assert.True(MeterBus.APL.CompactFrameHelper.ParseCompactFrameData(parsed, Base.Decode16(\"{frame.GetFormatFrame()}\")));");
+            sb.AppendLine(CultureInfo.InvariantCulture, $"    Assert.True(MeterBus.APL.CompactFrameHelper.ParseCompactFrameData(parsed, Base.Decode16(\"{Convert.ToHexString(frame.GetFormatFrame().Span)}\")));");
         }
 
         // Full analysis runs before any assertion, so error flags produced by analysis are part of

@@ -755,7 +755,7 @@ public class Parser
             BiDir = (config & 0x8000) != 0
         };
         frame.TransportData = mode5;
-        frame.EncryptionMode = EncryptionMode.Unencrypted;
+        frame.EncryptionMode ??= EncryptionMode.Unencrypted;
 
         if (data.Length > 5 && data[4] == 0x2F && data[5] == 0x2F)
             frame.SetUnEncryptedPayload(data.Slice(6).ToArray());
