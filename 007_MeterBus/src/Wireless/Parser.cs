@@ -45,7 +45,8 @@ public static class Parser
     /// </summary>
     public static Frame ParseFrameB(ReadOnlySpan<byte> data, DateTime timestamp)
     {
-        if (data.Length == 0)
+        // The link header and one CRC need L = 11 at least.
+        if (data.Length == 0 || data[0] < 11)
             throw new UnfinishedFrameException("Not enough data for link layer");
         int length = data[0] + 1;
         int first = Math.Min(length, 128) - 2;
