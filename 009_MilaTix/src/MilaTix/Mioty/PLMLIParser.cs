@@ -123,8 +123,8 @@ namespace MilaTix.Mioty
         if (uplink.MACMode == 0)
         {
           // MAC mode 0 keeps the whole payload.
-          result.FrameFormat = FrameFormat.OMSRadio;
-          result.MbusMode = MbusMode.None;
+          result.FrameFormat = FrameFormat.MiotyFixedMac;
+          result.MbusMode = MbusMode.Unknown;
           result.Payload = uplink.Payload.ToArray();
         }
         // Wired M-Bus formats
@@ -133,14 +133,14 @@ namespace MilaTix.Mioty
           // In MAC mode 1 the first byte selects long (0x02) or short (0x01) framing and is
           // stripped from the payload. Any other mode or leading byte leaves FrameFormat, MbusMode
           // and Payload at their defaults.
-          result.FrameFormat = FrameFormat.MBusLong;
-          result.MbusMode = MbusMode.WiredLongFrame;
+          result.FrameFormat = FrameFormat.Wired;
+          result.MbusMode = MbusMode.Wired;
           result.Payload = uplink.Payload.Skip(1).ToArray();
         }
         else if (uplink.MACMode == 1 && uplink.Payload.Any() && uplink.Payload[0] == 0x01)
         {
-          result.FrameFormat = FrameFormat.MBusShort;
-          result.MbusMode = MbusMode.WiredShortFrame;
+          result.FrameFormat = FrameFormat.Wired;
+          result.MbusMode = MbusMode.Wired;
           result.Payload = uplink.Payload.Skip(1).ToArray();
         }
         // Time and signal values are set for every uplink, whichever payload branch ran.
@@ -149,6 +149,30 @@ namespace MilaTix.Mioty
         result.SNR = uplink.SNR;
       }
       return result;
+    }
+
+    /// <summary>
+    /// Encodes a command as a PLMLI frame: "MIOTYP01", the body length as 4 bytes little-endian,
+    /// then the MessagePack body
+    /// </summary>
+    public static byte[] Encode(IMPCommand command)
+    {
+      // The interface has no formatter, so the runtime type is serialised.
+      byte[] mpack = MessagePackSerializer.Serialize(command.GetType(), command);
+      byte[] result = new byte[12 + mpack.Length];
+      Encoding.ASCII.GetBytes("MIOTYP01", result);
+      BinaryPrimitives.WriteUInt32LittleEndian(result.AsSpan(8, 4), (uint)mpack.Length);
+      mpack.CopyTo(result, 12);
+      return result;
+    }
+
+    /// <summary>
+    /// Encodes a command that carries only its name and operation id, as Parse reads into
+    /// EmptyCommand
+    /// </summary>
+    public static byte[] Encode(PLMLICommand command, long operationId)
+    {
+      return Encode(new EmptyCommand(StringFromCommand(command)) { OperationId = operationId });
     }
 
     /// <summary>

@@ -24,15 +24,15 @@ namespace MilaTix.Mioty.Structs
     public required string ProtocolVersion { get; init; }
 
     [Key("swVersion")]
-    public string SoftwareVersion { get; init; }
+    public string SoftwareVersion { get; set; }
 
     [Key("snPhyUuid")]
-    public IReadOnlyList<byte> SessionUuid { get; init; }
+    public IReadOnlyList<byte> SessionUuid { get; set; }
 
     [Key("snPhyOpId")]
-    public long? SessionPhyOperationId { get; init; }
+    public long? SessionPhyOperationId { get; set; }
 
     [Key("snMacOpId")]
-    public long? SessionMacOperationId { get; init; }
+    public long? SessionMacOperationId { get; set; }
   }
 }

@@ -14,15 +14,15 @@ namespace MilaTix.Mioty.Structs
     public string Command => "conRsp";
 
     [Key("opId")]
-    public long OperationId { get; init; }
+    public long OperationId { get; set; }
 
     [Key("opAck")]
-    public bool OperationAcknowledge { get; init; }
+    public bool OperationAcknowledge { get; set; }
 
     [Key("snResume")]
-    public bool ResumeSession { get; init; }
+    public bool ResumeSession { get; set; }
 
     [Key("snMacUuid")]
-    public Guid SessionMACGuid { get; init; }
+    public Guid SessionMACGuid { get; set; }
   }
 }
