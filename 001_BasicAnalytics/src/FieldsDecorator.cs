@@ -51,7 +51,7 @@ public static class FieldsDecorator
         Dictionary<long, DateTime?> timeStamps = [];
         foreach (var field in frame)
         {
-            if (field.Function != FieldFunction.CurrentValue)
+            if (field.Function != FieldFunction.Instantaneous)
             {
                 continue;
             }
@@ -214,7 +214,7 @@ public static class FieldsDecorator
             // and due-date marking is skipped for it.
             if (handler == null || !handler.HandleField(frame, field))
             {
-                if (field.Function == FieldFunction.CurrentValue &&
+                if (field.Function == FieldFunction.Instantaneous &&
                     field.SubUnit == 0 &&
                     field.Tariff == 0 &&
                     valueDescriptions.Contains(field.Description))
@@ -299,7 +299,7 @@ public static class FieldsDecorator
         {
             if (field is Field<DateTime> f)
             {
-                if (f.Function != FieldFunction.CurrentValue)
+                if (f.Function != FieldFunction.Instantaneous)
                 {
                     continue;
                 }
@@ -307,7 +307,7 @@ public static class FieldsDecorator
             }
             else if (field is Field f2)
             {
-                if (f2.Function != FieldFunction.CurrentValue)
+                if (f2.Function != FieldFunction.Instantaneous)
                 {
                     continue;
                 }
@@ -426,7 +426,7 @@ public static class FieldsDecorator
                         case TimeSpacing.Seconds:
                             field.TimeStamp = ts_local.AddSeconds(field.Offset.Count * field.Index);
                             break;
-                        case TimeSpacing.MonthSpecialCase:
+                        case TimeSpacing.HalfMonth:
                             // Half-month profiles step one month per two indexes, based on either
                             // the 1st or the 15th of the month.
                             if (ts_local.Day > 1)
@@ -482,7 +482,7 @@ public static class FieldsDecorator
                         case TimeSpacing.Seconds:
                             field.TimeStamp = ts_prev.AddSeconds(field.Offset.Count);
                             break;
-                        case TimeSpacing.MonthSpecialCase:
+                        case TimeSpacing.HalfMonth:
                             if (ts_prev.Day > 1)
                             {
                                 if (field.Offset.Count == 1)
@@ -510,18 +510,18 @@ public static class FieldsDecorator
                 }
             }
 
-            if (field.HasExtension(ValueExtension.AddLastReadout))
+            if (field.HasExtension(ValueExtension.Decrements))
             {
                 if (field is Field<decimal> f)
                 {
                     // A missing base counts as 0, so the value is left unchanged.
                     f.Value += lastValues.GetValueOrDefault((f.Storage, f.Description), 0);
-                    f.RemoveExtension(ValueExtension.AddLastReadout);
+                    f.RemoveExtension(ValueExtension.Decrements);
                 }
             }
             // Even with this extension the value is added unless the inverted flag is set. The
             // inverted flag makes it base minus value instead.
-            if (field.HasExtension(ValueExtension.SubtractPreviousValue))
+            if (field.HasExtension(ValueExtension.SignedDifference))
             {
                 if (field is Field<decimal> f)
                 {
@@ -533,15 +533,15 @@ public static class FieldsDecorator
                     {
                         f.Value += lastValues.GetValueOrDefault((f.Storage, f.Description), 0);
                     }
-                    f.RemoveExtension(ValueExtension.SubtractPreviousValue);
+                    f.RemoveExtension(ValueExtension.SignedDifference);
                 }
             }
-            if (field.HasExtension(ValueExtension.SubtractLastReadout))
+            if (field.HasExtension(ValueExtension.Increments))
             {
                 if (field is Field<decimal> f)
                 {
                     f.Value = lastValues.GetValueOrDefault((f.Storage, f.Description), 0) - f.Value;
-                    f.RemoveExtension(ValueExtension.SubtractLastReadout);
+                    f.RemoveExtension(ValueExtension.Increments);
                 }
             }
 
@@ -557,7 +557,7 @@ public static class FieldsDecorator
                 var ts_local = TSfromField(fdt.Value, timezone);
                 if (ts_local.HasValue)
                 {
-                    if (fdt.Function == FieldFunction.CurrentValue)
+                    if (fdt.Function == FieldFunction.Instantaneous)
                     {
                         // Date fields update the storage time as the pass goes, so profile fields
                         // later in the frame are dated from the newest date.
@@ -566,7 +566,7 @@ public static class FieldsDecorator
                 }
             }
 
-            if (field.HasExtension(ValueExtension.SubStorageAsIndex))
+            if (field.HasExtension(ValueExtension.CompactProfileWithRegisters))
             {
                 // This runs after the timestamp and base lookups, so those lookups use the storage
                 // number from before the shift.

@@ -1,4 +1,3 @@
-using MilaTix.PayloadPluginBase.Attributes;
 using MilaTix.PayloadPluginBase.DataTypes;
 
 namespace BasicAnalytics

@@ -48,14 +48,14 @@ namespace BasicAnalytics
                     FillFieldFromDescription(item, fotDictionary[thisKey], value, valuestring, thisdate, resulttype);
                 }
             }
-            else if (resulttype == MoMResultType.Normal)
+            else if (resulttype == MoMResultType.Grouped)
             {
 
                 foreach (var item in parsed.Fields)
                 {
                     // Error-state fields are left out of Normal output entirely, so they never
                     // create a row.
-                    if (item.Function == FieldFunction.Error_state)
+                    if (item.Function == FieldFunction.ValueDuringErrorState)
                         continue;
                     (int, int, int) thisKey = BuildIndex(item);
 
@@ -165,7 +165,7 @@ namespace BasicAnalytics
                             dataLine.SubUnitList.Add(item.SubUnit);
                             dataLine.StorageList.Add(item.Storage);
                         }
-                        else if (resulttype == MoMResultType.Normal)
+                        else if (resulttype == MoMResultType.Grouped)
                         {
                             dataLine.Created = thisdate.Value;
                         }

@@ -21,7 +21,7 @@ namespace BasicAnalytics
 
             string h = "";
             string dl = "";
-            if (resulttype == MoMResultType.Normal)
+            if (resulttype == MoMResultType.Grouped)
             {
                 h = "#device-identification;created";
                 dl = $"{FOT.DeviceIdentificication};{FOT.Created};";
@@ -41,13 +41,13 @@ namespace BasicAnalytics
                 // Normal output always writes storage 0 in the header, since the row's storage is
                 // shown by Created and HistoricValue instead.
                 var meas = FOT.StorageList[i];
-                if (resulttype == MoMResultType.Normal)
+                if (resulttype == MoMResultType.Grouped)
                     meas = 0;
                 // Each header entry is "description,unit,function,tariff,sub-unit,storage"; the
                 // leading ';' ends the fixed prefix.
                 fieldsandheaders += $";{FOT.Description[i]},{FOT.Unit[i]},{FunctionToString(FOT.Function[i])},{FOT.TariffList[i]},{FOT.SubUnitList[i]},{meas}";
 
-                if (resulttype == MoMResultType.Normal)
+                if (resulttype == MoMResultType.Grouped)
                 {
                     // Normal uses invariant culture and "-" for a missing value; Raw uses the
                     // current culture, so decimal separators can differ between the two layouts.
@@ -83,9 +83,9 @@ namespace BasicAnalytics
             // Every function other than max, min and error state is written as "instantaneous".
             return (function) switch
             {
-                FieldFunction.Max_value => "maximum",
-                FieldFunction.Min_value => "minimum",
-                FieldFunction.Error_state => "value-during-error-state",
+                FieldFunction.Maximum => "maximum",
+                FieldFunction.Minimum => "minimum",
+                FieldFunction.ValueDuringErrorState => "value-during-error-state",
                 _ => "instantaneous"
             };
         }

@@ -77,9 +77,9 @@ namespace BasicAnalytics
         {
             ArgumentNullException.ThrowIfNull(frame, nameof(frame));
 
-            // The null-forgiving cast assumes every frame passed in carries a status byte. A frame
-            // without one fails here, not in the checks below.
-            var sb = (StatusByte)frame.Status!;
+            // A frame without a status byte (no TPL header) reads as status 0, so only its data
+            // records add flags.
+            var sb = (StatusByte)(frame.Status ?? 0);
 
             // B0 and B1 together form one two-bit code, so the combined case has to be tested
             // first. If it came later, the single-bit branches would also report "busy" or "error"
@@ -88,17 +88,17 @@ namespace BasicAnalytics
             {
                 frame.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Fixed,
+                    Source = ErrorSource.Status,
                     Message = "Alarm",
                     Explanation = "Abnormal condition for working device",
-                    Severity = ErrorFlagSeverity.Critical
+                    Severity = ErrorFlagSeverity.Alarm
                 });
             }
             else if (sb.HasFlag(StatusByte.B0))
             {
                 frame.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Fixed,
+                    Source = ErrorSource.Status,
                     Message = "Application busy",
                     Severity = ErrorFlagSeverity.Error
                 });
@@ -107,7 +107,7 @@ namespace BasicAnalytics
             {
                 frame.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Fixed,
+                    Source = ErrorSource.Status,
                     Message = "Application error",
                     Explanation = "Device could not interpret last received command",
                     Severity = ErrorFlagSeverity.Error
@@ -118,10 +118,10 @@ namespace BasicAnalytics
             {
                 frame.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Fixed,
+                    Source = ErrorSource.Status,
                     Message = "Power low",
                     Explanation = "Interruption in external power supply or battery near end of life",
-                    Category = ErrorFlagCategory.Power,
+                    Category = ErrorFlagCategory.PowerLow,
                     Severity = ErrorFlagSeverity.Warning
                 });
             }
@@ -130,10 +130,10 @@ namespace BasicAnalytics
             {
                 frame.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Fixed,
+                    Source = ErrorSource.Status,
                     Message = "Permanent error",
                     Explanation = "Device has failed and onsite service is required to restore normal operation",
-                    Category = ErrorFlagCategory.Maintenance,
+                    Category = ErrorFlagCategory.ServiceRequired,
                     Severity = ErrorFlagSeverity.Error
                 });
             }
@@ -142,7 +142,7 @@ namespace BasicAnalytics
             {
                 frame.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Fixed,
+                    Source = ErrorSource.Status,
                     Message = "Temporary error",
                     Explanation = "Device is experiencing a problem which may dissapear without service",
                     Severity = ErrorFlagSeverity.Warning
@@ -305,7 +305,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Forward flow temperature sensor fault/not connected",
-                                    Category = ErrorFlagCategory.Temperature,
+                                    Category = ErrorFlagCategory.SensorOutOfRange,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = f.TimeStamp
                                 });
@@ -317,7 +317,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Return flow temperature sensor fault/not connected",
-                                    Category = ErrorFlagCategory.Temperature,
+                                    Category = ErrorFlagCategory.SensorOutOfRange,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = f.TimeStamp
                                 });
@@ -329,7 +329,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Reference temperature sensor fault",
-                                    Category = ErrorFlagCategory.Temperature,
+                                    Category = ErrorFlagCategory.SensorOutOfRange,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = f.TimeStamp
                                 });
@@ -341,7 +341,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Sensors switched",
-                                    Category = ErrorFlagCategory.Temperature,
+                                    Category = ErrorFlagCategory.SensorOutOfRange,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = f.TimeStamp
                                 });
@@ -353,7 +353,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Instrument has been reset",
-                                    Category = ErrorFlagCategory.Malfunction,
+                                    Category = ErrorFlagCategory.HardwareOrSofwareError,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = f.TimeStamp
                                 });
@@ -365,7 +365,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "E2PROM fault",
-                                    Category = ErrorFlagCategory.Malfunction,
+                                    Category = ErrorFlagCategory.HardwareOrSofwareError,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = f.TimeStamp
                                 });
@@ -377,7 +377,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Checksum fault",
-                                    Category = ErrorFlagCategory.Malfunction,
+                                    Category = ErrorFlagCategory.HardwareOrSofwareError,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = f.TimeStamp
                                 });
@@ -439,7 +439,7 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Temperature below measuring range",
                                         Explanation = "Check sensors",
-                                        Category = ErrorFlagCategory.Temperature,
+                                        Category = ErrorFlagCategory.SensorOutOfRange,
                                         Severity = ErrorFlagSeverity.Error,
                                         TimeStamp = f.TimeStamp
                                     });
@@ -451,7 +451,7 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Temperature above measuring range",
                                         Explanation = "Check sensors",
-                                        Category = ErrorFlagCategory.Temperature,
+                                        Category = ErrorFlagCategory.SensorOutOfRange,
                                         Severity = ErrorFlagSeverity.Error,
                                         TimeStamp = f.TimeStamp
                                     });
@@ -463,7 +463,7 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Short circuit return sensor",
                                         Explanation = "Check sensors",
-                                        Category = ErrorFlagCategory.Temperature,
+                                        Category = ErrorFlagCategory.SensorOutOfRange,
                                         Severity = ErrorFlagSeverity.Error,
                                         TimeStamp = f.TimeStamp
                                     });
@@ -475,7 +475,7 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Interruption return sensor",
                                         Explanation = "Check sensors",
-                                        Category = ErrorFlagCategory.Temperature,
+                                        Category = ErrorFlagCategory.SensorOutOfRange,
                                         Severity = ErrorFlagSeverity.Error,
                                         TimeStamp = f.TimeStamp
                                     });
@@ -487,7 +487,7 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Short circuit supply sensor",
                                         Explanation = "Check sensors",
-                                        Category = ErrorFlagCategory.Temperature,
+                                        Category = ErrorFlagCategory.SensorOutOfRange,
                                         Severity = ErrorFlagSeverity.Error,
                                         TimeStamp = f.TimeStamp
                                     });
@@ -499,7 +499,7 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Interruption supply sensor",
                                         Explanation = "Check sensors",
-                                        Category = ErrorFlagCategory.Temperature,
+                                        Category = ErrorFlagCategory.SensorOutOfRange,
                                         Severity = ErrorFlagSeverity.Error,
                                         TimeStamp = f.TimeStamp
                                     });
@@ -511,7 +511,7 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Battery voltage",
                                         Explanation = "Exchange device",
-                                        Category = ErrorFlagCategory.Power,
+                                        Category = ErrorFlagCategory.PowerLow,
                                         Severity = ErrorFlagSeverity.Warning,
                                         TimeStamp = f.TimeStamp
                                     });
@@ -523,7 +523,7 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Hardware error",
                                         Explanation = "Exchange device",
-                                        Category = ErrorFlagCategory.Malfunction,
+                                        Category = ErrorFlagCategory.HardwareOrSofwareError,
                                         Severity = ErrorFlagSeverity.Error,
                                         TimeStamp = f.TimeStamp
                                     });
@@ -535,7 +535,7 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Hardware error",
                                         Explanation = "Exchange device",
-                                        Category = ErrorFlagCategory.Malfunction,
+                                        Category = ErrorFlagCategory.HardwareOrSofwareError,
                                         Severity = ErrorFlagSeverity.Error,
                                         TimeStamp = f.TimeStamp
                                     });
@@ -548,8 +548,8 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Unknown error",
                                         Explanation = "Error unlisted in documentation",
-                                        Category = ErrorFlagCategory.NonSpecific,
-                                        Severity = ErrorFlagSeverity.None,
+                                        Category = ErrorFlagCategory.Other,
+                                        Severity = ErrorFlagSeverity.Unknown,
                                         TimeStamp = f.TimeStamp
                                     });
                                     break;
@@ -564,7 +564,7 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Error in the measuring system",
                                         Explanation = "Exchange device",
-                                        Category = ErrorFlagCategory.Malfunction,
+                                        Category = ErrorFlagCategory.HardwareOrSofwareError,
                                         Severity = ErrorFlagSeverity.Error,
                                         TimeStamp = f.TimeStamp
                                     });
@@ -576,7 +576,7 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "No water in measuring tube",
                                         Explanation = "Check operating pressure",
-                                        Category = ErrorFlagCategory.Water,
+                                        Category = ErrorFlagCategory.Dry,
                                         Severity = ErrorFlagSeverity.Error,
                                         TimeStamp = f.TimeStamp
                                     });
@@ -588,7 +588,7 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Reverse water flow detected",
                                         Explanation = "Check installation position",
-                                        Category = ErrorFlagCategory.Connection,
+                                        Category = ErrorFlagCategory.ReverseFlow,
                                         Severity = ErrorFlagSeverity.Error,
                                         TimeStamp = f.TimeStamp
                                     });
@@ -600,7 +600,7 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Air inside the medium",
                                         Explanation = "Vent system",
-                                        Category = ErrorFlagCategory.Flow,
+                                        Category = ErrorFlagCategory.FlowSensingError,
                                         Severity = ErrorFlagSeverity.Warning,
                                         TimeStamp = f.TimeStamp
                                     });
@@ -612,8 +612,8 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Measured value outside overload range",
                                         Explanation = "Check dimensioning",
-                                        Category = ErrorFlagCategory.Undersized,
-                                        Severity = ErrorFlagSeverity.Critical,
+                                        Category = ErrorFlagCategory.Overflow,
+                                        Severity = ErrorFlagSeverity.Alarm,
                                         TimeStamp = f.TimeStamp
                                     });
                                     break;
@@ -625,8 +625,8 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Unknown error",
                                         Explanation = "Error unlisted in documentation",
-                                        Category = ErrorFlagCategory.NonSpecific,
-                                        Severity = ErrorFlagSeverity.None,
+                                        Category = ErrorFlagCategory.Other,
+                                        Severity = ErrorFlagSeverity.Unknown,
                                         TimeStamp = f.TimeStamp
                                     });
                                     break;
@@ -641,7 +641,7 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Hardware error",
                                         Explanation = "Exchange device",
-                                        Category = ErrorFlagCategory.Malfunction,
+                                        Category = ErrorFlagCategory.HardwareOrSofwareError,
                                         Severity = ErrorFlagSeverity.Error,
                                         TimeStamp = f.TimeStamp
                                     });
@@ -653,7 +653,7 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Wireless interface",
                                         Explanation = "Exchange device",
-                                        Category = ErrorFlagCategory.Malfunction,
+                                        Category = ErrorFlagCategory.HardwareOrSofwareError,
                                         Severity = ErrorFlagSeverity.Error,
                                         TimeStamp = f.TimeStamp
                                     });
@@ -666,8 +666,8 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Unknown error",
                                         Explanation = "Error unlisted in documentation",
-                                        Category = ErrorFlagCategory.NonSpecific,
-                                        Severity = ErrorFlagSeverity.None,
+                                        Category = ErrorFlagCategory.Other,
+                                        Severity = ErrorFlagSeverity.Unknown,
                                         TimeStamp = f.TimeStamp
                                     });
                                     break;
@@ -682,7 +682,7 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Status end of battery",
                                         Explanation = "Exchange device respectively battery",
-                                        Category = ErrorFlagCategory.NoPower,
+                                        Category = ErrorFlagCategory.PowerFault,
                                         Severity = ErrorFlagSeverity.Error,
                                         TimeStamp = f.TimeStamp
                                     });
@@ -694,7 +694,7 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Status initial verification expired",
                                         Explanation = "Exchange device",
-                                        Category = ErrorFlagCategory.Malfunction,
+                                        Category = ErrorFlagCategory.HardwareOrSofwareError,
                                         Severity = ErrorFlagSeverity.Error,
                                         TimeStamp = f.TimeStamp
                                     });
@@ -707,8 +707,8 @@ namespace BasicAnalytics
                                         Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Unknown error",
                                         Explanation = "Error unlisted in documentation",
-                                        Category = ErrorFlagCategory.NonSpecific,
-                                        Severity = ErrorFlagSeverity.None,
+                                        Category = ErrorFlagCategory.Other,
+                                        Severity = ErrorFlagSeverity.Unknown,
                                         TimeStamp = f.TimeStamp
                                     });
                                     break;
@@ -720,7 +720,7 @@ namespace BasicAnalytics
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Firmware error",
                                     Explanation = "Exchange device",
-                                    Category = ErrorFlagCategory.Malfunction,
+                                    Category = ErrorFlagCategory.HardwareOrSofwareError,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = f.TimeStamp
                                 });
@@ -777,7 +777,7 @@ namespace BasicAnalytics
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "The default value of characteristic parameters",
                                     Explanation = "Unprogrammed device or lost data from flash memory; flag deleted automatically after the programming process characteristic parameters",
-                                    Category = ErrorFlagCategory.Malfunction,
+                                    Category = ErrorFlagCategory.HardwareOrSofwareError,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -789,7 +789,7 @@ namespace BasicAnalytics
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Malfunction of the crystal oscillator",
                                     Explanation = "E.g. due to condensation of water vapor; temporarily replaced RC oscillator with less accuracy, flag deleted automatically after the restoration of proper working conditions oscillator",
-                                    Category = ErrorFlagCategory.Malfunction,
+                                    Category = ErrorFlagCategory.HardwareOrSofwareError,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -801,7 +801,7 @@ namespace BasicAnalytics
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Malfunction of temperature measurement",
                                     Explanation = "E.g. due to condensation of water vapor; flag deleted automatically after the restoration of proper working conditions of the measuring system",
-                                    Category = ErrorFlagCategory.Temperature,
+                                    Category = ErrorFlagCategory.SensorOutOfRange,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -813,7 +813,7 @@ namespace BasicAnalytics
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Incorrect calibration data",
                                     Explanation = "lack of real-time base correction and radio frequency; flag deleted automatically after the calibration process",
-                                    Category = ErrorFlagCategory.Malfunction,
+                                    Category = ErrorFlagCategory.HardwareOrSofwareError,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -825,7 +825,7 @@ namespace BasicAnalytics
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Lost data characteristics",
                                     Explanation = "Restored to the default values; flag deleted automatically after the programming process characteristic parameters",
-                                    Category = ErrorFlagCategory.Malfunction,
+                                    Category = ErrorFlagCategory.HardwareOrSofwareError,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -837,7 +837,7 @@ namespace BasicAnalytics
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Damaged archive data caches",
                                     Explanation = "daily backup; at least one write operation failed",
-                                    Category = ErrorFlagCategory.Malfunction,
+                                    Category = ErrorFlagCategory.HardwareOrSofwareError,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -849,7 +849,7 @@ namespace BasicAnalytics
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Damaged archive telemetry data",
                                     Explanation = "monthly archiving and completion of the settlement period; at least one write operation failed",
-                                    Category = ErrorFlagCategory.Malfunction,
+                                    Category = ErrorFlagCategory.HardwareOrSofwareError,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -861,7 +861,7 @@ namespace BasicAnalytics
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Exceeded the device's operation time – battery depleted",
                                     Explanation = "The operation time, counted in years from the operation commencement date DRP, has been exceeded ; event verified at 00:00",
-                                    Category = ErrorFlagCategory.Power,
+                                    Category = ErrorFlagCategory.PowerLow,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -873,7 +873,7 @@ namespace BasicAnalytics
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Registered the event of case opening",
                                     Explanation = "recorded the date of the first occurrence; delete this flag resets the date of occurrence; flag can be reset automatically in the event of the first closing of the case after updating characteristic parameters",
-                                    Category = ErrorFlagCategory.Fraud,
+                                    Category = ErrorFlagCategory.Tamper,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -885,7 +885,7 @@ namespace BasicAnalytics
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Exceeded the range of values of the collector's correlated temperature",
                                     Explanation = "permitted temperature range: 5°C..95°C",
-                                    Category = ErrorFlagCategory.Temperature,
+                                    Category = ErrorFlagCategory.SensorOutOfRange,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -896,7 +896,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Errors connected with the control/management of the radio transceiver",
-                                    Category = ErrorFlagCategory.Malfunction,
+                                    Category = ErrorFlagCategory.HardwareOrSofwareError,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -907,7 +907,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Registered event of malfunction of temperature measurement",
-                                    Category = ErrorFlagCategory.Malfunction,
+                                    Category = ErrorFlagCategory.HardwareOrSofwareError,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -919,7 +919,7 @@ namespace BasicAnalytics
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Registered improper operation of the crystal oscillator",
                                     Explanation = " improper time base; flag deleted automatically after the update of the time/date",
-                                    Category = ErrorFlagCategory.Malfunction,
+                                    Category = ErrorFlagCategory.HardwareOrSofwareError,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -930,7 +930,7 @@ namespace BasicAnalytics
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Restart the system",
                                     Explanation = "a system reset; no data lost",
-                                    Category = ErrorFlagCategory.Malfunction,
+                                    Category = ErrorFlagCategory.HardwareOrSofwareError,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -942,7 +942,7 @@ namespace BasicAnalytics
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Temporary or lasting power supply interruption",
                                     Explanation = "system reset; restored archived data (provided it has not been damaged)",
-                                    Category = ErrorFlagCategory.NoPower,
+                                    Category = ErrorFlagCategory.PowerFault,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -996,8 +996,8 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Reserved",
-                                    Category = ErrorFlagCategory.NonSpecific,
-                                    Severity = ErrorFlagSeverity.None,
+                                    Category = ErrorFlagCategory.Other,
+                                    Severity = ErrorFlagSeverity.Unknown,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -1008,7 +1008,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Air bubbles",
-                                    Category = ErrorFlagCategory.Flow,
+                                    Category = ErrorFlagCategory.FlowSensingError,
                                     Severity = ErrorFlagSeverity.Warning,
                                     TimeStamp = f.TimeStamp
                                 });
@@ -1020,8 +1020,8 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Burst",
-                                    Category = ErrorFlagCategory.Leak,
-                                    Severity = ErrorFlagSeverity.Critical,
+                                    Category = ErrorFlagCategory.Leakage,
+                                    Severity = ErrorFlagSeverity.Alarm,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -1032,8 +1032,8 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Leak",
-                                    Category = ErrorFlagCategory.Leak,
-                                    Severity = ErrorFlagSeverity.Critical,
+                                    Category = ErrorFlagCategory.Leakage,
+                                    Severity = ErrorFlagSeverity.Alarm,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -1044,7 +1044,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Frost",
-                                    Category = ErrorFlagCategory.Temperature,
+                                    Category = ErrorFlagCategory.SensorOutOfRange,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = f.TimeStamp
                                 });
@@ -1056,7 +1056,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Heat",
-                                    Category = ErrorFlagCategory.Temperature,
+                                    Category = ErrorFlagCategory.SensorOutOfRange,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = f.TimeStamp
                                 });
@@ -1068,7 +1068,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Over temperature",
-                                    Category = ErrorFlagCategory.Temperature,
+                                    Category = ErrorFlagCategory.SensorOutOfRange,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = f.TimeStamp
                                 });
@@ -1080,8 +1080,8 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "No consumption",
-                                    Category = ErrorFlagCategory.Consumption,
-                                    Severity = ErrorFlagSeverity.Critical,
+                                    Category = ErrorFlagCategory.NoFlow,
+                                    Severity = ErrorFlagSeverity.Alarm,
                                     TimeStamp = f.TimeStamp
                                 });
                             }
@@ -1092,7 +1092,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Low battery",
-                                    Category = ErrorFlagCategory.Power,
+                                    Category = ErrorFlagCategory.PowerLow,
                                     Severity = ErrorFlagSeverity.Warning,
                                     TimeStamp = f.TimeStamp
                                 });
@@ -1104,7 +1104,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Reverse flow",
-                                    Category = ErrorFlagCategory.Connection,
+                                    Category = ErrorFlagCategory.ReverseFlow,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = f.TimeStamp
                                 });
@@ -1116,7 +1116,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Overflow",
-                                    Category = ErrorFlagCategory.Undersized,
+                                    Category = ErrorFlagCategory.Overflow,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = f.TimeStamp
                                 });
@@ -1128,7 +1128,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Dry",
-                                    Category = ErrorFlagCategory.Water,
+                                    Category = ErrorFlagCategory.Dry,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = f.TimeStamp
                                 });
@@ -1140,7 +1140,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Limit minimum water temperature",
-                                    Category = ErrorFlagCategory.Temperature,
+                                    Category = ErrorFlagCategory.SensorOutOfRange,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = f.TimeStamp
                                 });
@@ -1152,7 +1152,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Limit maximum water temperature",
-                                    Category = ErrorFlagCategory.Temperature,
+                                    Category = ErrorFlagCategory.SensorOutOfRange,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = f.TimeStamp
                                 });
@@ -1174,7 +1174,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Measure error or firmware fault",
-                                    Category = ErrorFlagCategory.Malfunction,
+                                    Category = ErrorFlagCategory.HardwareOrSofwareError,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = lgzFlags.TimeStamp
                                 });
@@ -1187,8 +1187,8 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Cover open or magnetic tamper detected",
-                                    Category = ErrorFlagCategory.Fraud,
-                                    Severity = ErrorFlagSeverity.Critical,
+                                    Category = ErrorFlagCategory.Tamper,
+                                    Severity = ErrorFlagSeverity.Alarm,
                                     TimeStamp = lgzFlags.TimeStamp
                                 });
                                 handled = true;
@@ -1257,7 +1257,7 @@ namespace BasicAnalytics
                             {
                                 Source = ErrorSource.ManufacturerSpecific,
                                 Message = "Memory error, during access data store an error as occured",
-                                Category = ErrorFlagCategory.Malfunction,
+                                Category = ErrorFlagCategory.HardwareOrSofwareError,
                                 Severity = ErrorFlagSeverity.Error,
                                 TimeStamp = f.TimeStamp
                             });
@@ -1269,7 +1269,7 @@ namespace BasicAnalytics
                             {
                                 Source = ErrorSource.ManufacturerSpecific,
                                 Message = "Unexpected reset from POR, RAM-Parity, access violation",
-                                Category = ErrorFlagCategory.Malfunction,
+                                Category = ErrorFlagCategory.HardwareOrSofwareError,
                                 Severity = ErrorFlagSeverity.Error,
                                 TimeStamp = f.TimeStamp
                             });
@@ -1281,8 +1281,8 @@ namespace BasicAnalytics
                             {
                                 Source = ErrorSource.ManufacturerSpecific,
                                 Message = "Working period > 10 years",
-                                Category = ErrorFlagCategory.End,
-                                Severity = ErrorFlagSeverity.Info,
+                                Category = ErrorFlagCategory.LifetimeExceeded,
+                                Severity = ErrorFlagSeverity.Information,
                                 TimeStamp = f.TimeStamp
                             });
                         }
@@ -1293,7 +1293,7 @@ namespace BasicAnalytics
                             {
                                 Source = ErrorSource.ManufacturerSpecific,
                                 Message = "Sabotage contact released, drop detected",
-                                Category = ErrorFlagCategory.Fraud,
+                                Category = ErrorFlagCategory.Tamper,
                                 Severity = ErrorFlagSeverity.Error,
                                 TimeStamp = f.TimeStamp
                             });
@@ -1305,7 +1305,7 @@ namespace BasicAnalytics
                             {
                                 Source = ErrorSource.ManufacturerSpecific,
                                 Message = "Break of one sensor",
-                                Category = ErrorFlagCategory.Temperature,
+                                Category = ErrorFlagCategory.SensorOutOfRange,
                                 Severity = ErrorFlagSeverity.Error,
                                 TimeStamp = f.TimeStamp
                             });
@@ -1317,7 +1317,7 @@ namespace BasicAnalytics
                             {
                                 Source = ErrorSource.ManufacturerSpecific,
                                 Message = "Short cut of one sensor",
-                                Category = ErrorFlagCategory.Temperature,
+                                Category = ErrorFlagCategory.SensorOutOfRange,
                                 Severity = ErrorFlagSeverity.Error,
                                 TimeStamp = f.TimeStamp
                             });
@@ -1329,7 +1329,7 @@ namespace BasicAnalytics
                             {
                                 Source = ErrorSource.ManufacturerSpecific,
                                 Message = "Reset from WDT",
-                                Category = ErrorFlagCategory.Malfunction,
+                                Category = ErrorFlagCategory.HardwareOrSofwareError,
                                 Severity = ErrorFlagSeverity.Warning,
                                 TimeStamp = f.TimeStamp
                             });
@@ -1341,8 +1341,8 @@ namespace BasicAnalytics
                             {
                                 Source = ErrorSource.ManufacturerSpecific,
                                 Message = "Remote sensor is connected",
-                                Category = ErrorFlagCategory.Environment,
-                                Severity = ErrorFlagSeverity.Info,
+                                Category = ErrorFlagCategory.Other,
+                                Severity = ErrorFlagSeverity.Information,
                                 TimeStamp = f.TimeStamp
                             });
                         }
@@ -1363,7 +1363,7 @@ namespace BasicAnalytics
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "F0 pre-warning",
-                            Category = ErrorFlagCategory.Temperature,
+                            Category = ErrorFlagCategory.SensorOutOfRange,
                             Severity = ErrorFlagSeverity.Warning,
                             TimeStamp = f.TimeStamp
                         });
@@ -1375,7 +1375,7 @@ namespace BasicAnalytics
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Low battery",
-                            Category = ErrorFlagCategory.Power,
+                            Category = ErrorFlagCategory.PowerLow,
                             Severity = ErrorFlagSeverity.Warning,
                             TimeStamp = f.TimeStamp
                         });
@@ -1387,7 +1387,7 @@ namespace BasicAnalytics
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Incorrect installation of sensor",
-                            Category = ErrorFlagCategory.Maintenance,
+                            Category = ErrorFlagCategory.ServiceRequired,
                             Severity = ErrorFlagSeverity.Error,
                             TimeStamp = f.TimeStamp
                         });
@@ -1399,7 +1399,7 @@ namespace BasicAnalytics
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Incorrect installation of volume measuring unit",
-                            Category = ErrorFlagCategory.Maintenance,
+                            Category = ErrorFlagCategory.ServiceRequired,
                             Severity = ErrorFlagSeverity.Error,
                             TimeStamp = f.TimeStamp
                         });
@@ -1411,7 +1411,7 @@ namespace BasicAnalytics
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Negative temperature difference",
-                            Category = ErrorFlagCategory.Connection,
+                            Category = ErrorFlagCategory.ReverseFlow,
                             Severity = ErrorFlagSeverity.Error,
                             TimeStamp = f.TimeStamp
                         });
@@ -1423,7 +1423,7 @@ namespace BasicAnalytics
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Negative flow rate",
-                            Category = ErrorFlagCategory.Connection,
+                            Category = ErrorFlagCategory.ReverseFlow,
                             Severity = ErrorFlagSeverity.Error,
                             TimeStamp = f.TimeStamp
                         });
@@ -1445,7 +1445,7 @@ namespace BasicAnalytics
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "8-hour error (F8)",
                             Explanation = "Errors F1, F2, F3, F5 or F6 for longer than 8 hours, recognition of attempts to manipulate",
-                            Category = ErrorFlagCategory.Maintenance,
+                            Category = ErrorFlagCategory.ServiceRequired,
                             Severity = ErrorFlagSeverity.Error,
                             TimeStamp = f.TimeStamp
                         });
@@ -1457,7 +1457,7 @@ namespace BasicAnalytics
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Error in internal communication (F9)",
-                            Category = ErrorFlagCategory.Malfunction,
+                            Category = ErrorFlagCategory.HardwareOrSofwareError,
                             Severity = ErrorFlagSeverity.Error,
                             TimeStamp = f.TimeStamp
                         });
@@ -1471,7 +1471,7 @@ namespace BasicAnalytics
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Flow error (F0)",
-                            Category = ErrorFlagCategory.Flow,
+                            Category = ErrorFlagCategory.FlowSensingError,
                             Severity = ErrorFlagSeverity.Warning,
                             TimeStamp = f.TimeStamp
                         });
@@ -1482,7 +1482,7 @@ namespace BasicAnalytics
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Interruption in hot side temperature sensor (F1)",
-                            Category = ErrorFlagCategory.Temperature,
+                            Category = ErrorFlagCategory.SensorOutOfRange,
                             Severity = ErrorFlagSeverity.Error,
                             TimeStamp = f.TimeStamp
                         });
@@ -1493,7 +1493,7 @@ namespace BasicAnalytics
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Interruption in cold side temperature sensor (F2)",
-                            Category = ErrorFlagCategory.Temperature,
+                            Category = ErrorFlagCategory.SensorOutOfRange,
                             Severity = ErrorFlagSeverity.Error,
                             TimeStamp = f.TimeStamp
                         });
@@ -1504,7 +1504,7 @@ namespace BasicAnalytics
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Electronics for temperature evaluation defective (F3)",
-                            Category = ErrorFlagCategory.Malfunction,
+                            Category = ErrorFlagCategory.HardwareOrSofwareError,
                             Severity = ErrorFlagSeverity.Error,
                             TimeStamp = f.TimeStamp
                         });
@@ -1515,7 +1515,7 @@ namespace BasicAnalytics
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Battery flat (F4)",
-                            Category = ErrorFlagCategory.Power,
+                            Category = ErrorFlagCategory.PowerLow,
                             Severity = ErrorFlagSeverity.Error,
                             TimeStamp = f.TimeStamp
                         });
@@ -1526,7 +1526,7 @@ namespace BasicAnalytics
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Short-circuit hot side temperature sensor (F5)",
-                            Category = ErrorFlagCategory.Temperature,
+                            Category = ErrorFlagCategory.SensorOutOfRange,
                             Severity = ErrorFlagSeverity.Error,
                             TimeStamp = f.TimeStamp
                         });
@@ -1537,7 +1537,7 @@ namespace BasicAnalytics
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Short-circuit cold side temperature sensor (F6)",
-                            Category = ErrorFlagCategory.Temperature,
+                            Category = ErrorFlagCategory.SensorOutOfRange,
                             Severity = ErrorFlagSeverity.Error,
                             TimeStamp = f.TimeStamp
                         });
@@ -1548,7 +1548,7 @@ namespace BasicAnalytics
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Error in internal memory holding (F7)",
-                            Category = ErrorFlagCategory.Malfunction,
+                            Category = ErrorFlagCategory.HardwareOrSofwareError,
                             Severity = ErrorFlagSeverity.Error,
                             TimeStamp = f.TimeStamp
                         });
@@ -1567,112 +1567,112 @@ namespace BasicAnalytics
         {
             // B0/B1 are masked off because they carry the standard application state already
             // reported above.
-            StatusByte d = sb & (StatusByte.B7 | StatusByte.B6 | StatusByte.B5 | StatusByte.B4 | StatusByte.B3 | StatusByte.B2);
+            StatusByte d = sb & (StatusByte.Mfr3 | StatusByte.Mfr2 | StatusByte.Mfr1 | StatusByte.TemporaryError | StatusByte.PermanentError | StatusByte.LowPower);
             switch (d)
             {
-                case StatusByte.B3:
+                case StatusByte.PermanentError:
                     frame.ErrorFlagList.Add(new ErrorFlag()
                     {
                         Source = ErrorSource.ManufacturerSpecific,
                         Message = "Basic parameter error in flash or RAM (C-1)",
                         Explanation = "Meter must be replaced",
-                        Category = ErrorFlagCategory.Malfunction,
+                        Category = ErrorFlagCategory.HardwareOrSofwareError,
                         Severity = ErrorFlagSeverity.Error,
                     });
                     break;
 
-                case StatusByte.B2:
+                case StatusByte.LowPower:
                     frame.ErrorFlagList.Add(new ErrorFlag()
                     {
                         Source = ErrorSource.ManufacturerSpecific,
                         Message = "No primary power supply (E-8)",
                         Explanation = "Supply via backup battery",
-                        Category = ErrorFlagCategory.NoPower,
+                        Category = ErrorFlagCategory.PowerFault,
                         Severity = ErrorFlagSeverity.Error,
                     });
                     break;
 
-                case StatusByte.B5 | StatusByte.B3:
+                case StatusByte.Mfr1 | StatusByte.PermanentError:
                     frame.ErrorFlagList.Add(new ErrorFlag()
                     {
                         Source = ErrorSource.ManufacturerSpecific,
                         Message = "Hardware error US measurement (E-4)",
                         Explanation = "E.g. transducer or control defective or short circuit",
-                        Category = ErrorFlagCategory.Malfunction,
+                        Category = ErrorFlagCategory.HardwareOrSofwareError,
                         Severity = ErrorFlagSeverity.Error,
                     });
                     break;
 
-                case StatusByte.B6 | StatusByte.B4:
+                case StatusByte.Mfr2 | StatusByte.TemporaryError:
                     frame.ErrorFlagList.Add(new ErrorFlag()
                     {
                         Source = ErrorSource.ManufacturerSpecific,
                         Message = "Temperature range outside [-19.9 °C...199.9 °C] (E-1)",
                         Explanation = "Possible sensor short-circuit or sensor break",
-                        Category = ErrorFlagCategory.Temperature,
+                        Category = ErrorFlagCategory.SensorOutOfRange,
                         Severity = ErrorFlagSeverity.Error,
                     });
                     break;
 
-                case StatusByte.B6 | StatusByte.B5 | StatusByte.B4:
+                case StatusByte.Mfr2 | StatusByte.Mfr1 | StatusByte.TemporaryError:
                     frame.ErrorFlagList.Add(new ErrorFlag()
                     {
                         Source = ErrorSource.ManufacturerSpecific,
                         Message = "No plausible ultrasound receiver signal (E-7)",
                         Explanation = "Possible air in the measuring pipe",
-                        Category = ErrorFlagCategory.Flow,
+                        Category = ErrorFlagCategory.FlowSensingError,
                         Severity = ErrorFlagSeverity.Error,
                     });
                     break;
 
-                case StatusByte.B7 | StatusByte.B2:
+                case StatusByte.Mfr3 | StatusByte.LowPower:
                     frame.ErrorFlagList.Add(new ErrorFlag()
                     {
                         Source = ErrorSource.ManufacturerSpecific,
                         Message = "Battery nearly discharged (E-9)",
                         Explanation = "Design lifetime reached",
-                        Category = ErrorFlagCategory.Power,
+                        Category = ErrorFlagCategory.PowerLow,
                         Severity = ErrorFlagSeverity.Error,
                     });
                     break;
 
-                case StatusByte.B7 | StatusByte.B5 | StatusByte.B4:
+                case StatusByte.Mfr3 | StatusByte.Mfr1 | StatusByte.TemporaryError:
                     frame.ErrorFlagList.Add(new ErrorFlag()
                     {
                         Source = ErrorSource.ManufacturerSpecific,
                         Message = "Forward and return sensor reversed (E-3)",
-                        Category = ErrorFlagCategory.Temperature,
+                        Category = ErrorFlagCategory.SensorOutOfRange,
                         Severity = ErrorFlagSeverity.Error,
                     });
                     break;
 
-                case StatusByte.B7 | StatusByte.B6 | StatusByte.B4:
+                case StatusByte.Mfr3 | StatusByte.Mfr2 | StatusByte.TemporaryError:
                     frame.ErrorFlagList.Add(new ErrorFlag()
                     {
                         Source = ErrorSource.ManufacturerSpecific,
                         Message = "Flow direction of flow meter incorrect (E-6)",
-                        Category = ErrorFlagCategory.Connection,
+                        Category = ErrorFlagCategory.ReverseFlow,
                         Severity = ErrorFlagSeverity.Error,
                     });
                     break;
 
-                case StatusByte.B7 | StatusByte.B6 | StatusByte.B5 | StatusByte.B4:
+                case StatusByte.Mfr3 | StatusByte.Mfr2 | StatusByte.Mfr1 | StatusByte.TemporaryError:
                     frame.ErrorFlagList.Add(new ErrorFlag()
                     {
                         Source = ErrorSource.ManufacturerSpecific,
                         Message = "Leak error",
                         Explanation = "See meter display for more detail",
-                        Category = ErrorFlagCategory.Leak,
-                        Severity = ErrorFlagSeverity.Critical,
+                        Category = ErrorFlagCategory.Leakage,
+                        Severity = ErrorFlagSeverity.Alarm,
                     });
                     break;
 
-                case StatusByte.B4:
+                case StatusByte.TemporaryError:
                     frame.ErrorFlagList.Add(new ErrorFlag()
                     {
                         Source = ErrorSource.ManufacturerSpecific,
                         Message = "(E-5)",
-                        Category = ErrorFlagCategory.Malfunction,
+                        Category = ErrorFlagCategory.HardwareOrSofwareError,
                         Severity = ErrorFlagSeverity.Error,
                     });
                     break;
@@ -1692,75 +1692,75 @@ namespace BasicAnalytics
             {
                 // Bits 4..7 are read as one code with B4 always set. Values without B4 match no
                 // case.
-                switch (sb & (StatusByte.B7 | StatusByte.B6 | StatusByte.B5 | StatusByte.B4))
+                switch (sb & (StatusByte.Mfr3 | StatusByte.Mfr2 | StatusByte.Mfr1 | StatusByte.TemporaryError))
                 {
-                    case StatusByte.B4:
+                    case StatusByte.TemporaryError:
                         frame.ErrorFlagList.Add(new ErrorFlag()
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Sensor Error (E1 or E4)",
-                            Category = ErrorFlagCategory.Malfunction,
+                            Category = ErrorFlagCategory.HardwareOrSofwareError,
                             Severity = ErrorFlagSeverity.Error
                         });
                         break;
 
-                    case StatusByte.B5 | StatusByte.B4:
+                    case StatusByte.Mfr1 | StatusByte.TemporaryError:
                         frame.ErrorFlagList.Add(new ErrorFlag()
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Air in pipe (E7)",
-                            Category = ErrorFlagCategory.Flow,
+                            Category = ErrorFlagCategory.FlowSensingError,
                             Severity = ErrorFlagSeverity.Error
                         });
                         break;
 
-                    case StatusByte.B6 | StatusByte.B5 | StatusByte.B4:
+                    case StatusByte.Mfr2 | StatusByte.Mfr1 | StatusByte.TemporaryError:
                         frame.ErrorFlagList.Add(new ErrorFlag()
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Temporary sensor readout error (A4)",
-                            Category = ErrorFlagCategory.Temperature,
-                            Severity = ErrorFlagSeverity.Critical
+                            Category = ErrorFlagCategory.SensorOutOfRange,
+                            Severity = ErrorFlagSeverity.Alarm
                         });
                         break;
 
-                    case StatusByte.B7 | StatusByte.B4:
+                    case StatusByte.Mfr3 | StatusByte.TemporaryError:
                         frame.ErrorFlagList.Add(new ErrorFlag()
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Consumption alarm (A5 or A3)",
-                            Category = ErrorFlagCategory.NonSpecific,
-                            Severity = ErrorFlagSeverity.Critical
+                            Category = ErrorFlagCategory.Other,
+                            Severity = ErrorFlagSeverity.Alarm
                         });
                         break;
 
-                    case StatusByte.B7 | StatusByte.B5 | StatusByte.B4:
+                    case StatusByte.Mfr3 | StatusByte.Mfr1 | StatusByte.TemporaryError:
                         frame.ErrorFlagList.Add(new ErrorFlag()
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Reverse flow (A1)",
-                            Category = ErrorFlagCategory.NonSpecific,
-                            Severity = ErrorFlagSeverity.Critical
+                            Category = ErrorFlagCategory.Other,
+                            Severity = ErrorFlagSeverity.Alarm
                         });
                         break;
 
-                    case StatusByte.B7 | StatusByte.B6 | StatusByte.B4:
+                    case StatusByte.Mfr3 | StatusByte.Mfr2 | StatusByte.TemporaryError:
                         frame.ErrorFlagList.Add(new ErrorFlag()
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Temperature below 3°C (A6)",
-                            Category = ErrorFlagCategory.Temperature,
-                            Severity = ErrorFlagSeverity.Critical
+                            Category = ErrorFlagCategory.SensorOutOfRange,
+                            Severity = ErrorFlagSeverity.Alarm
                         });
                         break;
 
-                    case StatusByte.B7 | StatusByte.B6 | StatusByte.B5 | StatusByte.B4:
+                    case StatusByte.Mfr3 | StatusByte.Mfr2 | StatusByte.Mfr1 | StatusByte.TemporaryError:
                         frame.ErrorFlagList.Add(new ErrorFlag()
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Air in pipe (A7)",
-                            Category = ErrorFlagCategory.Flow,
-                            Severity = ErrorFlagSeverity.Critical
+                            Category = ErrorFlagCategory.FlowSensingError,
+                            Severity = ErrorFlagSeverity.Alarm
                         });
                         break;
                 }
@@ -1786,37 +1786,37 @@ namespace BasicAnalytics
             // Only the combined B0+B1 code has a meaning here. Single B0 or B1 adds nothing.
             if(sb.HasFlag(StatusByte.B0) && sb.HasFlag(StatusByte.B1))
             {
-                frame.ErrorFlagList.Add(new ErrorFlag() { Source = ErrorSource.ManufacturerSpecific, Message = "Broken pipe", Category = ErrorFlagCategory.Undersized, Severity = ErrorFlagSeverity.Critical });
+                frame.ErrorFlagList.Add(new ErrorFlag() { Source = ErrorSource.ManufacturerSpecific, Message = "Broken pipe", Category = ErrorFlagCategory.Overflow, Severity = ErrorFlagSeverity.Alarm });
             }
             
             if (sb.HasFlag(StatusByte.LowPower)) // bit 2
             {
-                frame.ErrorFlagList.Add(new ErrorFlag() { Source = ErrorSource.ManufacturerSpecific, Message = "Battery low", Category = ErrorFlagCategory.Power, Severity = ErrorFlagSeverity.Error });
+                frame.ErrorFlagList.Add(new ErrorFlag() { Source = ErrorSource.ManufacturerSpecific, Message = "Battery low", Category = ErrorFlagCategory.PowerLow, Severity = ErrorFlagSeverity.Error });
             }
             
             if (sb.HasFlag(StatusByte.PermanentError)) // bit 3
             {
-                frame.ErrorFlagList.Add(new ErrorFlag() { Source = ErrorSource.ManufacturerSpecific, Message = "System error", Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error });
+                frame.ErrorFlagList.Add(new ErrorFlag() { Source = ErrorSource.ManufacturerSpecific, Message = "System error", Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error });
             }
             
             if (sb.HasFlag(StatusByte.TemporaryError)) // bit 4
             {
-                frame.ErrorFlagList.Add(new ErrorFlag() { Source = ErrorSource.ManufacturerSpecific, Message = "Battery low", Category = ErrorFlagCategory.Power, Severity = ErrorFlagSeverity.Warning });
+                frame.ErrorFlagList.Add(new ErrorFlag() { Source = ErrorSource.ManufacturerSpecific, Message = "Battery low", Category = ErrorFlagCategory.PowerLow, Severity = ErrorFlagSeverity.Warning });
             }
             
             if (sb.HasFlag(StatusByte.Mfr1)) // bit 5
             {
-                frame.ErrorFlagList.Add(new ErrorFlag() { Source = ErrorSource.ManufacturerSpecific, Message = "Tamper", Category = ErrorFlagCategory.Fraud, Severity = ErrorFlagSeverity.Error });
+                frame.ErrorFlagList.Add(new ErrorFlag() { Source = ErrorSource.ManufacturerSpecific, Message = "Tamper", Category = ErrorFlagCategory.Tamper, Severity = ErrorFlagSeverity.Error });
             }
             
             if (sb.HasFlag(StatusByte.Mfr2)) // bit 6
             {
-                frame.ErrorFlagList.Add(new ErrorFlag() { Source = ErrorSource.ManufacturerSpecific, Message = "Leakage", Category = ErrorFlagCategory.Leak, Severity = ErrorFlagSeverity.Critical });
+                frame.ErrorFlagList.Add(new ErrorFlag() { Source = ErrorSource.ManufacturerSpecific, Message = "Leakage", Category = ErrorFlagCategory.Leakage, Severity = ErrorFlagSeverity.Alarm });
             }
             
             if (sb.HasFlag(StatusByte.Mfr3)) // bit 7
             {
-                frame.ErrorFlagList.Add(new ErrorFlag() { Source = ErrorSource.ManufacturerSpecific, Message = "Backflow", Category = ErrorFlagCategory.Connection, Severity = ErrorFlagSeverity.Critical });
+                frame.ErrorFlagList.Add(new ErrorFlag() { Source = ErrorSource.ManufacturerSpecific, Message = "Backflow", Category = ErrorFlagCategory.ReverseFlow, Severity = ErrorFlagSeverity.Alarm });
             }
 
             return true;
@@ -1895,27 +1895,27 @@ namespace BasicAnalytics
                     switch(number)
                     {
                         case 4:
-                            f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Dry pipe", Category = ErrorFlagCategory.Water, Severity = ErrorFlagSeverity.Warning };
+                            f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Dry pipe", Category = ErrorFlagCategory.Dry, Severity = ErrorFlagSeverity.Warning };
                             break;
 
                         case 5:
-                            f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Meterological hardware error", Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                            f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Meterological hardware error", Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                             break;
 
                         case 6:
-                            f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Frost risk", Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Warning };
+                            f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Frost risk", Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Warning };
                             break;
 
                         case 7:
-                            f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Leak detection", Category = ErrorFlagCategory.Leak, Severity = ErrorFlagSeverity.Critical };
+                            f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Leak detection", Category = ErrorFlagCategory.Leakage, Severity = ErrorFlagSeverity.Alarm };
                             break;
 
                         case 8:
-                            f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Backflow", Category = ErrorFlagCategory.Connection, Severity = ErrorFlagSeverity.Critical };
+                            f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Backflow", Category = ErrorFlagCategory.ReverseFlow, Severity = ErrorFlagSeverity.Alarm };
                             break;
 
                         case 9:
-                            f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Battery", Category = ErrorFlagCategory.Power, Severity = ErrorFlagSeverity.Warning };
+                            f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Battery", Category = ErrorFlagCategory.PowerLow, Severity = ErrorFlagSeverity.Warning };
                             break;
 
                         default:
@@ -1948,63 +1948,63 @@ namespace BasicAnalytics
                         switch (number)
                         {
                             case 4:
-                                f = new() { Message = "Supply voltage interrupted", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.NoPower, Severity = ErrorFlagSeverity.Error };
+                                f = new() { Message = "Supply voltage interrupted", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.PowerFault, Severity = ErrorFlagSeverity.Error };
                                 break;
 
                             case 6:
-                                f = new() { Message = "t2 outside measuring range, switched off, or short-circuited", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                f = new() { Message = "t2 outside measuring range, switched off, or short-circuited", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                 break;
 
                             case 7:
-                                f = new() { Message = "t1 outside measuring range, switched off, or short-circuited", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                f = new() { Message = "t1 outside measuring range, switched off, or short-circuited", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                 break;
 
                             case 8:
-                                f = new() { Message = "V1 communication error", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                f = new() { Message = "V1 communication error", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                 break;
 
                             case 9:
-                                f = new() { Message = "t3 outside measuring range, switched off, or short-circuited", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                f = new() { Message = "t3 outside measuring range, switched off, or short-circuited", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                 break;
 
                             case 10:
-                                f = new() { Message = "Leak in cold water system", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leak, Severity = ErrorFlagSeverity.Critical };
+                                f = new() { Message = "Leak in cold water system", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leakage, Severity = ErrorFlagSeverity.Alarm };
                                 break;
 
                             case 11:
-                                f = new() { Message = "V2 wrong pulse figure", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                f = new() { Message = "V2 wrong pulse figure", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                 break;
 
                             case 12:
-                                f = new() { Message = "Leak in heating system", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leak, Severity = ErrorFlagSeverity.Critical };
+                                f = new() { Message = "Leak in heating system", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leakage, Severity = ErrorFlagSeverity.Alarm };
                                 break;
 
                             case 13:
-                                f = new() { Message = "Burst in heating system", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leak, Severity = ErrorFlagSeverity.Critical };
+                                f = new() { Message = "Burst in heating system", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leakage, Severity = ErrorFlagSeverity.Alarm };
                                 break;
 
                             case 14:
-                                f = new() { Message = "V2 communication error", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                f = new() { Message = "V2 communication error", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                 break;
 
                             case 15:
-                                f = new() { Message = "V1 wrong pulse figure", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                f = new() { Message = "V1 wrong pulse figure", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                 break;
 
                             case 16:
-                                f = new() { Message = "V1 air", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Water, Severity = ErrorFlagSeverity.Error };
+                                f = new() { Message = "V1 air", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Dry, Severity = ErrorFlagSeverity.Error };
                                 break;
 
                             case 17:
-                                f = new() { Message = "V2 air", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Water, Severity = ErrorFlagSeverity.Error };
+                                f = new() { Message = "V2 air", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Dry, Severity = ErrorFlagSeverity.Error };
                                 break;
 
                             case 18:
-                                f = new() { Message = "V1 wrong flow direction", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Connection, Severity = ErrorFlagSeverity.Error };
+                                f = new() { Message = "V1 wrong flow direction", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.ReverseFlow, Severity = ErrorFlagSeverity.Error };
                                 break;
 
                             case 19:
-                                f = new() { Message = "V2 wrong flow direction", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Connection, Severity = ErrorFlagSeverity.Error };
+                                f = new() { Message = "V2 wrong flow direction", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.ReverseFlow, Severity = ErrorFlagSeverity.Error };
                                 break;
 
                             default:
@@ -2023,63 +2023,63 @@ namespace BasicAnalytics
                     switch (number)
                     {
                         case 5:
-                            f = new() { Message = "Abnormal condition", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                            f = new() { Message = "Abnormal condition", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                             break;
 
                         case 6:
-                            f = new() { Message = "Battery EOL", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Power, Severity = ErrorFlagSeverity.Warning };
+                            f = new() { Message = "Battery EOL", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.PowerLow, Severity = ErrorFlagSeverity.Warning };
                             break;
 
                         case 7:
-                            f = new() { Message = "Permanent error", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                            f = new() { Message = "Permanent error", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                             break;
 
                         case 8:
-                            f = new() { Message = "Smart function connection error", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                            f = new() { Message = "Smart function connection error", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                             break;
 
                         case 9:
-                            f = new() { Message = "Leak detected in past", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leak, Severity = ErrorFlagSeverity.Warning };
+                            f = new() { Message = "Leak detected in past", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leakage, Severity = ErrorFlagSeverity.Warning };
                             break;
 
                         case 10:
-                            f = new() { Message = "Tamper detected in past", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Fraud, Severity = ErrorFlagSeverity.Error };
+                            f = new() { Message = "Tamper detected in past", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Tamper, Severity = ErrorFlagSeverity.Error };
                             break;
 
                         case 11:
-                            f = new() { Message = "Module removed in past", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Fraud, Severity = ErrorFlagSeverity.Error };
+                            f = new() { Message = "Module removed in past", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Tamper, Severity = ErrorFlagSeverity.Error };
                             break;
 
                         case 12:
-                            f = new() { Message = "Meter oversized", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Oversized, Severity = ErrorFlagSeverity.Critical };
+                            f = new() { Message = "Meter oversized", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Underflow, Severity = ErrorFlagSeverity.Alarm };
                             break;
 
                         case 13:
-                            f = new() { Message = "Meter undersized", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Undersized, Severity = ErrorFlagSeverity.Critical };
+                            f = new() { Message = "Meter undersized", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Overflow, Severity = ErrorFlagSeverity.Alarm };
                             break;
 
                         case 14:
-                            f = new() { Message = "Meter blocked in past", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Installation, Severity = ErrorFlagSeverity.Warning };
+                            f = new() { Message = "Meter blocked in past", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.FlowBlocked, Severity = ErrorFlagSeverity.Warning };
                             break;
 
                         case 15:
-                            f = new() { Message = "Backflow", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Connection, Severity = ErrorFlagSeverity.Critical };
+                            f = new() { Message = "Backflow", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.ReverseFlow, Severity = ErrorFlagSeverity.Alarm };
                             break;
 
                         case 16:
-                            f = new() { Message = "Backflow in past", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Connection, Severity = ErrorFlagSeverity.Warning };
+                            f = new() { Message = "Backflow in past", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.ReverseFlow, Severity = ErrorFlagSeverity.Warning };
                             break;
 
                         case 17:
-                            f = new() { Message = "Leak detected", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leak, Severity = ErrorFlagSeverity.Critical };
+                            f = new() { Message = "Leak detected", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leakage, Severity = ErrorFlagSeverity.Alarm };
                             break;
 
                         case 18:
-                            f = new() { Message = "Module removal from meter", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Fraud, Severity = ErrorFlagSeverity.Error };
+                            f = new() { Message = "Module removal from meter", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Tamper, Severity = ErrorFlagSeverity.Error };
                             break;
 
                         case 19:
-                            f = new() { Message = "Burst", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Undersized, Severity = ErrorFlagSeverity.Critical };
+                            f = new() { Message = "Burst", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Overflow, Severity = ErrorFlagSeverity.Alarm };
                             break;
 
                         default:
@@ -2097,7 +2097,7 @@ namespace BasicAnalytics
                     switch(number)
                     {
                         case 2:
-                            f = new() { Message = "Sabotage enclosure", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Fraud, Severity = ErrorFlagSeverity.Error };
+                            f = new() { Message = "Sabotage enclosure", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Tamper, Severity = ErrorFlagSeverity.Error };
                             break;
 
                         default:
@@ -2115,59 +2115,59 @@ namespace BasicAnalytics
                             switch (number)
                             {
                                 case 4:
-                                    f = new() { Message = "Flow measurement not possible (F0)", Explanation = "E.g. air in measurement pipe", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Flow, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Flow measurement not possible (F0)", Explanation = "E.g. air in measurement pipe", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.FlowSensingError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 5:
-                                    f = new() { Message = "Interruption hot side temperature sensor (F1)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Interruption hot side temperature sensor (F1)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 6:
-                                    f = new() { Message = "Interruption cold side temperature sensor (F2)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Interruption cold side temperature sensor (F2)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 7:
-                                    f = new() { Message = "Electronics for temperature evaluation defective (F3)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Electronics for temperature evaluation defective (F3)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 8:
-                                    f = new() { Message = "Power low (F4)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Power, Severity = ErrorFlagSeverity.Warning };
+                                    f = new() { Message = "Power low (F4)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.PowerLow, Severity = ErrorFlagSeverity.Warning };
                                     break;
 
                                 case 9:
-                                    f = new() { Message = "Short circuit hot side temperature sensor (F5)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Short circuit hot side temperature sensor (F5)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 10:
-                                    f = new() { Message = "Short circuit cold side temperature sensor (F6)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Short circuit cold side temperature sensor (F6)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 11:
-                                    f = new() { Message = "Data storage defective (F7)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Data storage defective (F7)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 12:
-                                    f = new() { Message = "Temperature sensor error > 8 hours (F8)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Environment, Severity = ErrorFlagSeverity.Info };
+                                    f = new() { Message = "Temperature sensor error > 8 hours (F8)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Other, Severity = ErrorFlagSeverity.Information };
                                     break;
 
                                 case 13:
-                                    f = new() { Message = "Internal communication error (F9)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Internal communication error (F9)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 14:
-                                    f = new() { Message = "Soiling prewarning", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Environment, Severity = ErrorFlagSeverity.Warning };
+                                    f = new() { Message = "Soiling prewarning", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Other, Severity = ErrorFlagSeverity.Warning };
                                     break;
 
                                 case 15:
-                                    f = new() { Message = "Recoverable error in internal memory", Explanation = "Recoverable error in EP area of EEPROM or error in non-EP area of EEPROM", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Info };
+                                    f = new() { Message = "Recoverable error in internal memory", Explanation = "Recoverable error in EP area of EEPROM or error in non-EP area of EEPROM", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Information };
                                     break;
 
                                 case 16:
-                                    f = new() { Message = "Device time differs from NTA", Explanation = "Set if in NTA mode the device time (meter) differs by more than 60 seconds from the time in the NTA time setting command", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.NetworkConnection, Severity = ErrorFlagSeverity.Warning };
+                                    f = new() { Message = "Device time differs from NTA", Explanation = "Set if in NTA mode the device time (meter) differs by more than 60 seconds from the time in the NTA time setting command", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.ClockOutOfSync, Severity = ErrorFlagSeverity.Warning };
                                     break;
 
                                 case 17:
-                                    f = new() { Message = "Leakage", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leak, Severity = ErrorFlagSeverity.Critical };
+                                    f = new() { Message = "Leakage", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leakage, Severity = ErrorFlagSeverity.Alarm };
                                     break;
 
                                 default:
@@ -2179,67 +2179,67 @@ namespace BasicAnalytics
                             switch (number)
                             {
                                 case 4:
-                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "F0 pre-warning", Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Warning };
+                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "F0 pre-warning", Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Warning };
                                     break;
 
                                 case 5:
-                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Low battery", Category = ErrorFlagCategory.Power, Severity = ErrorFlagSeverity.Warning };
+                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Low battery", Category = ErrorFlagCategory.PowerLow, Severity = ErrorFlagSeverity.Warning };
                                     break;
 
                                 case 6:
-                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Incorrect installation of sensor", Category = ErrorFlagCategory.Maintenance, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Incorrect installation of sensor", Category = ErrorFlagCategory.ServiceRequired, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 7:
-                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Incorrect installation of volume measuring unit", Category = ErrorFlagCategory.Maintenance, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Incorrect installation of volume measuring unit", Category = ErrorFlagCategory.ServiceRequired, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 8:
-                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Negative temperature difference", Category = ErrorFlagCategory.Connection, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Negative temperature difference", Category = ErrorFlagCategory.ReverseFlow, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 9:
-                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Negative flow rate", Category = ErrorFlagCategory.Connection, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Negative flow rate", Category = ErrorFlagCategory.ReverseFlow, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 12:
-                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "8-hour error (F8)", Explanation = "Errors F1, F2, F3, F5 or F6 for longer than 8 hours, recognition of attempts to manipulate", Category = ErrorFlagCategory.Maintenance, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "8-hour error (F8)", Explanation = "Errors F1, F2, F3, F5 or F6 for longer than 8 hours, recognition of attempts to manipulate", Category = ErrorFlagCategory.ServiceRequired, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 13:
-                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Error in internal communication (F9)", Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Error in internal communication (F9)", Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 20:
-                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Flow error (F0)", Category = ErrorFlagCategory.Flow, Severity = ErrorFlagSeverity.Warning };
+                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Flow error (F0)", Category = ErrorFlagCategory.FlowSensingError, Severity = ErrorFlagSeverity.Warning };
                                     break;
 
                                 case 21:
-                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Interruption in hot side temperature sensor (F1)", Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Interruption in hot side temperature sensor (F1)", Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 22:
-                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Interruption in cold side temperature sensor (F2)", Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Interruption in cold side temperature sensor (F2)", Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 23:
-                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Electronics for temperature evaluation defective (F3)", Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Electronics for temperature evaluation defective (F3)", Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 24:
-                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Battery flat (F4)", Category = ErrorFlagCategory.Power, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Battery flat (F4)", Category = ErrorFlagCategory.PowerLow, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 25:
-                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Short-circuit hot side temperature sensor (F5)", Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Short-circuit hot side temperature sensor (F5)", Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 26:
-                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Short-circuit cold side temperature sensor (F6)", Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Short-circuit cold side temperature sensor (F6)", Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 27:
-                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Error in internal memory holding (F7)", Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Source = ErrorSource.ManufacturerSpecific, Message = "Error in internal memory holding (F7)", Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 default:
@@ -2255,99 +2255,99 @@ namespace BasicAnalytics
                             switch (number)
                             {
                                 case 4:
-                                    f = new() { Message = "Flow measurement not possible (F0)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Flow, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Flow measurement not possible (F0)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.FlowSensingError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 5:
-                                    f = new() { Message = "Interruption hot side temperature sensor (F1)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Interruption hot side temperature sensor (F1)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 6:
-                                    f = new() { Message = "Interruption cold side temperature sensor (F2)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Interruption cold side temperature sensor (F2)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 7:
-                                    f = new() { Message = "Electronics for temperature evaluation defective (F3)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Electronics for temperature evaluation defective (F3)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 8:
-                                    f = new() { Message = "Battery must be replaced (status critical) (F4)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.NoPower, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Battery must be replaced (status critical) (F4)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.PowerFault, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 9:
-                                    f = new() { Message = "Short circuit hot side temperature sensor (F5)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Short circuit hot side temperature sensor (F5)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 10:
-                                    f = new() { Message = "Short circuit cold side temperature sensor (F6)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Short circuit cold side temperature sensor (F6)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 11:
-                                    f = new() { Message = "Data storage defective (F7)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Data storage defective (F7)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 12:
-                                    f = new() { Message = "Temperature sensor error > 8 hours (F8)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Temperature sensor error > 8 hours (F8)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 13:
-                                    f = new() { Message = "Internal communication error (F9)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Internal communication error (F9)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 14:
-                                    f = new() { Message = "Negative flow (E7)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Connection, Severity = ErrorFlagSeverity.Critical };
+                                    f = new() { Message = "Negative flow (E7)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.ReverseFlow, Severity = ErrorFlagSeverity.Alarm };
                                     break;
 
                                 case 15:
-                                    f = new() { Message = "Negative temperature difference (E8)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Connection, Severity = ErrorFlagSeverity.Critical };
+                                    f = new() { Message = "Negative temperature difference (E8)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.ReverseFlow, Severity = ErrorFlagSeverity.Alarm };
                                     break;
 
                                 case 16:
-                                    f = new() { Message = "Soiling prewarning (W0)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Environment, Severity = ErrorFlagSeverity.Warning };
+                                    f = new() { Message = "Soiling prewarning (W0)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Other, Severity = ErrorFlagSeverity.Warning };
                                     break;
 
                                 case 17:
-                                    f = new() { Message = "COM IF module operational (E11)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Environment, Severity = ErrorFlagSeverity.Info };
+                                    f = new() { Message = "COM IF module operational (E11)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Other, Severity = ErrorFlagSeverity.Information };
                                     break;
 
                                 case 18:
-                                    f = new() { Message = "Storage prewarning (F7V;W1)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Warning };
+                                    f = new() { Message = "Storage prewarning (F7V;W1)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Warning };
                                     break;
 
                                 case 19:
-                                    f = new() { Message = "CMAC incorrect (F10)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "CMAC incorrect (F10)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 20:
-                                    f = new() { Message = "Flow sensor mounted incorrectly (F11)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Flow, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Flow sensor mounted incorrectly (F11)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.FlowSensingError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 21:
-                                    f = new() { Message = "Temperature sensors mounted incorrectly (F12)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Temperature sensors mounted incorrectly (F12)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 22:
-                                    f = new() { Message = "Mains operation (E0)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Environment, Severity = ErrorFlagSeverity.Info };
+                                    f = new() { Message = "Mains operation (E0)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Other, Severity = ErrorFlagSeverity.Information };
                                     break;
 
                                 case 23:
-                                    f = new() { Message = "Pipe burst detected (W3)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Undersized, Severity = ErrorFlagSeverity.Critical };
+                                    f = new() { Message = "Pipe burst detected (W3)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Overflow, Severity = ErrorFlagSeverity.Alarm };
                                     break;
 
                                 case 24:
-                                    f = new() { Message = "Leakage detected (W4)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leak, Severity = ErrorFlagSeverity.Critical };
+                                    f = new() { Message = "Leakage detected (W4)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leakage, Severity = ErrorFlagSeverity.Alarm };
                                     break;
 
                                 case 25:
-                                    f = new() { Message = "Temperature in the flow sensor above 130°C (E1)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Temperature in the flow sensor above 130°C (E1)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 26:
-                                    f = new() { Message = "Temperature in the flow sensor below 5°C (E2)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Temperature in the flow sensor below 5°C (E2)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 27:
-                                    f = new() { Message = "Battery must be replaced (W2)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Power, Severity = ErrorFlagSeverity.Warning };
+                                    f = new() { Message = "Battery must be replaced (W2)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.PowerLow, Severity = ErrorFlagSeverity.Warning };
                                     break;
 
                                 default:
@@ -2369,59 +2369,59 @@ namespace BasicAnalytics
                             switch (number)
                             {
                                 case 4:
-                                    f = new() { Message = "Air in pipe (A7)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Flow, Severity = ErrorFlagSeverity.Critical };
+                                    f = new() { Message = "Air in pipe (A7)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.FlowSensingError, Severity = ErrorFlagSeverity.Alarm };
                                     break;
 
                                 case 5:
-                                    f = new() { Message = "Temperature below 3°C (A6)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Critical };
+                                    f = new() { Message = "Temperature below 3°C (A6)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Alarm };
                                     break;
 
                                 case 6:
-                                    f = new() { Message = "Low battery (A9)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Power, Severity = ErrorFlagSeverity.Warning };
+                                    f = new() { Message = "Low battery (A9)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.PowerLow, Severity = ErrorFlagSeverity.Warning };
                                     break;
 
                                 case 7:
-                                    f = new() { Message = "No flow (A3)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Consumption, Severity = ErrorFlagSeverity.Critical };
+                                    f = new() { Message = "No flow (A3)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.NoFlow, Severity = ErrorFlagSeverity.Alarm };
                                     break;
 
                                 case 8:
-                                    f = new() { Message = "Reverse flow (A1)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Connection, Severity = ErrorFlagSeverity.Critical };
+                                    f = new() { Message = "Reverse flow (A1)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.ReverseFlow, Severity = ErrorFlagSeverity.Alarm };
                                     break;
 
                                 case 11:
-                                    f = new() { Message = "Temporary sensor readout error (A4)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Critical };
+                                    f = new() { Message = "Temporary sensor readout error (A4)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Alarm };
                                     break;
 
                                 case 12:
-                                    f = new() { Message = "Meter mounted backwards", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Connection, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Meter mounted backwards", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.ReverseFlow, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 13:
-                                    f = new() { Message = "Basic parameters in flash or RAM destroyed (C1)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Basic parameters in flash or RAM destroyed (C1)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 14:
-                                    f = new() { Message = "Ultrasonic sensor error (E4)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Ultrasonic sensor error (E4)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 15:
-                                    f = new() { Message = "Bad temperature measurement (E1)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Bad temperature measurement (E1)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 16:
-                                    f = new() { Message = "Air in pipe (E7)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Flow, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Air in pipe (E7)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.FlowSensingError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 17:
-                                    f = new() { Message = "Too frequent readout (E5)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Warning };
+                                    f = new() { Message = "Too frequent readout (E5)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Warning };
                                     break;
 
                                 case 18:
-                                    f = new() { Message = "Temperature sensor defect", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Temperature sensor defect", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 19:
-                                    f = new() { Message = "Leakage alarm (A5)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leak, Severity = ErrorFlagSeverity.Critical };
+                                    f = new() { Message = "Leakage alarm (A5)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leakage, Severity = ErrorFlagSeverity.Alarm };
                                     break;
 
                                 default:
@@ -2434,111 +2434,111 @@ namespace BasicAnalytics
                             switch (number)
                             {
                                 case 4:
-                                    f = new() { Message = "Checksum error (A1)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Checksum error (A1)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 5:
-                                    f = new() { Message = "Hardware error (A4)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Hardware error (A4)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 6:
-                                    f = new() { Message = "Hardware temperature (A2)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Hardware temperature (A2)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 7:
-                                    f = new() { Message = "Leakage (A5)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leak, Severity = ErrorFlagSeverity.Critical };
+                                    f = new() { Message = "Leakage (A5)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leakage, Severity = ErrorFlagSeverity.Alarm };
                                     break;
 
                                 case 8:
-                                    f = new() { Message = "Underdimensioned meter (A11)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Undersized, Severity = ErrorFlagSeverity.Critical };
+                                    f = new() { Message = "Underdimensioned meter (A11)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Overflow, Severity = ErrorFlagSeverity.Alarm };
                                     break;
 
                                 case 9:
-                                    f = new() { Message = "Reverse flow (A6)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Connection, Severity = ErrorFlagSeverity.Critical };
+                                    f = new() { Message = "Reverse flow (A6)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.ReverseFlow, Severity = ErrorFlagSeverity.Alarm };
                                     break;
 
                                 case 10:
-                                    f = new() { Message = "Fallback mode (A17)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Critical };
+                                    f = new() { Message = "Fallback mode (A17)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Alarm };
                                     break;
 
                                 case 11:
-                                    f = new() { Message = "Measurement error (A22)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Flow, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Measurement error (A22)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.FlowSensingError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 12:
-                                    f = new() { Message = "Risk of frost (A14)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Critical };
+                                    f = new() { Message = "Risk of frost (A14)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Alarm };
                                     break;
 
                                 case 13:
-                                    f = new() { Message = "High average temperature (A13)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Critical };
+                                    f = new() { Message = "High average temperature (A13)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Alarm };
                                     break;
 
                                 case 14:
-                                    f = new() { Message = "Underdimensioned meter (E11)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Undersized, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Underdimensioned meter (E11)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Overflow, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 15:
-                                    f = new() { Message = "Air in pipe (E7)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Flow, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Air in pipe (E7)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.FlowSensingError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 16:
-                                    f = new() { Message = "No consumption (E12)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Consumption, Severity = ErrorFlagSeverity.Critical };
+                                    f = new() { Message = "No consumption (E12)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.NoFlow, Severity = ErrorFlagSeverity.Alarm };
                                     break;
 
                                 case 17:
-                                    f = new() { Message = "Risk of frost (E14)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Risk of frost (E14)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 18:
-                                    f = new() { Message = "High average temperature (E13)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "High average temperature (E13)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 19:
-                                    f = new() { Message = "Too frequent readout (E0)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Too frequent readout (E0)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 20:
-                                    f = new() { Message = "Metrology log access error (E18)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Error };
+                                    f = new() { Message = "Metrology log access error (E18)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Error };
                                     break;
 
                                 case 21:
-                                    f = new() { Message = "Low battery (E9)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Power, Severity = ErrorFlagSeverity.Warning };
+                                    f = new() { Message = "Low battery (E9)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.PowerLow, Severity = ErrorFlagSeverity.Warning };
                                     break;
 
                                 case 22:
-                                    f = new() { Message = "Historical hardware error (H4)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Warning };
+                                    f = new() { Message = "Historical hardware error (H4)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Warning };
                                     break;
 
                                 case 23:
-                                    f = new() { Message = "Historical leakage (H5)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leak, Severity = ErrorFlagSeverity.Info };
+                                    f = new() { Message = "Historical leakage (H5)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Leakage, Severity = ErrorFlagSeverity.Information };
                                     break;
 
                                 case 24:
-                                    f = new() { Message = "Historical underdimensioned meter (H11)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Undersized, Severity = ErrorFlagSeverity.Info };
+                                    f = new() { Message = "Historical underdimensioned meter (H11)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Overflow, Severity = ErrorFlagSeverity.Information };
                                     break;
 
                                 case 25:
-                                    f = new() { Message = "Historical reverse flow (H6)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Connection, Severity = ErrorFlagSeverity.Info };
+                                    f = new() { Message = "Historical reverse flow (H6)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.ReverseFlow, Severity = ErrorFlagSeverity.Information };
                                     break;
 
                                 case 26:
-                                    f = new() { Message = "Historical fallback mode (H17)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Malfunction, Severity = ErrorFlagSeverity.Info };
+                                    f = new() { Message = "Historical fallback mode (H17)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.HardwareOrSofwareError, Severity = ErrorFlagSeverity.Information };
                                     break;
 
                                 case 28:
-                                    f = new() { Message = "Historical no consumption (H12)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Consumption, Severity = ErrorFlagSeverity.Info };
+                                    f = new() { Message = "Historical no consumption (H12)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.NoFlow, Severity = ErrorFlagSeverity.Information };
                                     break;
 
                                 case 29:
-                                    f = new() { Message = "Historical measurement error (H22)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Flow, Severity = ErrorFlagSeverity.Warning };
+                                    f = new() { Message = "Historical measurement error (H22)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.FlowSensingError, Severity = ErrorFlagSeverity.Warning };
                                     break;
 
                                 case 30:
-                                    f = new() { Message = "Historical risk of frost (H14)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Info };
+                                    f = new() { Message = "Historical risk of frost (H14)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Information };
                                     break;
 
                                 case 31:
-                                    f = new() { Message = "Historical high average temperature (H13)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Info };
+                                    f = new() { Message = "Historical high average temperature (H13)", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Information };
                                     break;
 
                                 default:
@@ -2561,15 +2561,15 @@ namespace BasicAnalytics
                     switch (number)
                     {
                         case 1:
-                            f = new() { Message = "Temperature sensor error", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                            f = new() { Message = "Temperature sensor error", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                             break;
 
                         case 2:
-                            f = new() { Message = "Humidity sensor error", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Error };
+                            f = new() { Message = "Humidity sensor error", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Error };
                             break;
 
                         case 3:
-                            f = new() { Message = "Demounting detected", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Fraud, Severity = ErrorFlagSeverity.Error };
+                            f = new() { Message = "Demounting detected", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Tamper, Severity = ErrorFlagSeverity.Error };
                             break;
 
                         default:
@@ -2584,17 +2584,17 @@ namespace BasicAnalytics
                 NonSpecificError:
                     f = number <= 3 ? new()
                     {
-                        Source = ErrorSource.Fixed,
+                        Source = ErrorSource.Status,
                         Message = $"Manufacturer specific status flag {number}",
-                        Category = ErrorFlagCategory.NonSpecific,
-                        Severity = ErrorFlagSeverity.None
+                        Category = ErrorFlagCategory.Other,
+                        Severity = ErrorFlagSeverity.Unknown
                     } :
                     new()
                     {
-                        Source = ErrorSource.Standard,
+                        Source = ErrorSource.ErrorFlagsField,
                         Message = $"Manufacturer specific status flag {number}",
-                        Category = ErrorFlagCategory.NonSpecific,
-                        Severity = ErrorFlagSeverity.None
+                        Category = ErrorFlagCategory.Other,
+                        Severity = ErrorFlagSeverity.Unknown
                     };
                     break;
             }
@@ -2612,40 +2612,40 @@ namespace BasicAnalytics
             switch (number)
             {
                 case 4:
-                    f = new ErrorFlag() { Message = "V1N overflow", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Undersized, Severity = ErrorFlagSeverity.Critical };
+                    f = new ErrorFlag() { Message = "V1N overflow", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Overflow, Severity = ErrorFlagSeverity.Alarm };
                     break;
 
                 case 5:
-                    f = new ErrorFlag() { Message = "V2N overflow", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Undersized, Severity = ErrorFlagSeverity.Critical };
+                    f = new ErrorFlag() { Message = "V2N overflow", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Overflow, Severity = ErrorFlagSeverity.Alarm };
                     break;
 
                 case 6:
-                    f = new ErrorFlag() { Message = "V3N overflow", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Undersized, Severity = ErrorFlagSeverity.Critical };
+                    f = new ErrorFlag() { Message = "V3N overflow", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Overflow, Severity = ErrorFlagSeverity.Alarm };
                     break;
 
                 case 7:
-                    f = new ErrorFlag() { Message = "I1 overflow", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Undersized, Severity = ErrorFlagSeverity.Critical };
+                    f = new ErrorFlag() { Message = "I1 overflow", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Overflow, Severity = ErrorFlagSeverity.Alarm };
                     break;
 
                 case 8:
-                    f = new ErrorFlag() { Message = "I2 overflow", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Undersized, Severity = ErrorFlagSeverity.Critical };
+                    f = new ErrorFlag() { Message = "I2 overflow", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Overflow, Severity = ErrorFlagSeverity.Alarm };
                     break;
 
                 case 9:
-                    f = new ErrorFlag() { Message = "I3 overflow", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Undersized, Severity = ErrorFlagSeverity.Critical };
+                    f = new ErrorFlag() { Message = "I3 overflow", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Overflow, Severity = ErrorFlagSeverity.Alarm };
                     break;
 
                 case 10:
-                    f = new ErrorFlag() { Message = "Frequency out of range", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.Temperature, Severity = ErrorFlagSeverity.Critical };
+                    f = new ErrorFlag() { Message = "Frequency out of range", Source = ErrorSource.ManufacturerSpecific, Category = ErrorFlagCategory.SensorOutOfRange, Severity = ErrorFlagSeverity.Alarm };
                     break;
 
                 default: 
                     f = new ErrorFlag()
                     {
-                        Source = ErrorSource.Standard,
+                        Source = ErrorSource.ErrorFlagsField,
                         Message = $"Manufacturer specific status flag {number}",
-                        Category = ErrorFlagCategory.NonSpecific,
-                        Severity = ErrorFlagSeverity.None
+                        Category = ErrorFlagCategory.Other,
+                        Severity = ErrorFlagSeverity.Unknown
                     };
                     break;
             }
@@ -2697,10 +2697,10 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Mechanical tamper",
                     Explanation = "For example opening the meter or dismounting the module",
-                    Category = ErrorFlagCategory.Fraud,
+                    Category = ErrorFlagCategory.Tamper,
                     Severity = ErrorFlagSeverity.Error,
                     TimeStamp = timeStamp
                 });
@@ -2709,9 +2709,9 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Battery low",
-                    Category = ErrorFlagCategory.Power,
+                    Category = ErrorFlagCategory.PowerLow,
                     Severity = ErrorFlagSeverity.Warning,
                     TimeStamp = timeStamp
                 });
@@ -2720,10 +2720,10 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "External alarm",
                     Explanation = "Critical error provided by external input",
-                    Category = ErrorFlagCategory.Environment,
+                    Category = ErrorFlagCategory.Other,
                     Severity = ErrorFlagSeverity.Error,
                     TimeStamp = timeStamp
                 });
@@ -2732,9 +2732,9 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Battery cut or disconnected",
-                    Category = ErrorFlagCategory.NoPower,
+                    Category = ErrorFlagCategory.PowerFault,
                     Severity = ErrorFlagSeverity.Error,
                     TimeStamp = timeStamp
                 });
@@ -2743,10 +2743,10 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Hardware or software error",
                     Explanation = "For example Checksum error of memory chip, watchdog timer, stack overflow, etc.",
-                    Category = ErrorFlagCategory.Malfunction,
+                    Category = ErrorFlagCategory.HardwareOrSofwareError,
                     Severity = ErrorFlagSeverity.Error,
                     TimeStamp = timeStamp
                 });
@@ -2755,10 +2755,10 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Connection interrupt",
                     Explanation = "If an adapter is used check connection between adapter and meter",
-                    Category = ErrorFlagCategory.Malfunction,
+                    Category = ErrorFlagCategory.HardwareOrSofwareError,
                     Severity = ErrorFlagSeverity.Error,
                     TimeStamp = timeStamp
                 });
@@ -2767,10 +2767,10 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Magnetic tamper",
                     Explanation = "Meter detected external magnetic source appearing like manipulation attempt",
-                    Category = ErrorFlagCategory.Fraud,
+                    Category = ErrorFlagCategory.Tamper,
                     Severity = ErrorFlagSeverity.Error,
                     TimeStamp = timeStamp
                 });
@@ -2788,10 +2788,10 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Unauthorized access attempt",
                     Explanation = "Local or remote interface access attempted without correct credentials",
-                    Category = ErrorFlagCategory.Environment,
+                    Category = ErrorFlagCategory.Other,
                     Severity = ErrorFlagSeverity.Error,
                     TimeStamp = timeStamp
                 });
@@ -2800,10 +2800,10 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Credit limit exceeded",
                     Explanation = "Communication credit limit reached",
-                    Category = ErrorFlagCategory.Environment,
+                    Category = ErrorFlagCategory.Other,
                     Severity = ErrorFlagSeverity.Error,
                     TimeStamp = timeStamp
                 });
@@ -2812,11 +2812,11 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Leakage",
                     Explanation = "Recognized continuous flow for a longer time",
-                    Category = ErrorFlagCategory.Leak,
-                    Severity = ErrorFlagSeverity.Critical,
+                    Category = ErrorFlagCategory.Leakage,
+                    Severity = ErrorFlagSeverity.Alarm,
                     TimeStamp = timeStamp
                 });
             }
@@ -2824,11 +2824,11 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "No flow",
                     Explanation = "Recognized no flow for a longer time",
-                    Category = ErrorFlagCategory.Consumption,
-                    Severity = ErrorFlagSeverity.Critical,
+                    Category = ErrorFlagCategory.NoFlow,
+                    Severity = ErrorFlagSeverity.Alarm,
                     TimeStamp = timeStamp
                 });
             }
@@ -2836,10 +2836,10 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Consumption out of range",
                     Explanation = "Overflow or underflow with respect to meter limit specifications",
-                    Category = ErrorFlagCategory.Environment,
+                    Category = ErrorFlagCategory.Other,
                     Severity = ErrorFlagSeverity.Error,
                     TimeStamp = timeStamp
                 });
@@ -2848,10 +2848,10 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Sensor out of range",
                     Explanation = "Possible wrong installation of meter, e.g. a sensor detecting wrong input values like backward flow or too high temperature",
-                    Category = ErrorFlagCategory.Temperature,
+                    Category = ErrorFlagCategory.SensorOutOfRange,
                     Severity = ErrorFlagSeverity.Error,
                     TimeStamp = timeStamp
                 });
@@ -2860,10 +2860,10 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Clock sync error",
                     Explanation = "Missing synchronisation event or receiving unexpected big correction value",
-                    Category = ErrorFlagCategory.NetworkConnection,
+                    Category = ErrorFlagCategory.ClockOutOfSync,
                     Severity = ErrorFlagSeverity.Error,
                     TimeStamp = timeStamp
                 });
@@ -2882,9 +2882,9 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Historical mechanical tamper",
-                    Category = ErrorFlagCategory.Fraud,
+                    Category = ErrorFlagCategory.Tamper,
                     Severity = ErrorFlagSeverity.Error,
                     TimeStamp = timeStamp
                 });
@@ -2893,9 +2893,9 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Historical magnetic tamper",
-                    Category = ErrorFlagCategory.Fraud,
+                    Category = ErrorFlagCategory.Tamper,
                     Severity = ErrorFlagSeverity.Error,
                     TimeStamp = timeStamp
                 });
@@ -2904,9 +2904,9 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Historical connection interrupt",
-                    Category = ErrorFlagCategory.Environment,
+                    Category = ErrorFlagCategory.Other,
                     Severity = ErrorFlagSeverity.Error,
                     TimeStamp = timeStamp
                 });
@@ -2915,9 +2915,9 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Historical external alarm",
-                    Category = ErrorFlagCategory.Environment,
+                    Category = ErrorFlagCategory.Other,
                     Severity = ErrorFlagSeverity.Error,
                     TimeStamp = timeStamp
                 });
@@ -2926,9 +2926,9 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Historical leakage",
-                    Category = ErrorFlagCategory.Leak,
+                    Category = ErrorFlagCategory.Leakage,
                     Severity = ErrorFlagSeverity.Warning,
                     TimeStamp = timeStamp
                 });
@@ -2937,9 +2937,9 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Historical no flow",
-                    Category = ErrorFlagCategory.Consumption,
+                    Category = ErrorFlagCategory.NoFlow,
                     Severity = ErrorFlagSeverity.Warning,
                     TimeStamp = timeStamp
                 });
@@ -2948,9 +2948,9 @@ namespace BasicAnalytics
             {
                 f.ErrorFlagList.Add(new ErrorFlag()
                 {
-                    Source = ErrorSource.Standard,
+                    Source = ErrorSource.ErrorFlagsField,
                     Message = "Historical sensor out of range",
-                    Category = ErrorFlagCategory.Temperature,
+                    Category = ErrorFlagCategory.SensorOutOfRange,
                     Severity = ErrorFlagSeverity.Warning,
                     TimeStamp = timeStamp
                 });
@@ -2975,7 +2975,7 @@ namespace BasicAnalytics
                             {
                                 Source = ErrorSource.ManufacturerSpecific,
                                 Message = "Enclosure tamper",
-                                Category = ErrorFlagCategory.Fraud,
+                                Category = ErrorFlagCategory.Tamper,
                                 Severity = ErrorFlagSeverity.Error
                             });
                         }
@@ -3020,8 +3020,8 @@ namespace BasicAnalytics
                                                 {
                                                     Source = ErrorSource.ManufacturerSpecific,
                                                     Message = "Leakage detected on port 1",
-                                                    Category = ErrorFlagCategory.Leak,
-                                                    Severity = ErrorFlagSeverity.Critical
+                                                    Category = ErrorFlagCategory.Leakage,
+                                                    Severity = ErrorFlagSeverity.Alarm
                                                 });
                                             }
 
@@ -3031,8 +3031,8 @@ namespace BasicAnalytics
                                                 {
                                                     Source = ErrorSource.ManufacturerSpecific,
                                                     Message = "Leakage detected on port 2",
-                                                    Category = ErrorFlagCategory.Leak,
-                                                    Severity = ErrorFlagSeverity.Critical
+                                                    Category = ErrorFlagCategory.Leakage,
+                                                    Severity = ErrorFlagSeverity.Alarm
                                                 });
                                             }
                                         }
@@ -3042,8 +3042,8 @@ namespace BasicAnalytics
                                             {
                                                 Source = ErrorSource.ManufacturerSpecific,
                                                 Message = "Leakage detected",
-                                                Category = ErrorFlagCategory.Leak,
-                                                Severity = ErrorFlagSeverity.Critical
+                                                Category = ErrorFlagCategory.Leakage,
+                                                Severity = ErrorFlagSeverity.Alarm
                                             });
                                         }
                                     }
@@ -3070,8 +3070,8 @@ namespace BasicAnalytics
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Alarm",
                                     Explanation = "Internal magnet or external cable triggered",
-                                    Category = ErrorFlagCategory.Environment,
-                                    Severity = ErrorFlagSeverity.Critical
+                                    Category = ErrorFlagCategory.Other,
+                                    Severity = ErrorFlagSeverity.Alarm
                                 });
                             }
                         }
@@ -3086,7 +3086,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Internal sabotage",
-                                    Category = ErrorFlagCategory.Fraud,
+                                    Category = ErrorFlagCategory.Tamper,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = digiInput.TimeStamp
                                 });
@@ -3097,7 +3097,7 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Sabotage",
-                                    Category = ErrorFlagCategory.Fraud,
+                                    Category = ErrorFlagCategory.Tamper,
                                     Severity = ErrorFlagSeverity.Error,
                                     TimeStamp = digiInput.TimeStamp
                                 });
@@ -3110,8 +3110,8 @@ namespace BasicAnalytics
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Alarm",
                                     Explanation = "Internal magnet or external cable triggered",
-                                    Category = ErrorFlagCategory.Environment,
-                                    Severity = ErrorFlagSeverity.Critical,
+                                    Category = ErrorFlagCategory.Other,
+                                    Severity = ErrorFlagSeverity.Alarm,
                                     TimeStamp = digiInput.TimeStamp
                                 });
                             }
@@ -3121,8 +3121,8 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "Internal magnet alarm active",
-                                    Category = ErrorFlagCategory.Environment,
-                                    Severity = ErrorFlagSeverity.Critical,
+                                    Category = ErrorFlagCategory.Other,
+                                    Severity = ErrorFlagSeverity.Alarm,
                                     TimeStamp = digiInput.TimeStamp
                                 });
                             }
@@ -3132,8 +3132,8 @@ namespace BasicAnalytics
                                 {
                                     Source = ErrorSource.ManufacturerSpecific,
                                     Message = "External cable alarm active",
-                                    Category = ErrorFlagCategory.Environment,
-                                    Severity = ErrorFlagSeverity.Critical,
+                                    Category = ErrorFlagCategory.Other,
+                                    Severity = ErrorFlagSeverity.Alarm,
                                     TimeStamp = digiInput.TimeStamp
                                 });
                             }
@@ -3145,7 +3145,7 @@ namespace BasicAnalytics
                             {
                                 Source = ErrorSource.ManufacturerSpecific,
                                 Message = "Enclosure tamper",
-                                Category = ErrorFlagCategory.Fraud,
+                                Category = ErrorFlagCategory.Tamper,
                                 Severity = ErrorFlagSeverity.Error
                             });
                         }
@@ -3163,7 +3163,7 @@ namespace BasicAnalytics
                                 Source = ErrorSource.ManufacturerSpecific,
                                 Message = "Calibration not yet done",
                                 Explanation = "CO2 sensor results are unreliable",
-                                Category = ErrorFlagCategory.Photometric,
+                                Category = ErrorFlagCategory.NotCalibrated,
                                 Severity = ErrorFlagSeverity.Warning
                             });
                         }
@@ -3173,7 +3173,7 @@ namespace BasicAnalytics
                             {
                                 Source = ErrorSource.ManufacturerSpecific,
                                 Message = "CO2: External sensor error",
-                                Category = ErrorFlagCategory.Temperature,
+                                Category = ErrorFlagCategory.SensorOutOfRange,
                                 Severity = ErrorFlagSeverity.Error
                             });
                         }
@@ -3190,7 +3190,7 @@ T28C:
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "External temperature sensor failure",
-                            Category = ErrorFlagCategory.Temperature,
+                            Category = ErrorFlagCategory.SensorOutOfRange,
                             Severity = ErrorFlagSeverity.Error
                         });
                     }
@@ -3200,7 +3200,7 @@ T28C:
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Enclosure tamper",
-                            Category = ErrorFlagCategory.Fraud,
+                            Category = ErrorFlagCategory.Tamper,
                             Severity = ErrorFlagSeverity.Error
                         });
                     }
@@ -3225,7 +3225,7 @@ T28C:
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Flow in saturation",
-                            Category = ErrorFlagCategory.Undersized,
+                            Category = ErrorFlagCategory.Overflow,
                             Severity = ErrorFlagSeverity.Error
                         });
                     }
@@ -3235,7 +3235,7 @@ T28C:
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Temperature",
-                            Category = ErrorFlagCategory.Temperature,
+                            Category = ErrorFlagCategory.SensorOutOfRange,
                             Severity = ErrorFlagSeverity.Error
                         });
                     }
@@ -3245,7 +3245,7 @@ T28C:
                         {
                             Source = ErrorSource.ManufacturerSpecific,
                             Message = "Case is open",
-                            Category = ErrorFlagCategory.Fraud,
+                            Category = ErrorFlagCategory.Tamper,
                             Severity = ErrorFlagSeverity.Error
                         });
                     }

@@ -17,7 +17,7 @@ public static class BMTStatusHandler
     {
         // Frame-sourced flags are removed first so that rerunning on the same frame does not
         // duplicate the summary flags added below; device-sourced flags are not removed.
-        frame.ErrorFlagList.RemoveAll(ef => ef.Source == ErrorSource.Frame);
+        frame.ErrorFlagList.RemoveAll(ef => ef.Source == ErrorSource.Status);
 
         var anyPermanentErrors = false;
         var anyAlarms = false;
@@ -37,11 +37,11 @@ public static class BMTStatusHandler
             // is not an EN13757DateTime field.
             frame.ErrorFlagList.Add(new ErrorFlag
                                     {
-                                        Source = ErrorSource.Device,
+                                        Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Magnetic fraud attempt",
                                         TimeStamp = date?.Value.ToDateTime(),
-                                        Category = ErrorFlagCategory.Sabotage,
-                                        Severity = ErrorFlagSeverity.Low
+                                        Category = ErrorFlagCategory.Tamper,
+                                        Severity = ErrorFlagSeverity.Information
                                     });
         }
 
@@ -54,11 +54,11 @@ public static class BMTStatusHandler
 
             frame.ErrorFlagList.Add(new ErrorFlag
                                     {
-                                        Source = ErrorSource.Device,
+                                        Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Backward flow above threshold",
                                         TimeStamp = date?.Value.ToDateTime(),
-                                        Category = ErrorFlagCategory.FlowError,
-                                        Severity = ErrorFlagSeverity.Medium
+                                        Category = ErrorFlagCategory.ReverseFlow,
+                                        Severity = ErrorFlagSeverity.Warning
                                     });
 
         }
@@ -72,10 +72,10 @@ public static class BMTStatusHandler
 
             frame.ErrorFlagList.Add(new ErrorFlag
                                     {
-                                        Source = ErrorSource.Device,
+                                        Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Flow bigger than Qmax for at least 10 min",
-                                        Category = ErrorFlagCategory.Measurement,
-                                        Severity = ErrorFlagSeverity.Medium
+                                        Category = ErrorFlagCategory.Overflow,
+                                        Severity = ErrorFlagSeverity.Warning
                                     });
         }
 
@@ -89,11 +89,11 @@ public static class BMTStatusHandler
 
             frame.ErrorFlagList.Add(new ErrorFlag
                                     {
-                                        Source = ErrorSource.Device,
+                                        Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Water leak",
                                         TimeStamp = date?.Value.ToDateTime(),
-                                        Category = ErrorFlagCategory.WaterLeak,
-                                        Severity = ErrorFlagSeverity.Medium
+                                        Category = ErrorFlagCategory.Leakage,
+                                        Severity = ErrorFlagSeverity.Warning
                                     });
         }
 
@@ -106,12 +106,12 @@ public static class BMTStatusHandler
 
             frame.ErrorFlagList.Add(new ErrorFlag
             {
-                Source = ErrorSource.Frame,
+                Source = ErrorSource.Status,
                 Message = "Power low",
                 Explanation = "Interruption in external power supply or battery near end of life",
                 TimeStamp = date?.Value.ToDateTime(),
                 Category = ErrorFlagCategory.PowerLow,
-                Severity = ErrorFlagSeverity.High
+                Severity = ErrorFlagSeverity.Error
             });
         }
 
@@ -126,11 +126,11 @@ public static class BMTStatusHandler
 
             frame.ErrorFlagList.Add(new ErrorFlag
                                     {
-                                        Source = ErrorSource.Device,
+                                        Source = ErrorSource.ManufacturerSpecific,
                                         Message = "Optical fraud attempt",
                                         TimeStamp = date?.Value.ToDateTime(),
-                                        Category = ErrorFlagCategory.Sabotage,
-                                        Severity = ErrorFlagSeverity.Low
+                                        Category = ErrorFlagCategory.Tamper,
+                                        Severity = ErrorFlagSeverity.Information
                                     });
         }
 
@@ -142,11 +142,11 @@ public static class BMTStatusHandler
 
             frame.ErrorFlagList.Add(new ErrorFlag
             {
-                Source = ErrorSource.Device,
+                Source = ErrorSource.ManufacturerSpecific,
                 Message = "Module removed",
                 TimeStamp = date?.Value.ToDateTime(),
-                Category = ErrorFlagCategory.Sabotage,
-                Severity = ErrorFlagSeverity.Low
+                Category = ErrorFlagCategory.Tamper,
+                Severity = ErrorFlagSeverity.Information
             });
         }
 
@@ -155,11 +155,11 @@ public static class BMTStatusHandler
         {
             frame.ErrorFlagList.Add(new ErrorFlag
             {
-                Source = ErrorSource.Frame,
+                Source = ErrorSource.Status,
                 Message = "Permanent error",
                 Explanation = "Device has failed and onsite service is required to restore normal operation",
-                Category = ErrorFlagCategory.PermanentError,
-                Severity = ErrorFlagSeverity.Low
+                Category = ErrorFlagCategory.ServiceRequired,
+                Severity = ErrorFlagSeverity.Information
             });
         }
 
@@ -168,10 +168,10 @@ public static class BMTStatusHandler
         {
             frame.ErrorFlagList.Add(new ErrorFlag
             {
-                Source = ErrorSource.Frame,
+                Source = ErrorSource.Status,
                 Message = "Alarm",
                 Explanation = "Abnormal condition for working device",
-                Severity = ErrorFlagSeverity.Medium
+                Severity = ErrorFlagSeverity.Warning
             });
         }
 
@@ -186,7 +186,7 @@ public static class BMTStatusHandler
     {
         // Clears frame-sourced flags first, as in the water meter handler, so reruns do not stack
         // the summary flags.
-        frame.ErrorFlagList.RemoveAll(ef => ef.Source == ErrorSource.Frame);
+        frame.ErrorFlagList.RemoveAll(ef => ef.Source == ErrorSource.Status);
 
         var anyPermanentErrors = false;
         var anyAlarms = false;
@@ -198,10 +198,10 @@ public static class BMTStatusHandler
             anyAlarms = true;
             frame.ErrorFlagList.Add(new ErrorFlag
             {
-                Source = ErrorSource.Device,
+                Source = ErrorSource.ManufacturerSpecific,
                 Message = "Last humidity measurement out of range",
-                Category = ErrorFlagCategory.Threshold,
-                Severity = ErrorFlagSeverity.Medium
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Warning
             });
         }
         // Both manufacturer bits give an identical message, so only the flag count shows which of
@@ -212,10 +212,10 @@ public static class BMTStatusHandler
             anyAlarms = true;
             frame.ErrorFlagList.Add(new ErrorFlag
             {
-                Source = ErrorSource.Device,
+                Source = ErrorSource.ManufacturerSpecific,
                 Message = "Last humidity measurement out of range",
-                Category = ErrorFlagCategory.Threshold,
-                Severity = ErrorFlagSeverity.Medium
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Warning
             });
         }
 
@@ -225,10 +225,10 @@ public static class BMTStatusHandler
             // Low battery sets neither summary flag.
             frame.ErrorFlagList.Add(new ErrorFlag
             {
-                Source = ErrorSource.Frame,
+                Source = ErrorSource.Status,
                 Message = "battery charge less than 1 year",
                 Category = ErrorFlagCategory.PowerLow,
-                Severity = ErrorFlagSeverity.High
+                Severity = ErrorFlagSeverity.Error
             });
         }
         // A sensor read error counts as an alarm here, whereas in the water meter handler this bit
@@ -238,10 +238,10 @@ public static class BMTStatusHandler
             anyAlarms = true;
             frame.ErrorFlagList.Add(new ErrorFlag
             {
-                Source = ErrorSource.Device,
+                Source = ErrorSource.ManufacturerSpecific,
                 Message = "Error during reading from the sensor",
-                Category = ErrorFlagCategory.Threshold,
-                Severity = ErrorFlagSeverity.Medium
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Warning
             });
         }
         if (sb.HasFlag(StatusByte.PermanentError))
@@ -249,10 +249,10 @@ public static class BMTStatusHandler
             anyPermanentErrors = true;
             frame.ErrorFlagList.Add(new ErrorFlag
             {
-                Source = ErrorSource.Device,
+                Source = ErrorSource.ManufacturerSpecific,
                 Message = "Module removed",
-                Category = ErrorFlagCategory.Sabotage,
-                Severity = ErrorFlagSeverity.Low
+                Category = ErrorFlagCategory.Tamper,
+                Severity = ErrorFlagSeverity.Information
             });
         }
 
@@ -261,11 +261,11 @@ public static class BMTStatusHandler
         {
             frame.ErrorFlagList.Add(new ErrorFlag
             {
-                Source = ErrorSource.Frame,
+                Source = ErrorSource.Status,
                 Message = "Permanent error",
                 Explanation = "Device has failed and onsite service is required to restore normal operation",
-                Category = ErrorFlagCategory.PermanentError,
-                Severity = ErrorFlagSeverity.Low
+                Category = ErrorFlagCategory.ServiceRequired,
+                Severity = ErrorFlagSeverity.Information
             });
         }
 
@@ -273,10 +273,10 @@ public static class BMTStatusHandler
         {
             frame.ErrorFlagList.Add(new ErrorFlag
             {
-                Source = ErrorSource.Frame,
+                Source = ErrorSource.Status,
                 Message = "Alarm",
                 Explanation = "Abnormal condition for working device",
-                Severity = ErrorFlagSeverity.Medium
+                Severity = ErrorFlagSeverity.Warning
             });
         }
         return true;

@@ -26,7 +26,7 @@ namespace BasicAnalytics.ManufacturerHandlers
 
                 // Only a single-byte instant value at subunit 0 and storage 0 is renamed; any
                 // other match on the description passes through unchanged.
-                if (fieldDescription == "Manufacturer specific field" && fieldSubunit == 0 && fieldStorage == 0 && field is Field<byte> && field.Function == FieldFunction.IntantValue)
+                if (fieldDescription == "Manufacturer specific field" && fieldSubunit == 0 && fieldStorage == 0 && field is Field<byte> && field.Function == FieldFunction.Instantaneous)
                 {
                     // The new field resets subunit, storage and tariff to 0 and has no unit.
                     frame.Fields.Add(new Field<byte>((field as Field<byte>)!.Value, "Status", null, 0, 0, 0, 0, (int)field.Function));

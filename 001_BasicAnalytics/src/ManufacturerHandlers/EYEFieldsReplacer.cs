@@ -56,42 +56,42 @@ namespace BasicAnalytics.ManufacturerHandlers
                         // produce up to eight flags.
                         if ((concreteField.Value[2] & 0b00000001) > 0)
                         {
-                            frame.ErrorFlagList.Add(BuildAlarmFlag("Demounting alarm", ErrorFlagCategory.Notice));
+                            frame.ErrorFlagList.Add(BuildAlarmFlag("Demounting alarm", ErrorFlagCategory.Tamper));
                         }
 
                         if ((concreteField.Value[2] & 0b00000010) > 0)
                         {
-                            frame.ErrorFlagList.Add(BuildAlarmFlag("Low temperature current", ErrorFlagCategory.Informal));
+                            frame.ErrorFlagList.Add(BuildAlarmFlag("Low temperature current", ErrorFlagCategory.Other));
                         }
 
                         if ((concreteField.Value[2] & 0b00000100) > 0)
                         {
-                            frame.ErrorFlagList.Add(BuildAlarmFlag("High humidity H1 current", ErrorFlagCategory.Informal));
+                            frame.ErrorFlagList.Add(BuildAlarmFlag("High humidity H1 current", ErrorFlagCategory.Other));
                         }
 
                         if ((concreteField.Value[2] & 0b00001000) > 0)
                         {
-                            frame.ErrorFlagList.Add(BuildAlarmFlag("High humidity H2 current", ErrorFlagCategory.Informal));
+                            frame.ErrorFlagList.Add(BuildAlarmFlag("High humidity H2 current", ErrorFlagCategory.Other));
                         }
 
                         if ((concreteField.Value[2] & 0b00010000) > 0)
                         {
-                            frame.ErrorFlagList.Add(BuildAlarmFlag("Demounting alarm during previous 24 hours", ErrorFlagCategory.Notice));
+                            frame.ErrorFlagList.Add(BuildAlarmFlag("Demounting alarm during previous 24 hours", ErrorFlagCategory.Tamper));
                         }
 
                         if ((concreteField.Value[2] & 0b00100000) > 0)
                         {
-                            frame.ErrorFlagList.Add(BuildAlarmFlag("Low temperature during previous 24 hours", ErrorFlagCategory.Informal));
+                            frame.ErrorFlagList.Add(BuildAlarmFlag("Low temperature during previous 24 hours", ErrorFlagCategory.Other));
                         }
 
                         if ((concreteField.Value[2] & 0b01000000) > 0)
                         {
-                            frame.ErrorFlagList.Add(BuildAlarmFlag("High humidity H1 during previous 24 hours", ErrorFlagCategory.Informal));
+                            frame.ErrorFlagList.Add(BuildAlarmFlag("High humidity H1 during previous 24 hours", ErrorFlagCategory.Other));
                         }
 
                         if ((concreteField.Value[2] & 0b10000000) > 0)
                         {
-                            frame.ErrorFlagList.Add(BuildAlarmFlag("High humidity H2 during previous 24 hours", ErrorFlagCategory.Informal));
+                            frame.ErrorFlagList.Add(BuildAlarmFlag("High humidity H2 during previous 24 hours", ErrorFlagCategory.Other));
                         }
                     }
 
@@ -112,8 +112,8 @@ namespace BasicAnalytics.ManufacturerHandlers
         {
             Message = message,
             Category = category,
-            Source = ErrorSource.Datagram,
-            Severity = ErrorFlagSeverity.Informal
+            Source = ErrorSource.ManufacturerSpecific,
+            Severity = ErrorFlagSeverity.Information
         };
     }
 }

@@ -27,9 +27,9 @@ namespace BasicAnalytics.ManufacturerHandlers
                         frame.ErrorFlagList.Add(new()
                         {
                             Message = "V1N overflow",
-                            Source = ErrorSource.Datagram,
-                            Category = ErrorFlagCategory.Temporary,
-                            Severity = ErrorFlagSeverity.Informal
+                            Source = ErrorSource.ManufacturerSpecific,
+                            Category = ErrorFlagCategory.Overflow,
+                            Severity = ErrorFlagSeverity.Information
                         });
                     }
 
@@ -38,9 +38,9 @@ namespace BasicAnalytics.ManufacturerHandlers
                         frame.ErrorFlagList.Add(new()
                         {
                             Message = "V2N overflow",
-                            Source = ErrorSource.Datagram,
-                            Category = ErrorFlagCategory.Temporary,
-                            Severity = ErrorFlagSeverity.Informal
+                            Source = ErrorSource.ManufacturerSpecific,
+                            Category = ErrorFlagCategory.Overflow,
+                            Severity = ErrorFlagSeverity.Information
                         });
                     }
 
@@ -49,9 +49,9 @@ namespace BasicAnalytics.ManufacturerHandlers
                         frame.ErrorFlagList.Add(new()
                         {
                             Message = "V3N overflow",
-                            Source = ErrorSource.Datagram,
-                            Category = ErrorFlagCategory.Temporary,
-                            Severity = ErrorFlagSeverity.Informal
+                            Source = ErrorSource.ManufacturerSpecific,
+                            Category = ErrorFlagCategory.Overflow,
+                            Severity = ErrorFlagSeverity.Information
                         });
                     }
 
@@ -60,9 +60,9 @@ namespace BasicAnalytics.ManufacturerHandlers
                         frame.ErrorFlagList.Add(new()
                         {
                             Message = "I1 overflow",
-                            Source = ErrorSource.Datagram,
-                            Category = ErrorFlagCategory.Temporary,
-                            Severity = ErrorFlagSeverity.Informal
+                            Source = ErrorSource.ManufacturerSpecific,
+                            Category = ErrorFlagCategory.Overflow,
+                            Severity = ErrorFlagSeverity.Information
                         });
                     }
 
@@ -71,9 +71,9 @@ namespace BasicAnalytics.ManufacturerHandlers
                         frame.ErrorFlagList.Add(new()
                         {
                             Message = "I2 overflow",
-                            Source = ErrorSource.Datagram,
-                            Category = ErrorFlagCategory.Temporary,
-                            Severity = ErrorFlagSeverity.Informal
+                            Source = ErrorSource.ManufacturerSpecific,
+                            Category = ErrorFlagCategory.Overflow,
+                            Severity = ErrorFlagSeverity.Information
                         });
                     }
 
@@ -82,9 +82,9 @@ namespace BasicAnalytics.ManufacturerHandlers
                         frame.ErrorFlagList.Add(new()
                         {
                             Message = "I3 overflow",
-                            Source = ErrorSource.Datagram,
-                            Category = ErrorFlagCategory.Temporary,
-                            Severity = ErrorFlagSeverity.Informal
+                            Source = ErrorSource.ManufacturerSpecific,
+                            Category = ErrorFlagCategory.Overflow,
+                            Severity = ErrorFlagSeverity.Information
                         });
                     }
 
@@ -95,9 +95,9 @@ namespace BasicAnalytics.ManufacturerHandlers
                         frame.ErrorFlagList.Add(new()
                         {
                             Message = "Frequency out of range",
-                            Source = ErrorSource.Datagram,
-                            Category = ErrorFlagCategory.Informal,
-                            Severity = ErrorFlagSeverity.Informal
+                            Source = ErrorSource.ManufacturerSpecific,
+                            Category = ErrorFlagCategory.Other,
+                            Severity = ErrorFlagSeverity.Information
                         });
                     }
                 }

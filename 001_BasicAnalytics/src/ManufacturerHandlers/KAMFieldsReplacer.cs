@@ -19,7 +19,7 @@ internal sealed class KAMFieldsReplacer
 		// frame is emptied.
 		var oldFields = frame.Fields.ToList();
 		var volume = oldFields.Find(
-			f => f.Description == "Volume" && f.SubUnit == 0 && f.Tariff == 0 && f.Function == FieldFunction.InstantaneousValue)
+			f => f.Description == "Volume" && f.SubUnit == 0 && f.Tariff == 0 && f.Function == FieldFunction.Instantaneous)
 			as Field<decimal>;
 
 		// The ?? applies to the whole product, so the factor is 100 × Multiplier when a volume
@@ -39,10 +39,10 @@ internal sealed class KAMFieldsReplacer
 						(field1.Value * volumeMultiplier),
 						"Flow volume temperature product sum",
 						"m3*˚C",
-						format: 0,
-						field.Storage,
-						tariff: 0,
 						subUnit: 0,
+						field.Storage,
+						index: 0,
+						tariff: 0,
 						function: field.Function,
 						multiplier: 1
 						));
@@ -56,10 +56,10 @@ internal sealed class KAMFieldsReplacer
 						(field2.Value * volumeMultiplier),
 						"Flow volume temperature product sum",
 						"m3*˚C",
-						format: 0,
-						field.Storage,
-						tariff: 0,
 						subUnit: 0,
+						field.Storage,
+						index: 0,
+						tariff: 0,
 						function: field.Function,
 						multiplier: 1
 						));
@@ -70,10 +70,10 @@ internal sealed class KAMFieldsReplacer
 						(field3.Value * volumeMultiplier),
 						"Return volume temperature product sum",
 						"m3*˚C",
-						format: 0,
-						field.Storage,
-						tariff: 0,
 						subUnit: 0,
+						field.Storage,
+						index: 0,
+						tariff: 0,
 						function: field.Function,
 						multiplier: 1
 						));
@@ -84,10 +84,10 @@ internal sealed class KAMFieldsReplacer
 						(field4.Value * volumeMultiplier),
 						"Return volume temperature product sum",
 						"m3*˚C",
-						format: 0,
-						field.Storage,
-						tariff: 0,
 						subUnit: 0,
+						field.Storage,
+						index: 0,
+						tariff: 0,
 						function: field.Function,
 						multiplier: 1
 						));
@@ -112,10 +112,10 @@ internal sealed class KAMFieldsReplacer
 						field5.Value,
 						"Energy (backward flow only accumulation)",
 						field.Unit,
-						format: 0,
-						storage: field.Storage,
-						tariff: 0,
 						subUnit: 0,
+						storage: field.Storage,
+						index: 0,
+						tariff: 0,
 						function: field.Function,
 						multiplier: 1
 						));

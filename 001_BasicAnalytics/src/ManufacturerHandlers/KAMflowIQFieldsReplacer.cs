@@ -17,7 +17,7 @@ internal sealed class KAMflowIQFieldsReplacer
 		var oldFields = frame.Fields.ToList();
 		// This must be found before Clear. The scaling of every counter below depends on it.
 		var volume = oldFields.Find(
-			f => f.Description == "Volume" && f.SubUnit == 0 && f.Tariff == 0 && f.Function == FieldFunction.InstantaneousValue)
+			f => f.Description == "Volume" && f.SubUnit == 0 && f.Tariff == 0 && f.Function == FieldFunction.Instantaneous)
 			as Field<decimal>;
 
 		if (volume == null)
@@ -38,10 +38,10 @@ internal sealed class KAMflowIQFieldsReplacer
 						(field1.Value * volumeMultiplier),
 						"Flow volume temperature product sum",
 						"m3*˚C",
-						format: 0,
-						field.Storage,
-						tariff: 0,
 						subUnit: 0,
+						field.Storage,
+						index: 0,
+						tariff: 0,
 						function: field.Function,
 						multiplier: 1
 						));
@@ -54,10 +54,10 @@ internal sealed class KAMflowIQFieldsReplacer
 						(field2.Value * volumeMultiplier),
 						"Flow volume temperature product sum",
 						"m3*˚C",
-						format: 0,
-						field.Storage,
-						tariff: 0,
 						subUnit: 0,
+						field.Storage,
+						index: 0,
+						tariff: 0,
 						function: field.Function,
 						multiplier: 1
 						));
@@ -68,10 +68,10 @@ internal sealed class KAMflowIQFieldsReplacer
 						(field3.Value * volumeMultiplier),
 						"Return volume temperature product sum",
 						"m3*˚C",
-						format: 0,
-						field.Storage,
-						tariff: 0,
 						subUnit: 0,
+						field.Storage,
+						index: 0,
+						tariff: 0,
 						function: field.Function,
 						multiplier: 1
 						));
@@ -82,10 +82,10 @@ internal sealed class KAMflowIQFieldsReplacer
 						(field4.Value * volumeMultiplier),
 						"Return volume temperature product sum",
 						"m3*˚C",
-						format: 0,
-						field.Storage,
-						tariff: 0,
 						subUnit: 0,
+						field.Storage,
+						index: 0,
+						tariff: 0,
 						function: field.Function,
 						multiplier: 1
 						));

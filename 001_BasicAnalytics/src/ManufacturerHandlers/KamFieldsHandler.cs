@@ -74,9 +74,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Supply voltage interrupted",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.BatteryNotOk,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.PowerFault,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -84,9 +84,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Flow sensor with wrong flow direction",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.IncorrectInstallation,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.ReverseFlow,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -94,9 +94,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "t2 outside measuring range, switched off, or short-circuited",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -104,9 +104,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "t1 outside measuring range, switched off, or short-circuited",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -114,9 +114,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Flow sensor with weak signal or air",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -124,9 +124,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Wrong Δt (t1-t2)",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -134,8 +134,8 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Low battery level",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.LowBattery,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.PowerLow,
                 Severity = ErrorFlagSeverity.Error,
                 TimeStamp = timestamp
             });
@@ -155,9 +155,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Tamper",
-                Source = ErrorSource.Payload,
+                Source = ErrorSource.ManufacturerSpecific,
                 Category = ErrorFlagCategory.Tamper,
-                Severity = ErrorFlagSeverity.Info,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
             return;
@@ -188,9 +188,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = $"{desc} - " + MC21TimeFromInt(dryTime),
-                Source = ErrorSource.Payload,
+                Source = ErrorSource.ManufacturerSpecific,
                 Category = ErrorFlagCategory.NoFlow,
-                Severity = isDry ? ErrorFlagSeverity.Info : ErrorFlagSeverity.Debug,
+                Severity = isDry ? ErrorFlagSeverity.Information : ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
         }
@@ -205,9 +205,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = $"{desc} - " + MC21TimeFromInt(reverseFlowTime),
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.IncorrectInstallation,
-                Severity = isReverseFlow ? ErrorFlagSeverity.Info : ErrorFlagSeverity.Debug,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.ReverseFlow,
+                Severity = isReverseFlow ? ErrorFlagSeverity.Information : ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
         }
@@ -222,9 +222,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = $"{desc} - " + MC21TimeFromInt(leakageTime),
-                Source = ErrorSource.Payload,
+                Source = ErrorSource.ManufacturerSpecific,
                 Category = ErrorFlagCategory.Leakage,
-                Severity = isLeakage ? ErrorFlagSeverity.Warning : ErrorFlagSeverity.Debug,
+                Severity = isLeakage ? ErrorFlagSeverity.Warning : ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
         }
@@ -239,9 +239,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = $"{desc} - " + MC21TimeFromInt(burstTime),
-                Source = ErrorSource.Payload,
+                Source = ErrorSource.ManufacturerSpecific,
                 Category = ErrorFlagCategory.Leakage,
-                Severity = isBurst ? ErrorFlagSeverity.Info : ErrorFlagSeverity.Debug,
+                Severity = isBurst ? ErrorFlagSeverity.Information : ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
         }
@@ -261,9 +261,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Supply voltage interrupted",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.BatteryNotOk,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.PowerFault,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -271,8 +271,8 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Low battery level",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.LowBattery,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.PowerLow,
                 Severity = ErrorFlagSeverity.Error,
                 TimeStamp = timestamp
             });
@@ -281,9 +281,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "External alarm",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.Generic,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.Other,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -291,9 +291,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "t1 above measuring range or switched off",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -301,9 +301,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "t2 above measuring range or switched off",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -311,9 +311,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "t1 below measuring range or short-circuited",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -322,9 +322,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "t2 below measuring range or short-circuited",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
         }
@@ -333,9 +333,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Wrong Δt (t1-t2)",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -343,9 +343,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "V1 air",
-                Source = ErrorSource.Payload,
+                Source = ErrorSource.ManufacturerSpecific,
                 Category = ErrorFlagCategory.NoFlow,
-                Severity = ErrorFlagSeverity.Info,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -353,9 +353,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "V1 wrong flow direction",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -363,9 +363,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "V1 flow sensor signal too low",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -373,8 +373,8 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "V1 increased flow (flow1 > qs, for more than 1 hour)",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.HighFlow,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.Overflow,
                 Severity = ErrorFlagSeverity.Warning,
                 TimeStamp = timestamp
             });
@@ -385,7 +385,7 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "In-A1 leakage in the system",
-                Source = ErrorSource.Payload,
+                Source = ErrorSource.ManufacturerSpecific,
                 Category = ErrorFlagCategory.Leakage,
                 Severity = ErrorFlagSeverity.Warning,
                 TimeStamp = timestamp
@@ -395,7 +395,7 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "In-B1 leakage in the system",
-                Source = ErrorSource.Payload,
+                Source = ErrorSource.ManufacturerSpecific,
                 Category = ErrorFlagCategory.Leakage,
                 Severity = ErrorFlagSeverity.Warning,
                 TimeStamp = timestamp
@@ -405,8 +405,8 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "In-A1/A2 external alarm",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.Generic,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.Other,
                 Severity = ErrorFlagSeverity.Warning,
                 TimeStamp = timestamp
             });
@@ -415,8 +415,8 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "In-B1/B2 external alarm",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.Generic,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.Other,
                 Severity = ErrorFlagSeverity.Warning,
                 TimeStamp = timestamp
             });
@@ -425,9 +425,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "V1 communication error",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -435,9 +435,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "V1 wrong pulse figure",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -445,7 +445,7 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "In-A2 leakage in the system",
-                Source = ErrorSource.Payload,
+                Source = ErrorSource.ManufacturerSpecific,
                 Category = ErrorFlagCategory.Leakage,
                 Severity = ErrorFlagSeverity.Warning,
                 TimeStamp = timestamp
@@ -455,7 +455,7 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "In-B2 leakage in the system",
-                Source = ErrorSource.Payload,
+                Source = ErrorSource.ManufacturerSpecific,
                 Category = ErrorFlagCategory.Leakage,
                 Severity = ErrorFlagSeverity.Warning,
                 TimeStamp = timestamp
@@ -465,9 +465,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "t3 above measuring range or switched off",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -475,9 +475,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "t3 below measuring range or short-circuited",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -485,9 +485,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "V2 communication error",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -495,9 +495,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "V2 wrong pulse figure",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -505,9 +505,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "V2 air",
-                Source = ErrorSource.Payload,
+                Source = ErrorSource.ManufacturerSpecific,
                 Category = ErrorFlagCategory.NoFlow,
-                Severity = ErrorFlagSeverity.Info,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -515,8 +515,8 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "V2 wrong flow direction",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.IncorrectInstallation,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.ReverseFlow,
                 Severity = ErrorFlagSeverity.Warning,
                 TimeStamp = timestamp
             });
@@ -525,8 +525,8 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "V2 increased flow (flow2 > qs, for more than 1 hour)",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.HighFlow,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.Overflow,
                 Severity = ErrorFlagSeverity.Warning,
                 TimeStamp = timestamp
             });
@@ -538,7 +538,7 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "V1/V2 burst, water loss (flow1 > flow2)",
-                Source = ErrorSource.Payload,
+                Source = ErrorSource.ManufacturerSpecific,
                 Category = ErrorFlagCategory.Leakage,
                 Severity = ErrorFlagSeverity.Warning,
                 TimeStamp = timestamp
@@ -548,7 +548,7 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "V1/V2 burst, water penetration (flow1 < flow2)",
-                Source = ErrorSource.Payload,
+                Source = ErrorSource.ManufacturerSpecific,
                 Category = ErrorFlagCategory.Leakage,
                 Severity = ErrorFlagSeverity.Warning,
                 TimeStamp = timestamp
@@ -558,7 +558,7 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "V1/V2 leakage, water loss (M1 > M2)",
-                Source = ErrorSource.Payload,
+                Source = ErrorSource.ManufacturerSpecific,
                 Category = ErrorFlagCategory.Leakage,
                 Severity = ErrorFlagSeverity.Warning,
                 TimeStamp = timestamp
@@ -570,7 +570,7 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "V1/V2 leakage, water penetration (M1 < M2)",
-                Source = ErrorSource.Payload,
+                Source = ErrorSource.ManufacturerSpecific,
                 Category = ErrorFlagCategory.Leakage,
                 Severity = ErrorFlagSeverity.Warning,
                 TimeStamp = timestamp
@@ -590,9 +590,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Dry",
-                Source = ErrorSource.Payload,
+                Source = ErrorSource.ManufacturerSpecific,
                 Category = ErrorFlagCategory.NoFlow,
-                Severity = ErrorFlagSeverity.Info,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
     
@@ -600,9 +600,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Reverse",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.IncorrectInstallation,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.ReverseFlow,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
     
@@ -610,7 +610,7 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Leak",
-                Source = ErrorSource.Payload,
+                Source = ErrorSource.ManufacturerSpecific,
                 Category = ErrorFlagCategory.Leakage,
                 Severity = ErrorFlagSeverity.Warning,
                 TimeStamp = timestamp
@@ -620,7 +620,7 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Burst",
-                Source = ErrorSource.Payload,
+                Source = ErrorSource.ManufacturerSpecific,
                 Category = ErrorFlagCategory.Leakage,
                 Severity = ErrorFlagSeverity.Warning,
                 TimeStamp = timestamp
@@ -632,9 +632,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Tamper",
-                Source = ErrorSource.Payload,
+                Source = ErrorSource.ManufacturerSpecific,
                 Category = ErrorFlagCategory.Tamper,
-                Severity = ErrorFlagSeverity.Info,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
     
@@ -642,8 +642,8 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Low battery",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.LowBattery,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.PowerLow,
                 Severity = ErrorFlagSeverity.Error,
                 TimeStamp = timestamp
             });
@@ -654,8 +654,8 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Low ambient temperature",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
                 Severity = ErrorFlagSeverity.Error,
                 TimeStamp = timestamp
             });
@@ -664,8 +664,8 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "High ambient temperature",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
                 Severity = ErrorFlagSeverity.Error,
                 TimeStamp = timestamp
             });
@@ -674,9 +674,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Flow above Q4",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.HighFlow,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.Overflow,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -684,9 +684,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Ultrasonic interruption",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.TemperatureOutOfRange,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.SensorOutOfRange,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
 
@@ -696,8 +696,8 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "No consumption",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.ZeroFlow,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.NoFlow,
                 Severity = ErrorFlagSeverity.Warning,
                 TimeStamp = timestamp
             });
@@ -706,9 +706,9 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             frame.ErrorFlagList.Add(new ErrorFlag
             {
                 Message = "Hardware failure",
-                Source = ErrorSource.Payload,
-                Category = ErrorFlagCategory.Hardware,
-                Severity = ErrorFlagSeverity.Info,
+                Source = ErrorSource.ManufacturerSpecific,
+                Category = ErrorFlagCategory.HardwareOrSofwareError,
+                Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });
     }

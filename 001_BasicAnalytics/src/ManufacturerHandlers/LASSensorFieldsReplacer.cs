@@ -33,9 +33,9 @@ namespace BasicAnalytics.ManufacturerHandlers
                                                     // flagged as current only when the function is
                                                     // instantaneous, so min/max readings in storage 0
                                                     // are not shown as current.
-                                                    frame.Add(new Field<decimal>((f as Field<short>).Value, "VOC concentration", "ppb", function: (int)f.Function) { IsCurrentValue = f.Function == MilaTix.PayloadPluginBase.DataTypes.FieldFunction.Instantaneous_value });
+                                                    frame.Add(new Field<decimal>((f as Field<short>).Value, "VOC concentration", "ppb", function: (int)f.Function) { IsCurrentValue = f.Function == MilaTix.PayloadPluginBase.DataTypes.FieldFunction.Instantaneous });
                                                 } else if (f is Field<short> && frame.Device == 42) {
-                                                    frame.Add(new Field<decimal>((f as Field<short>).Value, "CO2 concentration", "ppm", function: (int)f.Function) { IsCurrentValue = f.Function == MilaTix.PayloadPluginBase.DataTypes.FieldFunction.Instantaneous_value });
+                                                    frame.Add(new Field<decimal>((f as Field<short>).Value, "CO2 concentration", "ppm", function: (int)f.Function) { IsCurrentValue = f.Function == MilaTix.PayloadPluginBase.DataTypes.FieldFunction.Instantaneous });
                                                 } else { goto default; }
                                                 break;
                                             case 1:
@@ -43,31 +43,31 @@ namespace BasicAnalytics.ManufacturerHandlers
                                                     // Storage 1 holds the hourly average. The storage
                                                     // number and function are carried over so consumers
                                                     // can still tell the entries apart.
-                                                    frame.Add(new Field<decimal>((f as Field<short>).Value, "VOC concentration (average last hour)", "ppb", storageNumber: f.Storage, function: (int)f.Function));
+                                                    frame.Add(new Field<decimal>((f as Field<short>).Value, "VOC concentration (average last hour)", "ppb", storage: f.Storage, function: (int)f.Function));
                                                 } else if (f is Field<short> && frame.Device == 42) {
-                                                    frame.Add(new Field<decimal>((f as Field<short>).Value, "CO2 concentration (average last hour)", "ppm", storageNumber: f.Storage, function: (int)f.Function));
+                                                    frame.Add(new Field<decimal>((f as Field<short>).Value, "CO2 concentration (average last hour)", "ppm", storage: f.Storage, function: (int)f.Function));
                                                 } else if (f is Field<decimal>) {
                                                     // For a device other than 42/43, a decimal field
                                                     // keeps its description and gets the averaging
                                                     // window appended.
-                                                    frame.Add(new Field<decimal>((f as Field<decimal>).Value, $"{f.Description} (average last hour)", f.Unit, storageNumber: f.Storage, function: (int)f.Function));
+                                                    frame.Add(new Field<decimal>((f as Field<decimal>).Value, $"{f.Description} (average last hour)", f.Unit, storage: f.Storage, function: (int)f.Function));
                                                 } else { goto default; }
                                                 break;
                                             case 2:
                                                 // Storage 2 holds the 24-hour average.
                                                 if (f is Field<short> && frame.Device == 43) {
-                                                    frame.Add(new Field<decimal>((f as Field<short>).Value, "VOC concentration (average last 24 hours)", "ppb", storageNumber: f.Storage, function: (int)f.Function));
+                                                    frame.Add(new Field<decimal>((f as Field<short>).Value, "VOC concentration (average last 24 hours)", "ppb", storage: f.Storage, function: (int)f.Function));
                                                 } else if (f is Field<short> && frame.Device == 42) {
-                                                    frame.Add(new Field<decimal>((f as Field<short>).Value, "CO2 concentration (average last 24 hours)", "ppm", storageNumber: f.Storage, function: (int)f.Function));
+                                                    frame.Add(new Field<decimal>((f as Field<short>).Value, "CO2 concentration (average last 24 hours)", "ppm", storage: f.Storage, function: (int)f.Function));
                                                 } else if (f is Field<decimal>) {
-                                                    frame.Add(new Field<decimal>((f as Field<decimal>).Value, f.Description + " (average last 24 hours)", f.Unit, storageNumber: f.Storage, function: (int)f.Function));
+                                                    frame.Add(new Field<decimal>((f as Field<decimal>).Value, f.Description + " (average last 24 hours)", f.Unit, storage: f.Storage, function: (int)f.Function));
                                                 } else { goto default; }
                                                 break;
                                             case 3:
                                                 if (f is Field<short> && frame.Device == 42) {
                                                     // The calibration value exists only for device 42.
                                                     // On 43, this storage falls through unchanged.
-                                                    frame.Add(new Field<decimal>((f as Field<short>).Value, "CO2 calibration value", "ppm", storageNumber: f.Storage, function: (int)f.Function));
+                                                    frame.Add(new Field<decimal>((f as Field<short>).Value, "CO2 calibration value", "ppm", storage: f.Storage, function: (int)f.Function));
                                                 } else { goto default; }
                                                 break;
                                             default: frame.Add(f); break;
@@ -76,7 +76,7 @@ namespace BasicAnalytics.ManufacturerHandlers
                                     break;
                                 case 1:
                                     if (f.Storage == 0 && f is Field<short> && frame.Device == 42) {
-                                        frame.Add(new Field<short>((f as Field<short>).Value, "Time till next CO2 calibration", "minutes", storageNumber: f.Storage, function: (int)f.Function));
+                                        frame.Add(new Field<short>((f as Field<short>).Value, "Time till next CO2 calibration", "minutes", storage: f.Storage, function: (int)f.Function));
                                     } else { goto default; }
                                     break;
                                 default: frame.Add(f); break;
@@ -91,12 +91,12 @@ namespace BasicAnalytics.ManufacturerHandlers
                                         switch (f.Storage) {
                                             case 1:
                                                 if(f is Field<decimal>) {
-                                                    frame.Add(new Field<decimal>((f as Field<decimal>).Value, $"{f.Description} (average last hour)", f.Unit, storageNumber: f.Storage, function: (int)f.Function));
+                                                    frame.Add(new Field<decimal>((f as Field<decimal>).Value, $"{f.Description} (average last hour)", f.Unit, storage: f.Storage, function: (int)f.Function));
                                                 } else { goto default; }
                                                 break;
                                             case 2:
                                                 if (f is Field<decimal>) {
-                                                    frame.Add(new Field<decimal>((f as Field<decimal>).Value, f.Description + " (average last 24 hours)", f.Unit, storageNumber: f.Storage, function: (int)f.Function));
+                                                    frame.Add(new Field<decimal>((f as Field<decimal>).Value, f.Description + " (average last 24 hours)", f.Unit, storage: f.Storage, function: (int)f.Function));
                                                 } else { goto default; }
                                                 break;
                                             default: frame.Add(f); break;

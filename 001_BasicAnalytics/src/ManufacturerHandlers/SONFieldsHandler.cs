@@ -75,8 +75,8 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "AD ref1 error",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Internal,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.HardwareOrSofwareError,
                         Severity = DLErrorFlagSeverity.Warning,
                         TimeStamp = timestamp
                     }
@@ -88,8 +88,8 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "AD ref2 error",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Internal,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.HardwareOrSofwareError,
                         Severity = DLErrorFlagSeverity.Warning,
                         TimeStamp = timestamp
                     }
@@ -101,8 +101,8 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "AD Pt sensor 1",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Internal,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.HardwareOrSofwareError,
                         Severity = DLErrorFlagSeverity.Warning,
                         TimeStamp = timestamp
                     }
@@ -114,8 +114,8 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "AD Pt sensor 2",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Internal,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.HardwareOrSofwareError,
                         Severity = DLErrorFlagSeverity.Warning,
                         TimeStamp = timestamp
                     }
@@ -128,8 +128,8 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "Temperature 1 below min",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Functional,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.SensorOutOfRange,
                         Severity = DLErrorFlagSeverity.Warning,
                         TimeStamp = timestamp
                     }
@@ -141,8 +141,8 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "Temperature 1 above max",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Functional,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.SensorOutOfRange,
                         Severity = DLErrorFlagSeverity.Warning,
                         TimeStamp = timestamp
                     }
@@ -154,8 +154,8 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "Temperature 2 below min",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Functional,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.SensorOutOfRange,
                         Severity = DLErrorFlagSeverity.Warning,
                         TimeStamp = timestamp
                     }
@@ -167,8 +167,8 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "Temperature 2 above max",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Functional,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.SensorOutOfRange,
                         Severity = DLErrorFlagSeverity.Warning,
                         TimeStamp = timestamp
                     }
@@ -182,8 +182,8 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "Sum of all temperatures and AD errors",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Functional,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.SensorOutOfRange,
                         Severity = DLErrorFlagSeverity.Warning,
                         TimeStamp = timestamp
                     }
@@ -196,8 +196,8 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "Flow in saturation",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Measurment,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.Overflow,
                         Severity = DLErrorFlagSeverity.Error,
                         TimeStamp = timestamp
                     }
@@ -210,8 +210,8 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "Case is open",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Tampering,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.Tamper,
                         Severity = DLErrorFlagSeverity.Warning,
                         TimeStamp = timestamp
                     }
@@ -223,8 +223,8 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "Main power cut",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Power,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.PowerLow,
                         Severity = DLErrorFlagSeverity.Warning,
                         TimeStamp = timestamp
                     }
@@ -237,8 +237,8 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "Module 1 error",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Internal,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.HardwareOrSofwareError,
                         Severity = DLErrorFlagSeverity.Warning,
                         TimeStamp = timestamp
                     }
@@ -250,8 +250,8 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "Module 2 error",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Internal,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.HardwareOrSofwareError,
                         Severity = DLErrorFlagSeverity.Warning,
                         TimeStamp = timestamp
                     }
@@ -264,8 +264,8 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "Radio error",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Internal,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.HardwareOrSofwareError,
                         Severity = DLErrorFlagSeverity.Warning,
                         TimeStamp = timestamp
                     }
@@ -279,9 +279,9 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "Unknown C field",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Internal,
-                        Severity = DLErrorFlagSeverity.Critical,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.HardwareOrSofwareError,
+                        Severity = DLErrorFlagSeverity.Alarm,
                         TimeStamp = timestamp
                     }
                 );
@@ -292,9 +292,9 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "Unknown CI field",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Internal,
-                        Severity = DLErrorFlagSeverity.Critical,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.HardwareOrSofwareError,
+                        Severity = DLErrorFlagSeverity.Alarm,
                         TimeStamp = timestamp
                     }
                 );
@@ -305,9 +305,9 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "Unknown record",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Internal,
-                        Severity = DLErrorFlagSeverity.Critical,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.HardwareOrSofwareError,
+                        Severity = DLErrorFlagSeverity.Alarm,
                         TimeStamp = timestamp
                     }
                 );
@@ -318,9 +318,9 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "Access right violation",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Internal,
-                        Severity = DLErrorFlagSeverity.Critical,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.HardwareOrSofwareError,
+                        Severity = DLErrorFlagSeverity.Alarm,
                         TimeStamp = timestamp
                     }
                 );
@@ -331,9 +331,9 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "Bad record size",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Internal,
-                        Severity = DLErrorFlagSeverity.Critical,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.HardwareOrSofwareError,
+                        Severity = DLErrorFlagSeverity.Alarm,
                         TimeStamp = timestamp
                     }
                 );
@@ -344,9 +344,9 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "Bad record value",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Internal,
-                        Severity = DLErrorFlagSeverity.Critical,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.HardwareOrSofwareError,
+                        Severity = DLErrorFlagSeverity.Alarm,
                         TimeStamp = timestamp
                     }
                 );
@@ -357,9 +357,9 @@ namespace BasicAnalytics.ManufacturerHandlers
                     new DLErrorFlag()
                     {
                         Message = "Incorrect password",
-                        Source = DLErrorSource.Application,
-                        Category = DLErrorFlagCategory.Internal,
-                        Severity = DLErrorFlagSeverity.Critical,
+                        Source = DLErrorSource.ManufacturerSpecific,
+                        Category = DLErrorFlagCategory.HardwareOrSofwareError,
+                        Severity = DLErrorFlagSeverity.Alarm,
                         TimeStamp = timestamp
                     }
                 );
