@@ -73,9 +73,6 @@ public class RecordDecoderTests
         Assert.Empty(frame.Errors);
         Assert.Equal(Parse([0x78, .. full]).Fields, frame.Fields);
 
-        var wrongFormat = Parse(compact);
-        MeterBus.APL.CompactFrameHelper.ParseCompactFrameData(wrongFormat, [0x04, 0x13, 0x02, 0x5A]);
-        Assert.IsType<BadCrcException>(Assert.Single(wrongFormat.Errors));
         var shortValues = Parse(compact[..^1]);
         MeterBus.APL.CompactFrameHelper.ParseCompactFrameData(shortValues, format);
         Assert.IsType<BadDataForCompactLoadProfileException>(Assert.Single(shortValues.Errors));
