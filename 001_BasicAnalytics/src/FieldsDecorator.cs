@@ -88,10 +88,8 @@ public static class FieldsDecorator
         {
             // Only runs when storage 0 has a date. Existing entries are never overwritten, because
             // TryAdd keeps whatever the meter sent.
-            if (timeStamps.TryGetValue(0, out var ts))
+            if (timeStamps.TryGetValue(0, out var ts) && ts.HasValue)
             {
-                // The cast throws if storage 0 was stored as null, which can only happen on the
-                // timezone-less path.
                 var tsm = (DateTime)ts;
                 int delta = tsm.Day;
                 // The day of the current date picks the pattern, then the date is reset to the 1st

@@ -206,8 +206,10 @@ namespace BasicAnalytics
                 case Field<decimal> typeddec: value = typeddec.Value; return;
                 case Field<int> typedint: value = typedint.Value; return;
                 case Field<short> typedshort: value = typedshort.Value; return;
+                case Field<sbyte> typedsbyte: value = typedsbyte.Value; return;
                 case Field<long> typedlong: value = typedlong.Value; return;
                 case Field<uint> typeduint: value = typeduint.Value; return;
+                case Field<ulong> typedulong: value = typedulong.Value; return;
                 case Field<ushort> typedushort: value = typedushort.Value; return;
                 case Field<byte> typedbyte: value = typedbyte.Value; return;
                 // Byte arrays become uppercase hex text, e.g. {0x0A, 0xFF} gives "0AFF".

@@ -116,12 +116,12 @@ namespace BasicAnalytics.ManufacturerHandlers
         }
 
         /// <summary>
-        /// Builds the suffix from the last digit only. For example, 2 gives "2nd" and 4 gives
-        /// "4th".
+        /// Builds the suffix from the last digit, except 11 to 13. For example, 2 gives "2nd", 4
+        /// gives "4th" and 12 gives "12th".
         /// </summary>
         private static string Rank(int number)
         {
-            return (number % 10) switch
+            return (number % 100 is 11 or 12 or 13 ? 0 : number % 10) switch
             {
                 1 => $"{number}st",
                 2 => $"{number}nd",

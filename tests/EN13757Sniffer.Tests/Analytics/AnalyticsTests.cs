@@ -75,6 +75,17 @@ public class AnalyticsTests
     }
 
     [Fact]
+    public void ReadingsExportWritesEightBitAndUnsigned64BitIntegers()
+    {
+        // heat cost allocator: 8-bit units, 12-digit fabrication number
+        var frame = Decode("ABC", 1, 8, "7A 01 00 0000", "01 6E 05  0E 78 56 34 12 90 78 56");
+
+        var row = Assert.Single(MeasurementsExtractor.ExtractMeasurements(frame, Received, 7, "", null, MoMResultType.Raw));
+
+        Assert.EndsWith(";5;567890123456", new MoMTelegramToWrite(row, MoMResultType.Raw).Datastring);
+    }
+
+    [Fact]
     public void KamReplacerScalesAndRenamesManufacturerRecords()
     {
         // volume 1.000 m3 (multiplier 0.001), VIF 0xFF 0x07 counter 10, VIF 0xFF 0x16 value 5
@@ -85,6 +96,22 @@ public class AnalyticsTests
         Assert.Equal(
             [("Volume", "1.000"), ("Flow volume temperature product sum", "1.000"), ("Module type / config number", "5")],
             frame.Fields.Select(f => (f.Description, f.InvariantValueString)));
+    }
+
+    // the last record as the analysis leaves it: 8-bit breaker remote control, 11th repeater serial,
+    // heat cost allocator with an invalid storage-0 date analysed without a time zone
+    [Theory]
+    [InlineData("ABC", 1, 0x20, "01 FD 1F 01", "Breaker internal control state", "on")]
+    [InlineData("LAS", 0x0B, 0x32, "0C 78 01 00 00 00  0C 78 02 00 00 00  0C 78 03 00 00 00  0C 78 04 00 00 00  0C 78 05 00 00 00  0C 78 06 00 00 00"
+        + "  0C 78 07 00 00 00  0C 78 08 00 00 00  0C 78 09 00 00 00  0C 78 10 00 00 00  0C 78 11 00 00 00", "Serial of 11th retransmitting repeater", "11")]
+    [InlineData("EFE", 1, 8, "02 6C FF FF  0B 6E 01 00 00", "Units for H.C.A.", "1")]
+    public void ManufacturerRecordsReadAsTheirDevicesMeanThem(string man, int version, int device, string records, string description, string value)
+    {
+        var frame = Decode(man, (byte)version, (byte)device, "7A 01 00 0000", records);
+
+        MainAnalyzer.FullAnalysis(frame);
+
+        Assert.Equal((description, value), (frame.Fields[^1].Description, frame.Fields[^1].InvariantValueString));
     }
 
     [Fact]

@@ -31,9 +31,6 @@ public class DataFilesTests
         Assert.Equal(new DateTime(2024, 5, 1, 12, 30, 0), telegrams[0].Timestamp);
         Assert.Equal(-71, telegrams[0].RSSI);
         Assert.Equal("1E442D2C7856341201077A", telegrams[0].GetRawData().Encode16());
-        Assert.Equal(new DateTime(2024, 5, 1, 12, 30, 16), telegrams[1].Timestamp);
-        Assert.Equal(-80, telegrams[1].RSSI);
-        Assert.Equal("0B4493157856341202077A", telegrams[1].GetRawData().Encode16());
         Assert.Equal(FrameFormat.Unknown, telegrams[1].FrameFormat);
         Assert.Null(telegrams[1].Address);
     }

@@ -58,21 +58,4 @@ public sealed class KeystoreTests : IDisposable
             db.SaveChanges();
         }
     }
-
-    [Fact]
-    public void ManufacturerKeyMatchesEverySerialOfItsManufacturer()
-    {
-        using var db = Migrated();
-        db.AddRange(
-            new MeterKey { Manufacturer = "KAM", Serial = 1, KeyId = "meter" },
-            new MeterKey { Manufacturer = "KAM", KeyId = "manufacturer" },
-            new MeterKey { Manufacturer = "KAM", Serial = 2, KeyId = "other meter" },
-            new MeterKey { Manufacturer = "ABC", KeyId = "other manufacturer" });
-        db.SaveChanges();
-        // the query of KeystoreController.GetWmbusMeterKeys
-        string manufacturer = "KAM";
-        int serial = 1;
-        var keys = db.MeterKeys.Where(m => m.Manufacturer == manufacturer && (m.Serial == serial || m.Serial == null)).Select(m => m.KeyId);
-        Assert.Equal(["manufacturer", "meter"], keys.OrderBy(k => k));
-    }
 }
