@@ -133,6 +133,9 @@ public class Frame : IFrame, IEnumerable<IField>
         ZRIBug = false;
         // While encrypted only the plain part can be read, and the frame is not decoded.
         byte[] payload = IsDecryptable ? unEncryptedPayload : [.. decryptedPayload, .. unEncryptedPayload];
+        // The header of a compact or format frame is encrypted too.
+        if (IsDecryptable && FrameContent != ContentType.FullFrame)
+            return;
         bool zriBug;
         switch (FrameContent)
         {

@@ -127,6 +127,9 @@ namespace MeterBus.Encryption
         private static bool DecryptMode9(Frame frame, ReadOnlySpan<byte> aesKey)
         {
             var mode9Data = frame.TransportData as Mode9Data;
+            // AesGcm takes no tag size 0: without a tag the frame cannot be verified
+            if (mode9Data?.AuthenticationTagSize == 0)
+                return false;
             if (mode9Data is not null)
             {
                 // Mode 9 uses AES-128-GCM

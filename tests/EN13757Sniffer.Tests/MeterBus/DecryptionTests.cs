@@ -86,11 +86,27 @@ public class DecryptionTests
         using (var gcm = new AesGcm(Key, 12))
             gcm.Encrypt((byte[])[.. Address, 0, 0, 0, 9], plain, cipher, tag, (byte[])[0x7A, 0x2A, 0x00, 0x00, 0x29, 12, 0]);
         AssertDecrypts(Telegram([0x7A, 0x2A, 0x00, 0x00, 0x29, 12, 0, 9, 0, 0, 0, .. cipher, .. tag]), EncryptionMode.Mode9);
+        // Without the tag bit there is no tag to verify.
+        Assert.False(Decryptor.Decrypt(WirelessParser.ParseNoCRC(Telegram([0x7A, 0x2A, 0x00, 0x00, 0x09, 12, 0, 9, 0, 0, 0, .. cipher]), Now), Key));
 
         tag = new byte[8];
         using (var ccm = new AesCcm(Key))
             ccm.Encrypt((byte[])[.. Address, 0, 0, 0, 0, 0], plain, cipher, tag, (byte[])[0x7A, 0x2A, 0x00, 12, 0x0A, 0x00, 0x01]);
         AssertDecrypts(Telegram([0x7A, 0x2A, 0x00, 12, 0x0A, 0x00, 0x01, .. cipher, .. tag]), EncryptionMode.Mode10);
+    }
+
+    [Fact]
+    public void EncryptedCompactFrame()
+    {
+        byte[] format = [0x04, 0x13, 0x04, 0x13];
+        int signature = CRC13757.Calculate(format), crc = CRC13757.Calculate(Volumes(2));
+        byte[] plain = [0x2F, 0x2F, (byte)signature, (byte)(signature >> 8), (byte)crc, (byte)(crc >> 8), 1, 0, 0, 0, 2, 0, 0, 0, 0x2F, 0x2F];
+        var frame = WirelessParser.ParseNoCRC(Telegram([0x7B, 0x2A, 0x00, 0x10, 0x05, .. Cbc(Key, [.. Address, .. Enumerable.Repeat((byte)0x2A, 8)], plain)]), Now);
+        Assert.Empty(frame.Errors);
+        Assert.True(Decryptor.Decrypt(frame, Key));
+        Assert.Equal(signature, frame.FormatSignature);
+        Assert.True(MeterBus.APL.CompactFrameHelper.ParseCompactFrameData(frame, format));
+        Assert.True(frame.Decoded);
     }
 
     [Fact]

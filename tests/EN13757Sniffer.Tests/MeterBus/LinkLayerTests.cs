@@ -96,6 +96,9 @@ public class LinkLayerTests
         Assert.True(CompactFrameHelper.ParseCompactFrameData(frame, formatFrame.GetFormatFrame().Span));
         Assert.True(frame.Decoded);
         Assert.Equal(0.002m, Assert.IsType<Field<decimal>>(frame.Fields[1]).Value);
+        var shortValues = MeterBus.Wireless.Parser.ParseNoCRC(Telegram(compact[..^1]), Now);
+        CompactFrameHelper.ParseCompactFrameData(shortValues, format);
+        Assert.IsType<BadDataForCompactLoadProfileException>(Assert.Single(shortValues.Errors));
         Assert.Contains("CompactFrameHelper.ParseCompactFrameData(parsed, Base.Decode16(\"04130413\"))", TestBuilder.BuildValidationTest(frame, FrameFormat.NoCRC, Telegram(compact), Now));
     }
 }

@@ -59,26 +59,6 @@ public class RecordDecoderTests
     }
 
     [Fact]
-    public void CompactFrame()
-    {
-        byte[] format = [0x04, 0x13, 0x02, 0x59];
-        byte[] values = [0x39, 0x30, 0x00, 0x00, 0x10, 0x27];
-        byte[] full = [0x04, 0x13, .. values[..4], 0x02, 0x59, .. values[4..]];
-        int signature = CRC13757.Calculate(format), crc = CRC13757.Calculate(full);
-        byte[] compact = [0x79, (byte)signature, (byte)(signature >> 8), (byte)crc, (byte)(crc >> 8), .. values];
-
-        var frame = Parse(compact);
-        Assert.Empty(frame.Fields);
-        Assert.True(MeterBus.APL.CompactFrameHelper.ParseCompactFrameData(frame, format));
-        Assert.Empty(frame.Errors);
-        Assert.Equal(Parse([0x78, .. full]).Fields, frame.Fields);
-
-        var shortValues = Parse(compact[..^1]);
-        MeterBus.APL.CompactFrameHelper.ParseCompactFrameData(shortValues, format);
-        Assert.IsType<BadDataForCompactLoadProfileException>(Assert.Single(shortValues.Errors));
-    }
-
-    [Fact]
     public void RecordErrors()
     {
         // Reserved VIF and a date of the wrong length are skipped; eleven DIFEs end the decoding.
