@@ -178,7 +178,7 @@ internal partial class MainWindow
                     if (!d.ApplicationKey.IsEmpty)
                         PLMLIHandling.DecryptApplicationLayer(mf, d.ApplicationKey.Span);
                     // The store returns new objects; the list shows its own.
-                    if (_viewModel.MiotyDevices.FirstOrDefault(m => m?.Id == d.Id) is { } shown)
+                    if (_viewModel.MiotyDevices.FirstOrDefault(m => m.Id == d.Id) is { } shown)
                         shown.Decoded = true;
                     break;
                 }

@@ -5,16 +5,10 @@ namespace RestoreWindowPlace
 {
     public class WindowPlace
     {
-        private readonly string _configFilePath;
-
         public WindowPlace(string configFilePath)
         {
-            _configFilePath = configFilePath;
         }
 
-        /// <summary>
-        /// Writes the placement of the registered windows to the config file; none are registered.
-        /// </summary>
         public void Save()
         {
         }
