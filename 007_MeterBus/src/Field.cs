@@ -90,7 +90,7 @@ public class Field<TValue> : IField, IEquatable<Field<TValue>>
 	/// are left out of equality. Extensions compare as sets, so order is ignored. Offsets that are
 	/// not EN13757TimeSpan both compare as null.
 	/// </summary>
-	public bool Equals(Field<TValue> other) => other is not null && EqualityComparer<TValue>.Default.Equals(Value, other.Value) && Description == other.Description && Unit == other.Unit && SubUnit == other.SubUnit && Storage == other.Storage && Index == other.Index && Tariff == other.Tariff && Offset as EN13757TimeSpan == other.Offset as EN13757TimeSpan && Function == other.Function && _extensions?.SetEquals(other.ValueExtensions) == true;
+	public bool Equals(Field<TValue> other) => other is not null && System.Collections.StructuralComparisons.StructuralEqualityComparer.Equals(Value, other.Value) && Description == other.Description && Unit == other.Unit && SubUnit == other.SubUnit && Storage == other.Storage && Index == other.Index && Tariff == other.Tariff && Offset as EN13757TimeSpan == other.Offset as EN13757TimeSpan && Function == other.Function && _extensions?.SetEquals(other.ValueExtensions) == true;
 
 	public override int GetHashCode()
 	{

@@ -38,12 +38,10 @@ public class RecordDecoderTests
             new Field<ushort>(0x81, "Error flags"),
             new Field<uint>(1, "Manufacturer specific VIF: 0x07"),
             new Field<string>("00 01234", "Volume", "m3", 0, 8),
+            new Field<byte[]>([1, 2, 3], "Manufacturer specific data"),
         ];
-        Assert.Equal(expected, frame.Fields.Take(7));
+        Assert.Equal(expected, frame.Fields);
         Assert.True(((Field<ushort>)frame.Fields[4]).IsBitfield);
-        var data = Assert.IsType<Field<byte[]>>(frame.Fields[7]);
-        Assert.Equal("Manufacturer specific data", data.Description);
-        Assert.Equal([1, 2, 3], data.Value);
     }
 
     [Fact]
