@@ -25,7 +25,13 @@ namespace FrameReceivers
 		{
 			var startIndex = buffer.IndexOf(0x44);
 			
-			// A marker at index 0 has no length byte before it, so the frame waits for more data.
+			// A marker at index 0 has no length byte before it (the port opened mid-frame), so it
+			// is dropped.
+			if (startIndex == 0)
+			{
+				buffer.RemoveAt(0);
+				return GetNextFrame();
+			}
 			if (startIndex > 0)
 			{
 				var length = buffer[startIndex - 1];

@@ -27,6 +27,12 @@ namespace FrameReceivers
 		{
 			var startIndex = buffer.IndexOf(0x44);
 			
+			// A 0x44 without a length byte before it (the port opened mid-frame) starts no frame
+			if (startIndex == 0)
+			{
+				buffer.RemoveAt(0);
+				return GetNextFrame();
+			}
 			if (startIndex > 0)
 			{
 				var packetLength = buffer[startIndex - 1];
@@ -40,6 +46,12 @@ namespace FrameReceivers
 					// bytes.
 					buffer.RemoveRange(0, packetLength + startIndex + 3);
 					return frame;
+				}
+				else if (buffer.Count >= packetLength + startIndex + 3)
+				{
+					// No end byte where the length puts it, so this 0x44 starts no frame either
+					buffer.RemoveRange(0, startIndex + 1);
+					return GetNextFrame();
 				}
 			}
 

@@ -31,13 +31,14 @@ public class FrameReceiversTests
 
     /// <summary>
     /// Starts the sniffer on the dongle, which sends Frame1 (RSSI -60, mode T) and Frame2 (-75, C).
+    /// The lead bytes before Frame1 are the tail of a frame sent before the port opened.
     /// </summary>
-    private static async Task<DataFrameEventArgs[]> ReceiveTwoFrames(Dongle dongle, ISnifferDevice sniffer)
+    private static async Task<DataFrameEventArgs[]> ReceiveTwoFrames(Dongle dongle, ISnifferDevice sniffer, byte[]? lead = null)
     {
         var frames = new BlockingCollection<DataFrameEventArgs>();
         sniffer.NewFrame += (_, e) => frames.Add(e);
         var run = sniffer.Run();
-        dongle.SendFrame(Frame1, -60, 'T');
+        dongle.SendFrame([.. lead ?? [], .. Frame1], -60, 'T');
         dongle.SendFrame(Frame2, -75, 'C');
         var received = new[] { Next(frames, run), Next(frames, run) };
         await sniffer.StopDevice();
@@ -50,7 +51,7 @@ public class FrameReceiversTests
         using var dongle = new Dongle(DongleKind.Raw);
         using var sniffer = new RawSniffer(dongle.PortName, 115200);
 
-        var f = await ReceiveTwoFrames(dongle, sniffer);
+        var f = await ReceiveTwoFrames(dongle, sniffer, [0x44]);
 
         Assert.Equal(Frame1, f[0].FrameBytes.ToArray());
         Assert.Equal(Frame2, f[1].FrameBytes.ToArray());
@@ -100,7 +101,7 @@ public class FrameReceiversTests
         using var dongle = new Dongle(DongleKind.Vireo);
         using var sniffer = new WeptechVireo(dongle.PortName);
 
-        var f = await ReceiveTwoFrames(dongle, sniffer);
+        var f = await ReceiveTwoFrames(dongle, sniffer, [0x44, 0x01, 0x44]);
 
         Assert.Equal([.. Frame1, 0xC4, (byte)'T', (byte)'O'], f[0].FrameBytes.ToArray());
         Assert.Equal(-60, f[0].Rssi);
