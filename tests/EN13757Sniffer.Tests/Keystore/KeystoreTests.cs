@@ -29,12 +29,15 @@ public sealed class KeystoreTests : IDisposable
         using (var db = Migrated())
         {
             db.Add(new MeterKey { Manufacturer = "KAM", Serial = 12345678, Cipher = "c", IV = "i" });
+            // A manufacturer-wide key has no serial; the key store's query matches it to every meter.
+            db.Add(new MeterKey { Manufacturer = "KAM", KeyId = "manufacturer" });
             db.Add(new MiotyDevice { ShortAddress = "1234", EUI = "0102030405060708", CipherNetwork = "n", IVNetwork = "v" });
             db.SaveChanges();
         }
         using (var db = Migrated())
         {
-            var k = Assert.Single(db.MeterKeys);
+            Assert.Equal("manufacturer", Assert.Single(db.MeterKeys.Where(m => m.Serial == null)).KeyId);
+            var k = Assert.Single(db.MeterKeys.Where(m => m.Serial != null));
             Assert.Equal(("KAM", 12345678, "c", "i"), (k.Manufacturer, k.Serial, k.Cipher, k.IV));
             var d = Assert.Single(db.MiotyDevices.Where(m => m.ShortAddress == "1234"));
             Assert.Equal(("0102030405060708", "n", "v", null), (d.EUI, d.CipherNetwork, d.IVNetwork, d.CipherApp));
