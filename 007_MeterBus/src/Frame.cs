@@ -214,11 +214,11 @@ public class Frame : IFrame, IEnumerable<IField>
 
     /// <summary>
     /// The telegram without CRCs (ParseNoCRC layout) with the headers as received and the
-    /// plaintext encrypted again with the given key (modes 5 and 7).
+    /// plaintext encrypted again with the given key (modes 5 and 7); an AFL MAC is computed again.
     /// </summary>
     public byte[] BuildEncryptedFrame(byte[] aes_key)
     {
-        var (header, _) = SplitTelegram();
+        var (header, tplStart) = SplitTelegram();
         byte[] key = aes_key;
         byte[] iv;
         switch (TransportData)
@@ -241,6 +241,12 @@ public class Frame : IFrame, IEnumerable<IField>
         using var aes = Aes.Create();
         aes.Key = key;
         byte[] cipher = aes.EncryptCbc((byte[])[0x2F, 0x2F, .. decryptedPayload], iv, PaddingMode.None);
+        if (TransportData is Mode7Data m7 && AFL is { } afl && !afl.CMAC.IsEmpty)
+        {
+            // The AFL ends before the CI (and the 8 address bytes of a long header); MCR follows the MAC.
+            int macEnd = tplStart - (ControlInformation is 0x72 or 0x73 or 0x6B ? 9 : 1) - (afl.MessageLength is null ? 0 : 2);
+            Decryptor.ComputeCMAC(this, m7, aes_key, cipher).AsSpan(0, afl.CMAC.Length).CopyTo(header.AsSpan(macEnd - afl.CMAC.Length));
+        }
         return Telegram(header, [.. cipher, .. unEncryptedPayload]);
     }
 

@@ -370,94 +370,7 @@ namespace MeterBus.Encryption
             var mode7Data = frame.TransportData as Mode7Data;
             if (mode7Data is not null)
             {
-                var derived = aeskey;
-
-                var kdf = mode7Data.Config & 0x300000;
-                switch (kdf)
-                {
-                    case 0x000000:
-                        //nothing - keep aeskey
-                        break;
-                    case 0x100000:
-                        // constant value construct
-                        // EN 13757-7:2018, Table 51
-                        if (!frame.AFL!.MessageCounter.HasValue)
-                            throw new DecryptionFailureException("Missing message counter in AFL for Key derivation");
-
-                        uint mc = frame.AFL.MessageCounter.Value;
-                        // CBC-MAC computation - IVs MUST be handled as BigEndian (i.e. least significant byte first)
-                        var mac_payload = new byte[] {
-                             1,
-                             (byte)(mc & 0xFF),
-                             (byte)((mc >> 8) & 0xFF),
-                             (byte)((mc >> 16) & 0xFF),
-                             (byte)((mc >>  24) & 0xFF),
-                             frame.CodedSerial[0], frame.CodedSerial[1], frame.CodedSerial[2], frame.CodedSerial[3],
-                             0x07, 0x07, 0x07, 0x07,
-                             0x07, 0x07, 0x07 };
-
-                        // Generate key
-                        derived = AesCmac.CMAC128NoPadding(aeskey, mac_payload);
-
-                        break;
-                    default:
-                        // other kdf types are reserved
-                        throw new DecryptionFailureException("Unsupported KDF or Key-ID for Profile B encrypted frame");
-                }
-
-                // rebuild message
-                // header fields (at most 1 + 1 + 4 + 2 + 9 bytes) followed by the payloads
-                var message = new byte[17 + mode7Data.HeaderBytes.Length
-                    + frame.GetEncryptedPayload().Length
-                    + frame.GetUnEncryptedPayload().Length];
-                // Index 0 holds the message control; the optional fields follow only when present,
-                // so their offsets shift.
-                int ix = 1;     // we will add the length at the end
-                message[0] = (byte)frame.AFL.MessageControl;
-                if (frame.AFL.KeyInformation != null)
-                    message[ix++] = (byte)frame.AFL.KeyInformation;
-                if (frame.AFL.MessageCounter != null)
-                {
-                    BinaryPrimitives.WriteUInt32LittleEndian(message.AsSpan(ix), frame.AFL.MessageCounter.Value);
-                    ix += 4;
-                }
-
-                if (frame.AFL.MessageLength != null)
-                {
-                    BinaryPrimitives.WriteUInt16LittleEndian(message.AsSpan(ix), (ushort)frame.AFL.MessageLength);
-                    ix += 2;
-                }
-
-                if (frame.Radio is not null)
-                {
-                    // 114 (0x72) marks a long header with the address written out; 122 (0x7A)
-                    // marks a short header carrying none.
-                    message[ix++] = 114;
-                    message[ix++] = frame.CodedSerial[0];
-                    message[ix++] = frame.CodedSerial[1];
-                    message[ix++] = frame.CodedSerial[2];
-                    message[ix++] = frame.CodedSerial[3];
-                    BinaryPrimitives.WriteUInt16LittleEndian(
-                        message.AsSpan(ix),
-                        (ushort)frame.ManufacturerCode);
-                    ix += 2;
-                    message[ix++] = (byte)frame.Version;
-                    message[ix++] = (byte)frame.Device;
-                }
-                else
-                {
-                    message[ix++] = 122;
-                }
-
-                mode7Data.HeaderBytes.Span.CopyTo(message.AsSpan(ix));
-                ix += mode7Data.HeaderBytes.Length;
-
-                frame.GetEncryptedPayload().CopyTo(message.AsSpan(ix));
-                ix += frame.GetEncryptedPayload().Length;
-
-                frame.GetUnEncryptedPayload().CopyTo(message.AsMemory(ix));
-                ix += frame.GetUnEncryptedPayload().Length;
-                var calc = AesCmac.CMAC128(derived, message.AsSpan(0, ix), 16);
+                var calc = ComputeCMAC(frame, mode7Data, aeskey, frame.GetEncryptedPayload());
 
                 // The received CMAC may be truncated, so only that many leading bytes of the
                 // 16-byte result are compared.
@@ -472,6 +385,102 @@ namespace MeterBus.Encryption
                 return false;
             }
             return null;
+        }
+
+        /// <summary>
+        /// The 16-byte AFL MAC under the (derived) key over MCL, the optional KI, MC and ML, the
+        /// TPL header, the given encrypted payload and the plain payload.
+        /// </summary>
+        internal static byte[] ComputeCMAC(Frame frame, Mode7Data mode7Data, byte[] aeskey, byte[] encryptedPayload)
+        {
+            var derived = aeskey;
+
+            var kdf = mode7Data.Config & 0x300000;
+            switch (kdf)
+            {
+                case 0x000000:
+                    //nothing - keep aeskey
+                    break;
+                case 0x100000:
+                    // constant value construct
+                    // EN 13757-7:2018, Table 51
+                    if (!frame.AFL!.MessageCounter.HasValue)
+                        throw new DecryptionFailureException("Missing message counter in AFL for Key derivation");
+
+                    uint mc = frame.AFL.MessageCounter.Value;
+                    // CBC-MAC computation - IVs MUST be handled as BigEndian (i.e. least significant byte first)
+                    var mac_payload = new byte[] {
+                         1,
+                         (byte)(mc & 0xFF),
+                         (byte)((mc >> 8) & 0xFF),
+                         (byte)((mc >> 16) & 0xFF),
+                         (byte)((mc >>  24) & 0xFF),
+                         frame.CodedSerial[0], frame.CodedSerial[1], frame.CodedSerial[2], frame.CodedSerial[3],
+                         0x07, 0x07, 0x07, 0x07,
+                         0x07, 0x07, 0x07 };
+
+                    // Generate key
+                    derived = AesCmac.CMAC128NoPadding(aeskey, mac_payload);
+
+                    break;
+                default:
+                    // other kdf types are reserved
+                    throw new DecryptionFailureException("Unsupported KDF or Key-ID for Profile B encrypted frame");
+            }
+
+            // rebuild message
+            // header fields (at most 1 + 1 + 4 + 2 + 9 bytes) followed by the payloads
+            var message = new byte[17 + mode7Data.HeaderBytes.Length
+                + encryptedPayload.Length
+                + frame.GetUnEncryptedPayload().Length];
+            // Index 0 holds the message control; the optional fields follow only when present,
+            // so their offsets shift.
+            int ix = 1;     // we will add the length at the end
+            message[0] = (byte)frame.AFL.MessageControl;
+            if (frame.AFL.KeyInformation != null)
+                message[ix++] = (byte)frame.AFL.KeyInformation;
+            if (frame.AFL.MessageCounter != null)
+            {
+                BinaryPrimitives.WriteUInt32LittleEndian(message.AsSpan(ix), frame.AFL.MessageCounter.Value);
+                ix += 4;
+            }
+
+            if (frame.AFL.MessageLength != null)
+            {
+                BinaryPrimitives.WriteUInt16LittleEndian(message.AsSpan(ix), (ushort)frame.AFL.MessageLength);
+                ix += 2;
+            }
+
+            if (frame.Radio is not null)
+            {
+                // 114 (0x72) marks a long header with the address written out; 122 (0x7A)
+                // marks a short header carrying none.
+                message[ix++] = 114;
+                message[ix++] = frame.CodedSerial[0];
+                message[ix++] = frame.CodedSerial[1];
+                message[ix++] = frame.CodedSerial[2];
+                message[ix++] = frame.CodedSerial[3];
+                BinaryPrimitives.WriteUInt16LittleEndian(
+                    message.AsSpan(ix),
+                    (ushort)frame.ManufacturerCode);
+                ix += 2;
+                message[ix++] = (byte)frame.Version;
+                message[ix++] = (byte)frame.Device;
+            }
+            else
+            {
+                message[ix++] = 122;
+            }
+
+            mode7Data.HeaderBytes.Span.CopyTo(message.AsSpan(ix));
+            ix += mode7Data.HeaderBytes.Length;
+
+            encryptedPayload.CopyTo(message.AsSpan(ix));
+            ix += encryptedPayload.Length;
+
+            frame.GetUnEncryptedPayload().CopyTo(message.AsMemory(ix));
+            ix += frame.GetUnEncryptedPayload().Length;
+            return AesCmac.CMAC128(derived, message.AsSpan(0, ix), 16);
         }
 
         /// <summary>

@@ -122,6 +122,7 @@ public class DecryptionTests
             Assert.Equal(telegram.Length, encrypted.Length);
             var again = WirelessParser.ParseNoCRC(encrypted, Now);
             Assert.True(Decryptor.Decrypt(again, OtherKey));
+            Assert.Equal(frame.AFL is null ? null : true, Decryptor.VerifyCMAC(again, OtherKey));
             Assert.Equal(frame.Fields, again.Fields);
 
             var plain = WirelessParser.ParseNoCRC(frame.BuildUnencryptedFrame(), Now);

@@ -142,5 +142,10 @@ public class MiotyTests
         Assert.Equal("12345678", mf.Frame!.Address);
         Assert.Equal(12345.678m, Assert.Single(mf.Frame.Fields).ValueObject);
         Assert.Throws<ArgumentException>(() => PLMLIHandling.ParseFixedMiotyMAC(DateTime.UnixEpoch, frame.AsSpan(0, 9)));
+        // Security mode 0: the OMS layer is decoded with the network layer.
+        var plain = PLMLIHandling.ParseFixedMiotyMAC(DateTime.UnixEpoch, FixedMacFrame([0x83, .. OmsHeader.AsSpan(0, 11), 0, 0, 0x0C, 0x13, 0x78, 0x56, 0x34, 0x12]));
+        Assert.True(PLMLIHandling.DecryptFixedMiotyMac(plain, NetworkKey, Eui));
+        Assert.False(plain.IsDecryptable);
+        Assert.Equal(12345.678m, Assert.Single(plain.Frame!.Fields).ValueObject);
     }
 }

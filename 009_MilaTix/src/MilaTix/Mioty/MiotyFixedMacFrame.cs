@@ -62,7 +62,7 @@ namespace MilaTix.Mioty
     public string? ShortAddress => AddressLength == 2 ? Convert.ToHexString(FrameBytes.Span.Slice(1, 2)) : null;
 
     /// <summary>
-    /// The OMS frame that DecryptOMS decoded; null before.
+    /// The OMS frame that DecryptOMS decoded, or the plain one SetDecryptedPayload decoded; null before.
     /// </summary>
     public MeterBus.Frame? Frame { get; private set; }
 
@@ -84,7 +84,8 @@ namespace MilaTix.Mioty
 
     /// <summary>
     /// Stores the plaintext of the network layer. The frame stays decryptable when the application
-    /// layer after the MPF is encrypted as well, i.e. its TPL config word names a security mode.
+    /// layer after the MPF is encrypted as well, i.e. its TPL config word names a security mode;
+    /// a plain OMS application layer is decoded into Frame at once.
     /// </summary>
     public void SetDecryptedPayload(byte[] decrypted)
     {
@@ -99,6 +100,8 @@ namespace MilaTix.Mioty
         _ => -1
       };
       IsDecryptable = configHigh > 0 && apl.Length > configHigh && (apl[configHigh] & 0x1F) != 0;
+      if (configHigh > 0 && apl.Length > configHigh && !IsDecryptable && MPF is 0x83 or 0x80)
+        Frame = ParseApplicationLayer();
     }
 
     /// <summary>
@@ -108,14 +111,20 @@ namespace MilaTix.Mioty
     /// <returns>true when the application layer was decrypted and verified</returns>
     public bool DecryptOMS(ReadOnlySpan<byte> aesKey)
     {
-      var frame = new MeterBus.Frame { Timestamp = Timestamp };
-      new Parser(frame).Parse(GetApplicationLayer());
+      var frame = ParseApplicationLayer();
       // Decrypt also returns true for a frame with nothing to decrypt.
       if (!frame.IsDecryptable || !Decryptor.Decrypt(frame, aesKey.ToArray()))
         return false;
       Frame = frame;
       IsDecryptable = false;
       return true;
+    }
+
+    private MeterBus.Frame ParseApplicationLayer()
+    {
+      var frame = new MeterBus.Frame { Timestamp = Timestamp };
+      new Parser(frame).Parse(GetApplicationLayer());
+      return frame;
     }
 
     private ReadOnlySpan<byte> GetApplicationLayer()
