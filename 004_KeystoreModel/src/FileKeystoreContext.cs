@@ -43,17 +43,18 @@ namespace Keystore.Model
             System.IO.Directory.CreateDirectory(Path.GetDirectoryName(KeyFile));
         }
 
-        public FileKeystoreContext(DbContextOptions<FileKeystoreContext> options)
+        public FileKeystoreContext(DbContextOptions<FileKeystoreContext> options) : base(options)
         {
-            // The options passed here are stored but never given to the base class; OnConfiguring
-            // still builds the connection from KeyFile.
+            // The options passed here are given to the base class; OnConfiguring then keeps them
+            // instead of building the connection from KeyFile.
             this.options = options;
         }
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
             // ReadWriteCreate lets the first use create an empty database file instead of failing.
-            optionsBuilder.UseSqlite("Mode=ReadWriteCreate;Data Source=" + KeyFile);
+            if (!optionsBuilder.IsConfigured)
+                optionsBuilder.UseSqlite("Mode=ReadWriteCreate;Data Source=" + KeyFile);
         }
 
     }

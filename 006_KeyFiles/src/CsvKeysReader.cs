@@ -46,8 +46,8 @@ public partial class CsvKeysReader : IKeyFileReader
 		bool single = true;
 
 		// The first line is read before the loop so it can be checked as a header; an empty stream
-		// leaves it null and this dereference throws.
-		var linetoupper = line!.ToUpperInvariant();
+		// leaves it null and reads as no keys.
+		var linetoupper = line?.ToUpperInvariant() ?? string.Empty;
 		int col = 0;
 		// Only ADDRESS, SERIAL or IDENTIFICATIONNUMBER mark a header row; a header naming only ADR
 		// or SER is read as data.

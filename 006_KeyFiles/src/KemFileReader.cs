@@ -94,7 +94,7 @@ namespace KeyFiles
                                     }
                                     else if (meterReader.Name != "Meter" && meterReader.Name != "EncKeys")
                                     {
-                                        key.MetaData.Add(meterReader.Name, xds.ReadElementContentAsString());
+                                        key.MetaData.Add(meterReader.Name, meterReader.ReadElementContentAsString());
                                     }
                                     else
                                     {

@@ -19,6 +19,6 @@ namespace KeyFiles
 
         public KeyFileReadException(string message, Exception innerException) : base(message, innerException) { }
 
-        public override string Message => $"Error on line {lineno}: {base.Message}";
+        public override string Message => lineno > 0 ? $"Error on line {lineno}: {base.Message}" : base.Message;
     }
 }

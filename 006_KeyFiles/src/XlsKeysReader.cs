@@ -28,7 +28,8 @@ public class XlsKeysReader : IKeyFileReader
 		// Skips leading rows until one has a value in column 1 or 2; that row must be the header.
 		do
 		{
-			reader.Read();
+			if (!reader.Read())
+				throw new BadKeyFileException("No header row");
 		}
 		while (reader.IsDBNull(1) && reader.IsDBNull(2));
 

@@ -173,7 +173,7 @@ namespace MeterBus
             bool useDaylightSaving = (input[0] & 0x40) > 0;
             // Only the top two bits of byte 5 are used, so the offset is 0..3.
             int offset = input[5] >> 6;
-            if ((input[1] & 0x40) < 0)
+            if ((input[1] & 0x40) > 0)
             {
                 offset = -offset;
             }

@@ -95,7 +95,7 @@ public class Field<TValue> : IField, IEquatable<Field<TValue>>
 	public override int GetHashCode()
 	{
 		var hash = new HashCode();
-		hash.Add(Value);
+		hash.Add(System.Collections.StructuralComparisons.StructuralEqualityComparer.GetHashCode(Value));
 		hash.Add(Description);
 		hash.Add(Unit);
 		hash.Add(SubUnit);
@@ -103,8 +103,9 @@ public class Field<TValue> : IField, IEquatable<Field<TValue>>
 		hash.Add(Index);
 		hash.Add(Tariff);
 		hash.Add(Function);
-		hash.Add(_extensions);
-		hash.Add(Offset);
+		foreach (var extension in _extensions)
+			hash.Add(extension);
+		hash.Add(Offset as EN13757TimeSpan);
 		return hash.ToHashCode();
 	}
 

@@ -367,7 +367,7 @@ public static class TestBuilder
     {
         return field switch
         {
-            Field<string> sField => "\"" + sField.Value + "\"",
+            Field<string> sField => "\"" + sField.Value?.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n") + "\"",
             Field<decimal> mField => string.Format(CultureInfo.InvariantCulture, "{0}m", mField.Value),
             Field<EN13757DateTime> dField => dField.Value.HasSecond
                 ? $"new EN13757DateTime(0,{dField.Value.Year - 2000},{dField.Value.Month},{dField.Value.Day},{dField.Value.Hour},{dField.Value.Minute},{dField.Value.Second})"

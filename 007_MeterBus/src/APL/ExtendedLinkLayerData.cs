@@ -27,18 +27,18 @@ namespace MeterBus.APL {
         public long? A2 { get; set; }
         
         /// <summary>
-        /// Session is the low three bits of SN, 0 to 7; an absent SN reads as 0, which cannot be
+        /// Session is the low four bits of SN, 0 to 15; an absent SN reads as 0, which cannot be
         /// told apart from session 0.
         /// </summary>
         public int Session {
             get {
                 if (!SN.HasValue) return 0;
-                return SN.Value & 0b111;
+                return SN.Value & 0b1111;
             }
         }
         
         /// <summary>
-        /// Time is bits 4 to 28 of SN, 25 bits; bit 3 is skipped. For SN = 0x35 the result is 3.
+        /// Time is bits 4 to 28 of SN, 25 bits. For SN = 0x35 the result is 3.
         /// </summary>
         public int Time {
             get {

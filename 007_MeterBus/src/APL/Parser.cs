@@ -593,10 +593,10 @@ public class Parser
         // then the plain payload.
         int associated_data_offset = 5 + key_length + encrypted_length + plaintext_length;
         byte[] assocated_data = new byte[mode9.UnencryptedLength + associated_data_offset];
-        if (mode9.UnencryptedLength > 0)
+        if (mode9.UnencryptedLength > 0 && data.Length >= offset_in_data + mode9.EncryptedLength + mode9.UnencryptedLength)
         {
-            // Unencrypted data is authenticated
-            frame.GetUnEncryptedPayload().CopyTo(assocated_data.AsMemory(associated_data_offset));
+            // Unencrypted data follows the encrypted data and is authenticated
+            data.Slice(offset_in_data + mode9.EncryptedLength, mode9.UnencryptedLength).CopyTo(assocated_data.AsSpan(associated_data_offset));
         }
 
         assocated_data[0] = frame.ControlInformation!.Value;

@@ -609,7 +609,7 @@ namespace MeterBus.Encryption
                 aes.Mode = CipherMode.CBC;
 #pragma warning restore CA5358
 
-                var dec = aes.CreateDecryptor();
+                using var dec = aes.CreateDecryptor();
 #pragma warning disable CA1416
                 using (MemoryStream memoryStream = new MemoryStream(cipherText))
                 {

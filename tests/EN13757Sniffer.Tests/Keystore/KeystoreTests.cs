@@ -61,4 +61,17 @@ public sealed class KeystoreTests : IDisposable
             db.SaveChanges();
         }
     }
+
+    [Fact]
+    public void OptionsConstructorOpensTheGivenStore()
+    {
+        using (var db = Migrated())
+        {
+            db.Add(new MeterKey { Manufacturer = "KAM", Serial = 1 });
+            db.SaveChanges();
+        }
+        var options = new DbContextOptionsBuilder<FileKeystoreContext>().UseSqlite("Data Source=" + _file).Options;
+        using (var db = new FileKeystoreContext(options))
+            Assert.Equal(1, Assert.Single(db.MeterKeys).Serial);
+    }
 }

@@ -68,14 +68,16 @@ public class DecryptionTests
     [Fact]
     public void EllAesCtr()
     {
-        byte[] sn = [0x34, 0x12, 0x00, 0x20];
+        byte[] sn = [0x3C, 0x12, 0x00, 0x20];
         byte[] inner = [0x7A, 0x2A, 0x00, 0x00, 0x00, .. Volumes(2)];
         int crc = CRC13757.Calculate(inner);
         byte[] plain = [(byte)crc, (byte)(crc >> 8), .. inner];
         using var aes = Aes.Create();
         aes.Key = Key;
         byte[] stream = aes.EncryptEcb((byte[])[.. Address, 0x20, .. sn, 0, 0, 0, .. Address, 0x20, .. sn, 0, 0, 1], PaddingMode.None);
-        AssertDecrypts(Telegram([0x8D, 0x20, 0x2A, .. sn, .. plain.Select((b, i) => (byte)(b ^ stream[i]))]), EncryptionMode.EllAesCtr);
+        var telegram = Telegram([0x8D, 0x20, 0x2A, .. sn, .. plain.Select((b, i) => (byte)(b ^ stream[i]))]);
+        AssertDecrypts(telegram, EncryptionMode.EllAesCtr);
+        Assert.Equal(12, ((MeterBus.APL.ExtendedLinkLayerData)WirelessParser.ParseNoCRC(telegram, Now).TransportData!).Session);
     }
 
     [Fact]
@@ -88,6 +90,10 @@ public class DecryptionTests
         AssertDecrypts(Telegram([0x7A, 0x2A, 0x00, 0x00, 0x29, 12, 0, 9, 0, 0, 0, .. cipher, .. tag]), EncryptionMode.Mode9);
         // Without the tag bit there is no tag to verify.
         Assert.False(Decryptor.Decrypt(WirelessParser.ParseNoCRC(Telegram([0x7A, 0x2A, 0x00, 0x00, 0x09, 12, 0, 9, 0, 0, 0, .. cipher]), Now), Key));
+        // Plain bytes after the ciphertext are authenticated too.
+        using (var gcm = new AesGcm(Key, 12))
+            gcm.Encrypt((byte[])[.. Address, 0, 0, 0, 9], plain, cipher, tag, (byte[])[0x7A, 0x2A, 0x00, 0x00, 0x29, 12, 2, 0x2F, 0x2F]);
+        Assert.True(Decryptor.Decrypt(WirelessParser.ParseNoCRC(Telegram([0x7A, 0x2A, 0x00, 0x00, 0x29, 12, 2, 9, 0, 0, 0, .. cipher, 0x2F, 0x2F, .. tag]), Now), Key));
 
         tag = new byte[8];
         using (var ccm = new AesCcm(Key))

@@ -41,7 +41,16 @@ public class RecordDecoderTests
             new Field<byte[]>([1, 2, 3], "Manufacturer specific data"),
         ];
         Assert.Equal(expected, frame.Fields);
+        Assert.Equal(expected.Select(f => f.GetHashCode()), frame.Fields.Select(f => f.GetHashCode()));
         Assert.True(((Field<ushort>)frame.Fields[4]).IsBitfield);
+    }
+
+    [Fact]
+    public void DateTimeWithNegativeOffset()
+    {
+        // Type I: summer time flag in byte 0, offset sign in byte 1, offset 1 hour in byte 5
+        var date = Assert.IsType<Field<EN13757DateTime>>(Assert.Single(Parse(0x78, 0x06, 0x6D, 0x40, 0x5E, 0x0C, 0x5E, 0x3B, 0x40).Fields)).Value;
+        Assert.Equal(-1, date.TimeOffset);
     }
 
     [Fact]

@@ -237,7 +237,7 @@ namespace MilaTix.Mioty
         // Compute the encryption / decryption key (a block cipher is an ECB key)
         byte[] ecbKey = aes_key.ToArray();
         // A null IV is accepted because ECB does not use one.
-        var encryptor = aes.CreateEncryptor(ecbKey, null);
+        using var encryptor = aes.CreateEncryptor(ecbKey, null);
         // XOR data with ECB blocks, read/encrypt AESBlock to produce ECB blocks
         // Xor if some data in prev. queue, xor directly aesblk/result to save memory
         Queue<byte> ecbQueue = new Queue<byte>();
