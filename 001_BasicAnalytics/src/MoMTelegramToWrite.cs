@@ -29,8 +29,8 @@ namespace BasicAnalytics
             else if (resulttype == MoMResultType.Raw)
             {
                 h = "#serial-number;device-position;device-identification;created;value-data-count;manufacturer;version;device-type;access-number;status;rf-level,dBm";
-                // The value-data-count column is always written as 0.
-                dl = $"{FOT.SerialNumber};{FOT.DevicePosition};{FOT.DeviceIdentificication};{FOT.Created};0;{FOT.Manufacturer};{FOT.SoftwareVersion};{FOT.DeviceType};{FOT.AccessNumber};{FOT.Status};{FOT.RSSI};";
+                // The value-data-count column gives the number of value columns that follow.
+                dl = $"{FOT.SerialNumber};{FOT.DevicePosition};{FOT.DeviceIdentificication};{FOT.Created};{FOT.Description.Count};{FOT.Manufacturer};{FOT.SoftwareVersion};{FOT.DeviceType};{FOT.AccessNumber};{FOT.Status};{FOT.RSSI};";
             }
 
 

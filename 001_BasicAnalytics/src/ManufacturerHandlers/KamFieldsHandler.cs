@@ -354,7 +354,7 @@ internal sealed class KAMFieldsHandler : IFieldsHandler
             {
                 Message = "V1 wrong flow direction",
                 Source = ErrorSource.ManufacturerSpecific,
-                Category = ErrorFlagCategory.SensorOutOfRange,
+                Category = ErrorFlagCategory.ReverseFlow,
                 Severity = ErrorFlagSeverity.Information,
                 TimeStamp = timestamp
             });

@@ -41,12 +41,12 @@ namespace BasicAnalytics.ManufacturerHandlers
         }
 
         /// <summary>
-        /// Integers up to 32 bits are decoded, with 0 to 2 meaning off/on/turning on. Other values,
-        /// other types and null give "reserved".
+        /// Integers are decoded, with 0 to 2 meaning off/on/turning on. Other values, other types
+        /// and null give "reserved".
         /// </summary>
         private static string BreakerState(object o) {
-            if (o is sbyte or byte or short or ushort or int) {
-                return Convert.ToInt32(o) switch
+            if (o is sbyte or byte or short or ushort or int or uint or long or ulong) {
+                return Convert.ToDecimal(o) switch
                 {
                     0 => "off",
                     1 => "on",

@@ -32,14 +32,18 @@ namespace BasicAnalytics.ManufacturerHandlers
                     // as hex. For example, 12.34 with a multiplier of 0.01 gives 1234, then 0x1234
                     // = 4660, then 46.60.
                     var val = (uint)(dec.Value / dec.Multiplier);
-                    // A value that is not a valid hex number, or that overflows uint, throws here
-                    // and aborts the whole frame. At that point the frame has already been
-                    // cleared.
-                    var val2 = uint.Parse(
+                    // A value that is not a valid hex number, or that overflows uint, keeps the
+                    // field as it was sent.
+                    if (!uint.TryParse(
                         val.ToString(CultureInfo.InvariantCulture),
                         NumberStyles.HexNumber,
-                        CultureInfo.InvariantCulture
-                    );
+                        CultureInfo.InvariantCulture,
+                        out var val2
+                    ))
+                    {
+                        frame.Add(f);
+                        continue;
+                    }
                     // Subunit, tariff and the other number are reset to 0 on the rebuilt field.
                     frame.Add(
                         new Field<decimal>(
@@ -65,11 +69,16 @@ namespace BasicAnalytics.ManufacturerHandlers
                     // The device sends some nibbles as ' ' and '-' characters. These are mapped to
                     // the hex digits D and F before parsing, so "12 4" parses as 0x12D4.
                     var val = str.Value.Replace(' ', 'D').Replace('-', 'F');
-                    var val2 = uint.Parse(
+                    if (!uint.TryParse(
                         val,
                         NumberStyles.HexNumber,
-                        CultureInfo.InvariantCulture
-                    );
+                        CultureInfo.InvariantCulture,
+                        out var val2
+                    ))
+                    {
+                        frame.Add(f);
+                        continue;
+                    }
                     // The string form becomes a decimal field, so after this fix both forms come
                     // out as the same type.
                     frame.Add(

@@ -70,7 +70,7 @@ public class AnalyticsTests
         Assert.Equal(
             ["#serial-number;device-position;device-identification;created;value-data-count;manufacturer;version;device-type;access-number;status;rf-level,dBm"
              + ";Date and time,,instantaneous,0,0,0;Volume,m3,instantaneous,0,0,0;Volume,m3,instantaneous,0,0,1;Date,,instantaneous,0,0,1;Error flags,,instantaneous,0,0,0",
-             "7;cellar;12345678;03/10/2026 13:00:00;0;ABC;1;Water meter;42;4;-70;03/10/2026 12:30:00;12345.678;11110.123;02/28/2026 00:00:00;258"],
+             "7;cellar;12345678;03/10/2026 13:00:00;5;ABC;1;Water meter;42;4;-70;03/10/2026 12:30:00;12345.678;11110.123;02/28/2026 00:00:00;258"],
             Rows(MoMResultType.Raw));
     }
 
@@ -98,10 +98,11 @@ public class AnalyticsTests
             frame.Fields.Select(f => (f.Description, f.InvariantValueString)));
     }
 
-    // the last record as the analysis leaves it: 8-bit breaker remote control, 11th repeater serial,
+    // the last record as the analysis leaves it: 8-bit and 48-bit breaker remote control, 11th repeater serial,
     // heat cost allocator with an invalid storage-0 date analysed without a time zone
     [Theory]
     [InlineData("ABC", 1, 0x20, "01 FD 1F 01", "Breaker internal control state", "on")]
+    [InlineData("ABC", 1, 0x20, "06 FD 1F 02 00 00 00 00 00", "Breaker internal control state", "turning on")]
     [InlineData("LAS", 0x0B, 0x32, "0C 78 01 00 00 00  0C 78 02 00 00 00  0C 78 03 00 00 00  0C 78 04 00 00 00  0C 78 05 00 00 00  0C 78 06 00 00 00"
         + "  0C 78 07 00 00 00  0C 78 08 00 00 00  0C 78 09 00 00 00  0C 78 10 00 00 00  0C 78 11 00 00 00", "Serial of 11th retransmitting repeater", "11")]
     [InlineData("EFE", 1, 8, "02 6C FF FF  0B 6E 01 00 00", "Units for H.C.A.", "1")]
