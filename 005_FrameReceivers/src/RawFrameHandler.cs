@@ -23,15 +23,11 @@ namespace FrameReceivers
 
 		public byte[]? GetNextFrame()
 		{
-			var startIndex = buffer.IndexOf(0x44);
+			// The marker follows its length byte, so the search starts at index 1: a length byte of
+			// 0x44 is not taken for a marker, and a marker at index 0 (the port opened mid-frame) is
+			// dropped with the next frame.
+			var startIndex = buffer.Count > 1 ? buffer.IndexOf(0x44, 1) : -1;
 			
-			// A marker at index 0 has no length byte before it (the port opened mid-frame), so it
-			// is dropped.
-			if (startIndex == 0)
-			{
-				buffer.RemoveAt(0);
-				return GetNextFrame();
-			}
 			if (startIndex > 0)
 			{
 				var length = buffer[startIndex - 1];

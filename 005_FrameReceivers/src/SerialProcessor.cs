@@ -62,6 +62,8 @@ namespace FrameReceivers
 			{
 				_serialTask = Task.Run(RunLoop, _tokenSource.Token);
 			}
+			else
+				SpinWait.SpinUntil(() => Volatile.Read(ref _serialTask) != null);
 
 			await _serialTask!.ConfigureAwait(false);
 		}
@@ -224,9 +226,8 @@ namespace FrameReceivers
 			{
 				var packet = ByteUnstuff(buffer, 1, startPos - 1);
 
-				// The closing flag is removed too, so a flag shared by two frames will not start
-				// the next one.
-				buffer.RemoveRange(0, startPos + 1);
+				// The closing flag stays, so a flag shared by two frames starts the next one.
+				buffer.RemoveRange(0, startPos);
 
 				return packet;
 			}

@@ -25,14 +25,10 @@ namespace FrameReceivers
 
 		public byte[]? GetNextFrame()
 		{
-			var startIndex = buffer.IndexOf(0x44);
+			// The 0x44 follows its length byte, so the search starts at index 1: a length byte of 0x44
+			// is not taken for the 0x44, and one at index 0 (the port opened mid-frame) starts no frame
+			var startIndex = buffer.Count > 1 ? buffer.IndexOf(0x44, 1) : -1;
 			
-			// A 0x44 without a length byte before it (the port opened mid-frame) starts no frame
-			if (startIndex == 0)
-			{
-				buffer.RemoveAt(0);
-				return GetNextFrame();
-			}
 			if (startIndex > 0)
 			{
 				var packetLength = buffer[startIndex - 1];

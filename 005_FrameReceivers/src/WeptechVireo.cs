@@ -96,6 +96,8 @@ namespace FrameReceivers
 			{
 				_serialTask = Task.Run(RunLoop, _tokenSource.Token);
 			}
+			else
+				SpinWait.SpinUntil(() => Volatile.Read(ref _serialTask) != null);
 
 			await _serialTask!.ConfigureAwait(false);
 		}

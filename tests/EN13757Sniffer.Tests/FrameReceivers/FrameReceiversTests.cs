@@ -111,6 +111,23 @@ public class FrameReceiversTests
         Assert.Equal(FrameFormat.Unknown, f[1].FrameFormat);
     }
 
+    [Fact]
+    public void HandlersFindFramesWithALengthOf0x44OrASharedFlag()
+    {
+        byte[] frame = [0x44, 0x44, .. new byte[67]];
+        var raw = new RawFrameHandler();
+        raw.AddData([.. frame, .. Frame1]);
+        Assert.Equal(frame, raw.GetNextFrame());
+        var vireo = new VireoFrameHandler();
+        vireo.AddData([.. frame, 0xC4, (byte)'T', (byte)'O']);
+        Assert.Equal(69 + 3, vireo.GetNextFrame()?.Length);
+
+        var hdlc = new SynchronousHDLCHandler();
+        hdlc.AddData([0x7E, 1, 2, 0x7E, 3, 0x7D, 0x5E, 0x7E]);
+        Assert.Equal([1, 2], hdlc.GetNextFrame());
+        Assert.Equal([3, 0x7E], hdlc.GetNextFrame());
+    }
+
     [LinuxFact]
     public async Task VireoUnknownCommandThrows()
     {
