@@ -45,11 +45,12 @@ namespace EN13757SnifferWindows {
             }
         }
 
-        protected override async void OnExit(ExitEventArgs e) {
+        protected override void OnExit(ExitEventArgs e) {
             if (host != null) {
-                // The host is disposed after stopping, with the stop given five seconds.
+                // The host is disposed after stopping, with the stop given five seconds; the wait
+                // blocks, so the process does not end before the window placement is saved.
                 using (host) {
-                    await host.StopAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(true);
+                    host.StopAsync(TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();
                 }
             }
             base.OnExit(e);
@@ -114,7 +115,8 @@ namespace EN13757SnifferWindows {
                 .ConfigureServices((context, services) => ConfigureServices(context.Configuration, services, license))
                 .ConfigureLogging(logging => logging.AddEventLog());
             host = builder.Build();
-            await host.StartAsync().ConfigureAwait(false);
+            // The rest runs on the UI thread, which creates and shows the windows.
+            await host.StartAsync().ConfigureAwait(true);
             // Installed after the host is built because the handler resolves its logger from the
             // host's services.
             SetupExceptionHandling();

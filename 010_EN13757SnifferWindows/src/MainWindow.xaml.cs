@@ -196,9 +196,12 @@ namespace EN13757SnifferWindows {
                             "Error loading meters file",
                             MessageBoxButton.OK,
                             MessageBoxImage.Error);
+                } catch (Exception ex) when (ex is IOException or CsvHelperException) {
+                    // A file locked by another program, or a row the parser cannot read
+                    MessageBox.Show(ex.Message, "Error loading meters file", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
-                // Reached after a successful load or after one of the handled CSV errors. Other
-                // exceptions propagate and skip it.
+                // Reached after a successful load or after one of the handled file and CSV errors.
+                // Other exceptions propagate and skip it.
                 MetersTab.IsSelected = true;
             }
         }

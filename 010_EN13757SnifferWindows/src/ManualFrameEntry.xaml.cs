@@ -43,7 +43,7 @@ namespace EN13757SnifferWindows
             EntryType.ItemsSource = Enum.GetValues(typeof(FrameDataType)).Cast<FrameDataType>();
             // Assigned before DataContext so the bindings read it at once; the TSDate setter
             // raises no PropertyChanged.
-            TSDate = DateTime.MinValue;
+            TSDate = DateTime.Today;
             DataContext = this;
         }
 

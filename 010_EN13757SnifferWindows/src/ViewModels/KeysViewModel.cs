@@ -47,7 +47,7 @@ internal class KeysViewModel : ViewModelBase
         _doSearch = !string.IsNullOrEmpty(_searchString);
         _searches.Clear();
 
-        var tokens = _searchString.Split(SEARCH_SEPERATORS, StringSplitOptions.RemoveEmptyEntries);
+        var tokens = _searchString?.Split(SEARCH_SEPERATORS, StringSplitOptions.RemoveEmptyEntries) ?? [];
         _searches.AddRange(tokens);
     }
 

@@ -101,6 +101,7 @@ internal class TelegramsViewModel : ViewModelBase
             // what was typed.
             NotifyPropertyChanged(nameof(OnlyDecoded));
             NotifyPropertyChanged(nameof(OnlyRequired));
+            NotifyPropertyChanged(nameof(ShowNegativeSNR));
             FrameCollection.Refresh();
             MeterCollection.Refresh();
         }
@@ -119,6 +120,8 @@ internal class TelegramsViewModel : ViewModelBase
                 _searchString = "+ " + _searchString.Trim();
             else
                 _searchString = _searchString.Replace("+", "", StringComparison.InvariantCulture).Trim();
+            // The other terms are parsed again, so filtering stops when no term is left.
+            UpdateSearchParams();
 
             NotifyPropertyChanged(nameof(OnlyDecoded));
             NotifyPropertyChanged(nameof(SearchString));
@@ -157,6 +160,7 @@ internal class TelegramsViewModel : ViewModelBase
                 _searchString = "* " + _searchString.Trim();
             else
                 _searchString = _searchString.Replace("*", "", StringComparison.InvariantCulture).Trim();
+            UpdateSearchParams();
 
             NotifyPropertyChanged(nameof(OnlyRequired));
             NotifyPropertyChanged(nameof(SearchString));
