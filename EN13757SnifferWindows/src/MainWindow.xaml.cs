@@ -58,7 +58,7 @@ namespace EN13757SnifferWindows {
                     var sep = ';';
                     // Sorted by the first two semicolon fields of each data line, then by creation
                     // time. For example, "A;B;C" sorts under the key "A;B".
-                    var parsedleus = filteredframes.SelectMany(frm => MeasurementsExtractor.ExtractMeasurements(
+                    var telegramsToWrite = filteredframes.SelectMany(frm => MeasurementsExtractor.ExtractMeasurements(
                         frm.Frame,
                         frm.Timestamp,
                         0,
@@ -79,14 +79,14 @@ namespace EN13757SnifferWindows {
                     if ((e.Parameter as string) == "grouped") {
                         // GroupBy keeps groups in order of first appearance, so groups follow the
                         // sort above, and lines keep their sorted order inside each group.
-                        var groups = parsedleus.GroupBy(m => m.Header);
+                        var groups = telegramsToWrite.GroupBy(m => m.Header);
                         // The header is written once per group, followed by that group's distinct
                         // data lines.
                         using (var writer = new StreamWriter(dialog.FileName)) {
                             foreach (var group in groups) {
                                 writer.WriteLine(group.Key);
-                                foreach (var fot in group.Distinct(new DataEqualityComparer())) {
-                                    writer.WriteLine(fot.Datastring);
+                                foreach (var telegram in group.Distinct(new DataEqualityComparer())) {
+                                    writer.WriteLine(telegram.Datastring);
                                 }
                             }
                         }
@@ -97,9 +97,9 @@ namespace EN13757SnifferWindows {
                         // In the complete export, every data line is preceded by its own header
                         // line, with no grouping or de-duplication.
                         using (var writer = new StreamWriter(dialog.FileName)) {
-                            foreach (var fot in parsedleus) {
-                                writer.WriteLine(fot.Header);
-                                writer.WriteLine(fot.Datastring);
+                            foreach (var telegram in telegramsToWrite) {
+                                writer.WriteLine(telegram.Header);
+                                writer.WriteLine(telegram.Datastring);
                             }
                         }
                     }
