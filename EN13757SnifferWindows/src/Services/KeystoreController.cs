@@ -42,8 +42,8 @@ internal class KeystoreController
             // default.
             masterSalt = aes.Key;
             Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\MilaTix\CollectorApp", "MasterSalt", masterSalt);
-            using var aes128 = Aes.Create();
-            masterTest = aes128.Key;
+            using var testAes = Aes.Create();
+            masterTest = testAes.Key;
             Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\MilaTix\CollectorApp", "MasterTest", masterTest);
             // Restart deletes the whole key database before migrating it again.
             Restart();
@@ -226,13 +226,13 @@ internal class KeystoreController
         aes.Padding = PaddingMode.None;
         aes.Mode = CipherMode.CBC;
         using var encryptor = aes.CreateEncryptor();
-        using var muem = new MemoryStream();
-        using var crst = new CryptoStream(muem, encryptor, CryptoStreamMode.Write);
+        using var memoryStream = new MemoryStream();
+        using var cryptoStream = new CryptoStream(memoryStream, encryptor, CryptoStreamMode.Write);
         // With no padding, the test value must be a whole number of 16-byte blocks, or Close
         // throws.
-        crst.Write(_masterTest);
-        crst.Close();
-        byte[] cipher = muem.ToArray();
+        cryptoStream.Write(_masterTest);
+        cryptoStream.Close();
+        byte[] cipher = memoryStream.ToArray();
         var mk = new MeterKey
         {
             Cipher = Convert.ToBase64String(cipher),
@@ -265,9 +265,9 @@ internal class KeystoreController
                     aes.Mode = CipherMode.CBC;
                     aes.IV = Convert.FromBase64String(mk.IV);
                     using var decryptor = aes.CreateDecryptor();
-                    using var muem = new MemoryStream(Convert.FromBase64String(mk.Cipher));
-                    using var crst = new CryptoStream(muem, decryptor, CryptoStreamMode.Read);
-                    crst.Read(decrypted, 0, length);
+                    using var memoryStream = new MemoryStream(Convert.FromBase64String(mk.Cipher));
+                    using var cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read);
+                    cryptoStream.Read(decrypted, 0, length);
                     return decrypted;
                 }
                 catch (Exception)
