@@ -79,22 +79,22 @@ public partial class TelegramDetailsWindow : Window
             // The three lists may differ in length, so only indices present in all three are
             // plotted; extra entries in a longer list are dropped.
             int count = new[] { sp.FrequencyOffsets.Count, sp.SNRs.Count, sp.RSSIs.Count }.Min();
-            float v2;
+            float value;
 
             for (int i = 0; i < count; i++)
             {
-                v2 = sp.FrequencyOffsets[i];
+                value = sp.FrequencyOffsets[i];
                 // A NaN point breaks the line, so each frequency offset draws as its own flat
                 // segment from i+0.2 to i+0.8 instead of joining its neighbours.
                 frqSeries.Points.Add(new DataPoint(double.NaN, double.NaN));
-                frqSeries.Points.Add(new DataPoint(i + 0.2f, v2));
-                frqSeries.Points.Add(new DataPoint(i + 0.8f, v2));
+                frqSeries.Points.Add(new DataPoint(i + 0.2f, value));
+                frqSeries.Points.Add(new DataPoint(i + 0.8f, value));
 
-                v2 = sp.SNRs[i];
+                value = sp.SNRs[i];
                 // SNR and RSSI sit at the subpacket centre, e.g. subpacket 3 plots at x = 3.5.
-                snrSeries.Points.Add(new DataPoint(i + 0.5, v2));
-                v2 = sp.RSSIs[i];
-                rssiSeries.Points.Add(new DataPoint(i + 0.5, v2));
+                snrSeries.Points.Add(new DataPoint(i + 0.5, value));
+                value = sp.RSSIs[i];
+                rssiSeries.Points.Add(new DataPoint(i + 0.5, value));
             }
             // Closes the last segment so nothing joins it to points added later.
             frqSeries.Points.Add(new DataPoint(double.NaN, double.NaN));
