@@ -168,7 +168,6 @@ namespace EN13757SnifferWindows {
                     int row = ex.Context.Parser.Row;
                     string header = ex.MemberMapData.Member?.Name ?? "?";
                     string text = ex.Text;
-                    Type type = ex.MemberMapData.Type;
                     
                     MessageBox.Show($"Invalid value for {header} on line {row}: {text}", 
                             "Error loading meters file",
