@@ -38,7 +38,7 @@ namespace MilaTix.Helpers {
 			var mLen = message.Length;
 			var n = mLen / 16;
 			var remainingPart = mLen % 16;
-			var doPadding = false;
+			var lastBlockComplete = false;
 			// An empty message counts as one partial block, so n is at least 1 and that block gets
 			// the 0x80 marker and k2.
 			if( remainingPart > 0 || n == 0 ) {
@@ -46,13 +46,13 @@ namespace MilaTix.Helpers {
 				n++;
 			} else {
 				//Last block is exact 16 bytes
-				doPadding = true;
+				lastBlockComplete = true;
 			}
 			var m2 = new byte[16];
 			var prefix = ( n - 1 ) * 16;
 			// The flag is set when the message ends on a whole block, which is masked with k1 and
 			// not padded.
-			if( doPadding ) {
+			if( lastBlockComplete ) {
 				for( var j = 0; j < 16; j++ ) {
 					m2[j] = ( byte ) ( message[prefix + j] ^ k1[j] );
 				}
