@@ -118,7 +118,7 @@ namespace MilaTix.Mioty
         // ReceptionTime is read as nanoseconds since the Unix epoch. Dividing by 100 gives 100 ns
         // ticks, so 1,500,000,000 becomes 15,000,000 ticks, 1.5 s after the epoch.
         long receptionTicks = (long)(uplink.ReceptionTime / 100);
-        DateTime durReception = DateTime.UnixEpoch.AddTicks(receptionTicks);
+        DateTime receptionTime = DateTime.UnixEpoch.AddTicks(receptionTicks);
         // OMS (7)
         if (uplink.MACMode == 0)
         {
@@ -144,7 +144,7 @@ namespace MilaTix.Mioty
           result.Payload = uplink.Payload.Skip(1).ToArray();
         }
         // Time and signal values are set for every uplink, whichever payload branch ran.
-        result.ReceptionTime = durReception;
+        result.ReceptionTime = receptionTime;
         result.RSSI = uplink.RSSI;
         result.SNR = uplink.SNR;
       }
