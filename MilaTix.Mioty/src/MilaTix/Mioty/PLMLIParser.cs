@@ -69,7 +69,7 @@ namespace MilaTix.Mioty
       // MessagePack bytes
       uint mpackSize = BinaryPrimitives.ReadUInt32LittleEndian(data.Slice(8, 4).Span);
       // Check size correspondence
-      if ((long)data.Length < 12L + mpackSize)
+      if (data.Length < 12L + mpackSize)
       {
         return null;
       }
