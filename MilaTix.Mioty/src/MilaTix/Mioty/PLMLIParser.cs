@@ -74,7 +74,7 @@ namespace MilaTix.Mioty
         return null;
       }
       // Impossible to have this detected
-      if (mpackSize > 2147483647)
+      if (mpackSize > int.MaxValue)
         throw new NotImplementedException("Very large PLMLI objects not supported");
       // Let's try and parse
       ReadOnlyMemory<byte> mpack = data.Slice(12, (int)mpackSize);
