@@ -91,7 +91,7 @@ public static class FieldsDecorator
             if (timeStamps.TryGetValue(0, out var ts) && ts.HasValue)
             {
                 var tsm = (DateTime)ts;
-                int delta = tsm.Day;
+                int day = tsm.Day;
                 // The day of the current date picks the pattern, then the date is reset to the 1st
                 // of the month. Even and odd storages alternate between the 15th of a month and
                 // the last second of the month before.
@@ -100,7 +100,7 @@ public static class FieldsDecorator
                 // Example for a current date of 20 March: storage 2 gets 15 March. Storage 3 gets
                 // 28 Feb 23:59:59. Storage 4 gets 15 Feb. Storage 5 gets 31 Jan 23:59:59. The
                 // sequence continues down to storage 31.
-                if (delta > 15)
+                if (day > 15)
                 {
                     timeStamps.TryAdd(2, tsm.AddDays(14));
                     for (int i = 3; i <= 31; i++)
@@ -235,13 +235,13 @@ public static class FieldsDecorator
             }
         }
 
-        if (frame.TransportData is ExtendedLinkLayerData alll)
+        if (frame.TransportData is ExtendedLinkLayerData ell)
         {
-            if (alll.SN != null)
+            if (ell.SN != null)
             {
                 // Bits 4 to 28 of SN hold the on-time count in minutes; the mask keeps 25 bits.
                 // Example: SN 0x1230 gives 0x123, which is 291 minutes.
-                uint minutes = (uint)((alll.SN >> 4) & 0x1FFFFFF);
+                uint minutes = (uint)((ell.SN >> 4) & 0x1FFFFFF);
                 frame.Add(new Field<uint>(
                     minutes,
                     "On time",

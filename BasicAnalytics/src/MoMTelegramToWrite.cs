@@ -40,12 +40,12 @@ namespace BasicAnalytics
             {
                 // Normal output always writes storage 0 in the header, since the row's storage is
                 // shown by Created and HistoricValue instead.
-                var meas = FOT.StorageList[i];
+                var storage = FOT.StorageList[i];
                 if (resulttype == MoMResultType.Grouped)
-                    meas = 0;
+                    storage = 0;
                 // Each header entry is "description,unit,function,tariff,sub-unit,storage"; the
                 // leading ';' ends the fixed prefix.
-                fieldsandheaders += $";{FOT.Description[i]},{FOT.Unit[i]},{FunctionToString(FOT.Function[i])},{FOT.TariffList[i]},{FOT.SubUnitList[i]},{meas}";
+                fieldsandheaders += $";{FOT.Description[i]},{FOT.Unit[i]},{FunctionToString(FOT.Function[i])},{FOT.TariffList[i]},{FOT.SubUnitList[i]},{storage}";
 
                 if (resulttype == MoMResultType.Grouped)
                 {
