@@ -1165,7 +1165,7 @@ namespace BasicAnalytics
                         // compared whole, not bit by bit. 0x1B matches both checks and so gives
                         // two entries.
                         if (frame.Manufacturer == "LGZ" && frame.Version == 0x00 &&
-                            field as MeterBus.Field<uint> is MeterBus.Field<uint> lgzFlags)
+                            field is MeterBus.Field<uint> lgzFlags)
                         {
                             bool handled = false;
                             if (lgzFlags.Value == 0x0B || lgzFlags.Value == 0x1B)
@@ -1207,7 +1207,7 @@ namespace BasicAnalytics
                             // Default for all other manufacturers: try the widest field types
                             // first and decode every byte generically. Bit k of byte j becomes
                             // flag number 8*j + k + 4. A zero value adds nothing.
-                            if (field as MeterBus.Field<BigInteger> is MeterBus.Field<BigInteger> f2b)
+                            if (field is MeterBus.Field<BigInteger> f2b)
                             {
                                 HandleMfrSpecificErrorFlags(frame, f2b.Value, f2b.TimeStamp);
                             }
@@ -1352,7 +1352,7 @@ namespace BasicAnalytics
                 }
                 else if (frame.Manufacturer == "LUG" && (frame.Version == 0x0A || frame.Version == 0x07) &&
                     field.Description == "Manufacturer specific data" &&
-                    field as MeterBus.Field<byte[]?> is MeterBus.Field<byte[]?> f && f.Value?.Length >= 3)
+                    field is MeterBus.Field<byte[]?> f && f.Value?.Length >= 3)
                 {
                     // LUG versions 0x0A and 0x07 put flags in a manufacturer data block of at
                     // least 3 bytes. Bytes 0, 1 and 2 are decoded bit by bit, and the length check
@@ -3012,7 +3012,7 @@ namespace BasicAnalytics
                                     if (sb.HasFlag(StatusByte.Mfr1))
                                     {
                                         IField? f = frame.Fields.FirstOrDefault(f => f.Description == "Leakage detection");
-                                        if(f != null && f as MeterBus.Field<ushort> is MeterBus.Field<ushort> f1)
+                                        if(f != null && f is MeterBus.Field<ushort> f1)
                                         {
                                             if ((f1.Value & 1) > 0)
                                             {

@@ -83,7 +83,7 @@ namespace BasicAnalytics.ManufacturerHandlers
                     // out as the same type.
                     frame.Add(
                         new Field<decimal>(
-                            (decimal)val2 * str.Multiplier,
+                            val2 * str.Multiplier,
                             "Volume",
                             "m3",
                             0,
