@@ -1567,8 +1567,7 @@ namespace BasicAnalytics
         {
             // B0/B1 are masked off because they carry the standard application state already
             // reported above.
-            StatusByte d = sb & (StatusByte.Mfr3 | StatusByte.Mfr2 | StatusByte.Mfr1 | StatusByte.TemporaryError | StatusByte.PermanentError | StatusByte.LowPower);
-            switch (d)
+            switch (sb & (StatusByte.Mfr3 | StatusByte.Mfr2 | StatusByte.Mfr1 | StatusByte.TemporaryError | StatusByte.PermanentError | StatusByte.LowPower))
             {
                 case StatusByte.PermanentError:
                     frame.ErrorFlagList.Add(new ErrorFlag()

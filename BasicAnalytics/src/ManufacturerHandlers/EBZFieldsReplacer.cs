@@ -59,9 +59,7 @@ namespace BasicAnalytics.ManufacturerHandlers
                 {
                     // Phase checks run in the order L1, L2, L3, so a field carrying more than one
                     // phase extension gets only the first matching suffix.
-                    IField newField = FieldClone(field, field.Description + " (At phase L1)");
-
-                    frame.Fields.Add(newField);
+                    frame.Fields.Add(FieldClone(field, field.Description + " (At phase L1)"));
                 }
                 else if (field.HasExtension(ValueExtension.L2_PHASE))
                 {
