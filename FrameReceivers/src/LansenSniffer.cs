@@ -169,7 +169,7 @@ namespace FrameReceivers
 						// big-endian, for example bytes 0x12 0x34 give 0x1234.
 						var crc = CRC13757.Calculate(p.AsSpan(0, p.Length - 2));
 
-						if (p[p.Length - 1] + (p[p.Length - 2] << 8) == (int)crc)
+						if (p[p.Length - 1] + (p[p.Length - 2] << 8) == crc)
 						{
 							// The RSSI byte just before the CRC is read as signed, so 0xC4 gives
 							// -60.
@@ -192,7 +192,7 @@ namespace FrameReceivers
 				case LansenSerialOutputFormat.WithMbusInfo:
 					// Needs length + 6 bytes: the content, then mode, format and RSSI before the
 					// two CRC bytes.
-					if (p.Length >= 2 && p[1] >= 1 && p.Length >= (int)p[1] + 6)
+					if (p.Length >= 2 && p[1] >= 1 && p.Length >= p[1] + 6)
 					{
 						Span<byte> content = p.AsSpan(1, p[1]);
 						var crc = CRC13757.Calculate(p.AsSpan(0, p.Length - 2));
@@ -214,7 +214,7 @@ namespace FrameReceivers
 							_ => MbusMode.Unknown
 						};
 
-						if (p[p.Length - 1] + (p[p.Length - 2] << 8) == (int)crc)
+						if (p[p.Length - 1] + (p[p.Length - 2] << 8) == crc)
 						{
 							var rssi = (int)(sbyte)p[p.Length - 6];
 							var word = content.ToArray();
@@ -256,7 +256,7 @@ namespace FrameReceivers
 							3 => ModeC1,
 							_ => MbusMode.Unknown
 						};
-						if (p[p.Length - 1] + (p[p.Length - 2] << 8) == (int)crc)
+						if (p[p.Length - 1] + (p[p.Length - 2] << 8) == crc)
 						{
 							var rssi = (int)(sbyte)p[p.Length - 6];
 							var word = content.ToArray();
