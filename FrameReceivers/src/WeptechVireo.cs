@@ -28,12 +28,12 @@ namespace FrameReceivers
 		private readonly string _portName;
 		private int _runTest = 0;
 
-		private void OnPacketReceived(byte[] e)
+		private void OnPacketReceived(byte[] frame)
 		{
 			// RSSI and mode are the two bytes before the final 'O'; the frame passed on keeps
 			// these bytes.
-			var rssi = (int)(sbyte)e[^3];
-			var mode = e[^2] switch
+			var rssi = (int)(sbyte)frame[^3];
+			var mode = frame[^2] switch
 			{
 				0X53 /*'S'*/ => MbusMode.ModeS1,
 				0X54 /*'T'*/ => MbusMode.ModeT1,
@@ -42,7 +42,7 @@ namespace FrameReceivers
 			};
 
 			var dataFrame = new DataFrameEventArgs(
-				frameBytes: e,
+				frameBytes: frame,
 				rssi: rssi,
 				receptionTime: DateTime.UtcNow,
 				mbusMode: mode
