@@ -9,12 +9,12 @@ namespace DataFiles;
 /// </summary>
 public class ElvacoRawReader : IRawTelegramReader
 {
-    private static readonly string[] _ftds = { "Elvaco 3102 raw valuereport|*.csv" };
+    private static readonly string[] _fileTypeDescriptions = { "Elvaco 3102 raw valuereport|*.csv" };
 
     /// <summary>
     /// File type description
     /// </summary>
-    public IReadOnlyCollection<string> FileTypeDescriptions => _ftds;
+    public IReadOnlyCollection<string> FileTypeDescriptions => _fileTypeDescriptions;
 
     /// <summary>
     /// Reader description
@@ -58,12 +58,12 @@ public class ElvacoRawReader : IRawTelegramReader
             // Fields are split on semicolons. Field 2 holds the timestamp and field 4 holds the
             // hex payload. A line with fewer than five fields throws and is reported with its line
             // number.
-            var tmp = sr.ReadLine()!.Split(';');
+            var fields = sr.ReadLine()!.Split(';');
 
             Telegram t;
             try
             {
-                var dat = DataConverters.Base.Decode16(tmp[4]);
+                var dat = DataConverters.Base.Decode16(fields[4]);
 
                 // The frame is rebuilt with 0x68, L, L, 0x68 as header, then the data, then a
                 // checksum byte and 0x16 as trailer, giving 6 bytes of overhead.
@@ -80,7 +80,7 @@ public class ElvacoRawReader : IRawTelegramReader
 
                 // An unparsable timestamp falls back to the current UTC time instead of failing
                 // the line.
-                if (!DateTime.TryParseExact(tmp[2], "yyyy-MM-dd HH:mm:ss", null, System.Globalization.DateTimeStyles.None, out var timestamp))
+                if (!DateTime.TryParseExact(fields[2], "yyyy-MM-dd HH:mm:ss", null, System.Globalization.DateTimeStyles.None, out var timestamp))
                     timestamp = DateTime.UtcNow;
 
                 t = new(timestamp, content, 0, SignalType.Percent)
