@@ -31,13 +31,9 @@ public static class LobaroMessageParser
                 _ => FrameFormat.Unknown,
             };
 
-            var rssi = dataObj.Rssi;
-
-            var time = dataObj.Time;
-
             // Time is taken as milliseconds since the Unix epoch. For example, 1000 gives
             // 1970-01-01 00:00:01 UTC.
-            t = new(DateTime.UnixEpoch.AddMilliseconds(time), content, rssi, SignalType.RSSI)
+            t = new(DateTime.UnixEpoch.AddMilliseconds(dataObj.Time), content, dataObj.Rssi, SignalType.RSSI)
             {
                 FrameFormat = ff,
                 WrittenFormat = ff
