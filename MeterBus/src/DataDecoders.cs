@@ -78,10 +78,10 @@ namespace MeterBus
         /// </exception>
         /// <remarks>
         /// Bit layout:
-        /// - Byte 0: bits 5-0 → seconds; bit 7 → invalid flag (0 = valid)
-        /// - Byte 1: bits 4-0 → minutes; bits 6-5 → day-of-week; bit 7 → offset flag
-        /// - Byte 2: bits 4-0 → hours; bits 7-5 → lower bits of month
-        /// - Byte 3: bits 3-0 → day; bits 7-4 → upper bits of month
+        /// - Byte 0: bits 5-0 → minutes; bit 7 → invalid flag (0 = valid)
+        /// - Byte 1: bits 4-0 → hours; bits 6-5 → hundred year; bit 7 → offset flag
+        /// - Byte 2: bits 4-0 → day; bits 7-5 → lower bits of year
+        /// - Byte 3: bits 3-0 → month; bits 7-4 → upper bits of year
         /// </remarks>
         public static EN13757DateTime DecodeTypeF(ReadOnlySpan<byte> input)
         {
@@ -98,15 +98,15 @@ namespace MeterBus
                 return null!;
             }
 
-            byte sec = (byte)(input[0] & 0x3F);
-            byte minutes = (byte)(input[1] & 0x1F);
-            byte hour = (byte)(input[2] & 0x1F);
-            byte day = (byte)(input[3] & 0x0F);
+            byte minute = (byte)(input[0] & 0x3F);
+            byte hour = (byte)(input[1] & 0x1F);
+            byte day = (byte)(input[2] & 0x1F);
+            byte month = (byte)(input[3] & 0x0F);
             // Three bits from byte 2 go into bits 2-0 and four bits from byte 3 into bits 6-3,
             // giving 0..127. Example: byte 2 = 0xA0 and byte 3 = 0x30 give 5 | 24 = 29.
-            byte month = (byte)((input[2] >> 5) | ((input[3] & 0xF0) >> 1));
+            byte year = (byte)((input[2] >> 5) | ((input[3] & 0xF0) >> 1));
             // Only bits 6-5 are kept, so the value is 0..3.
-            byte dayOfWeek = (byte)((input[1] >> 5) & 0x03);
+            byte hundredYear = (byte)((input[1] >> 5) & 0x03);
             bool valid = (input[0] & 0x80) == 0;
             bool offsetEnabled = (input[1] & 0x80) > 0;
 
@@ -119,11 +119,11 @@ namespace MeterBus
 
             if (offsetEnabled)
             {
-                return new EN13757DateTime(dayOfWeek, month, day, hour, minutes, sec, null, 1);
+                return new EN13757DateTime(hundredYear, year, month, day, hour, minute, null, 1);
             }
             else
             {
-                return new EN13757DateTime(dayOfWeek, month, day, hour, minutes, sec, null, null);
+                return new EN13757DateTime(hundredYear, year, month, day, hour, minute, null, null);
             }
         }
 
