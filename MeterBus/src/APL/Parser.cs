@@ -110,17 +110,17 @@ public class Parser
         int fragment_length = data[i];
         int fcl = data[i + 1] | (data[i + 2] << 8);
         bool hasMCL = (fcl & 0x2000) > 0;
-        bool hasMCR = (fcl & 0x1000) > 0;
-        bool hasStuff = (fcl & 0x800) > 0;
+        bool hasMessageLength = (fcl & 0x1000) > 0;
+        bool hasMessageCounter = (fcl & 0x800) > 0;
         bool hasMAC = (fcl & 0x400) > 0;
         bool hasKdfs = (fcl & 0x200) > 0;
 
         // Field bytes
         uint? messageCounter = null;
         int? mclContainer = null;
-        int? mac_container = null;
+        int? messageLength = null;
         int? kdf_selection = null;
-        byte[]? mac_1 = null;
+        byte[]? mac = null;
 
         // The MAC length comes from the low nibble of the MCL byte, so without an MCL field a MAC
         // is read as zero bytes long.
@@ -140,7 +140,7 @@ public class Parser
             i += 2;
         }
 
-        if (hasStuff)
+        if (hasMessageCounter)
         {
             RequireLength(data, i + 4, "Not enough data for AFL");
             messageCounter = (uint)(data[i] | (data[i + 1] << 8) | (data[i + 2] << 16) | (data[i + 3] << 24));
@@ -172,14 +172,14 @@ public class Parser
             }
 
             RequireLength(data, i + length, "Not enough data for AFL");
-            mac_1 = data.Slice(i, length).ToArray();
+            mac = data.Slice(i, length).ToArray();
             i += length;
         }
 
-        if (hasMCR)
+        if (hasMessageLength)
         {
             RequireLength(data, i + 2, "Not enough data for AFL");
-            mac_container = data[i] | (data[i + 1] << 8);
+            messageLength = data[i] | (data[i + 1] << 8);
             i += 2;
         }
 
@@ -187,7 +187,7 @@ public class Parser
         // consumed minus one; e.g. control word plus MCL gives i = 4 and a length of 3.
         if (fragment_length + 1 != i)
             throw new BadAuthenticationFragmentationLayerLengthException("Mismatch in frame AFL");
-        frame.AFL = new AutheticationFragmentationData(fcl, mclContainer, messageCounter, mac_1, mac_container, kdf_selection, MessageAuthenticationStatus.Unverified);
+        frame.AFL = new AutheticationFragmentationData(fcl, mclContainer, messageCounter, mac, messageLength, kdf_selection, MessageAuthenticationStatus.Unverified);
         // The inner layer begins right after the AFL and is parsed as a fresh CI.
         Parse(data.Slice(fragment_length + 1));
     }
