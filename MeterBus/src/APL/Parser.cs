@@ -228,7 +228,7 @@ public class Parser
                 frame.SetEncryptedPayload(data.Slice(6).ToArray());
                 // -1 marks an encryption mode with no enum value; the payload is still kept for
                 // inspection.
-                frame.EncryptionMode = (EncryptionMode)(-1);
+                frame.EncryptionMode = EncryptionMode.UnknownEncryption;
                 frame.ErrorList.Add(new DecryptionFailureException("Unknown encryption mode"));
                 break;
         }
@@ -378,7 +378,7 @@ public class Parser
 
                 default:
                     frame.SetEncryptedPayload(data.Slice(4).ToArray());
-                    frame.EncryptionMode = (EncryptionMode)(-1);
+                    frame.EncryptionMode = EncryptionMode.UnknownEncryption;
                     frame.ErrorList.Add(new DecryptionFailureException("Unknown encryption mode"));
                     break;
             }
