@@ -60,12 +60,12 @@ namespace MeterBus.Encryption
         /// </summary>
         private static bool DecryptRealData(Frame frame, byte[] aesKey)
         {
-            var z = frame.TransportData as RealDataTransport;
-            if (z is not null)
+            var realData = frame.TransportData as RealDataTransport;
+            if (realData is not null)
             {
                 uint A1 = BinaryPrimitives.ReadUInt32BigEndian(aesKey);
                 uint A2 = BinaryPrimitives.ReadUInt32BigEndian(aesKey.AsSpan(4));
-                uint k = A1 ^ A2 ^ z.A ^ z.B  ^ z.C;
+                uint k = A1 ^ A2 ^ realData.A ^ realData.B  ^ realData.C;
                 var data = new byte[frame.GetEncryptedPayload().Length];
                 frame.GetEncryptedPayload().CopyTo(data, 0);
                 for(int i=0; i<data.Length; i++)
@@ -77,7 +77,7 @@ namespace MeterBus.Encryption
                 }
                 // The check compares the byte sum with bit 4 masked off on both sides, against the
                 // second byte of Config; e.g. a sum of 0x3F becomes 0x2F.
-                byte crc1 = (byte)(((z.Config >> 8) & 0xEF));
+                byte crc1 = (byte)(((realData.Config >> 8) & 0xEF));
                 byte crc2 = (byte)(data.Sum(x => x) & 0xEF);
                 if (crc1 != crc2)
                     return false;
@@ -105,14 +105,14 @@ namespace MeterBus.Encryption
             uint k = key;
             for (int i = 0; i < 8; i++)
                 {
-                    bool lsb = (k & 0x80000000) != 0;
-                    bool b31 = (k & 0x00000800) != 0;
-                    bool b27 = (k & 0x00000004) != 0;
-                    bool b26 = (k & 0x00000002) != 0;
+                    bool bit31 = (k & 0x80000000) != 0;
+                    bool bit11 = (k & 0x00000800) != 0;
+                    bool bit2 = (k & 0x00000004) != 0;
+                    bool bit1 = (k & 0x00000002) != 0;
                     // The shift comes after the taps are read, so the feedback bit is computed
                     // from the pre-shift state and appended as the new bit 0.
                     k <<= 1;
-                    if (lsb ^ b31 ^ b27 ^ b26)
+                    if (bit31 ^ bit11 ^ bit2 ^ bit1)
                     {
                         k++;
                     }
@@ -204,7 +204,7 @@ namespace MeterBus.Encryption
                 // Create CCM with derived key
                 using (var ccm = new AesCcm(derived))
                 {
-                    var enc_data = new byte[mode10Data.EncryptedLength];
+                    var plaintext = new byte[mode10Data.EncryptedLength];
                     int key_version = mode10Data.KeyVersion.HasValue ? 1 : 0;
                     // Associated data is seven header bytes, an optional key version byte, then
                     // the unencrypted payload; e.g. 10 unencrypted bytes with a key version give
@@ -235,11 +235,11 @@ namespace MeterBus.Encryption
                             nonce: mode10Data.GetNonce(),
                             ciphertext: frame.GetEncryptedPayload(),
                             tag: mode10Data.GetAuthenticationTag(),
-                            plaintext: enc_data,
+                            plaintext: plaintext,
                             associatedData: aad);
 
                         frame.IsDecryptable = false;
-                        frame.SetDecryptedPayload(enc_data);
+                        frame.SetDecryptedPayload(plaintext);
                         frame.HandlePayload();
                         return true;
                     }
@@ -613,10 +613,10 @@ namespace MeterBus.Encryption
 #pragma warning disable CA1416
                 using (MemoryStream memoryStream = new MemoryStream(cipherText))
                 {
-                    using (CryptoStream encryptor = new CryptoStream(memoryStream, dec, CryptoStreamMode.Read))
+                    using (CryptoStream cryptoStream = new CryptoStream(memoryStream, dec, CryptoStreamMode.Read))
                     {
                         // ReadExactly throws if the ciphertext is shorter than length.
-                        encryptor.ReadExactly(data, 0, length);
+                        cryptoStream.ReadExactly(data, 0, length);
 
                         // Check if start sequence is correct post-decryption
                         if (data[0] == 0x2F && data[1] == 0x2F)
