@@ -43,14 +43,14 @@ public static class TestBuilder
         byte[] cleanRawData = [];
         // The key is a fresh 16-byte array, so every byte is zero. The same array is written into
         // the test as hexKey, so the test decrypts with exactly the key BuildEncryptedFrame used.
-        byte[] decryptionIV = new byte[16];
+        byte[] decryptionKey = new byte[16];
         bool manualPreEncryption = false;
 
         if (frame.EncryptionMode != EncryptionMode.Unencrypted)
         {
             try
             {
-                cleanRawData = frame.BuildEncryptedFrame(decryptionIV);
+                cleanRawData = frame.BuildEncryptedFrame(decryptionKey);
 
                 // Sanity check: if lengths differ, fallback
                 if (cleanRawData.Length == rawData.Length)
@@ -71,7 +71,7 @@ public static class TestBuilder
         if (manualPreEncryption)
         {
             sb.AppendLine(CultureInfo.InvariantCulture, $"    string hexData = \"{Convert.ToHexString(cleanRawData)}\";");
-            sb.AppendLine(CultureInfo.InvariantCulture, $"    string hexKey = \"{Convert.ToHexString(decryptionIV)}\";");
+            sb.AppendLine(CultureInfo.InvariantCulture, $"    string hexKey = \"{Convert.ToHexString(decryptionKey)}\";");
         }
         else
         {
