@@ -536,7 +536,7 @@ public class Parser
         if ((config & 0x4000) > 0)
         {
             RequireLength(data, offset_in_data + 1, "Not enough data for Mode 9 APL");
-            mode9.KeyVersion = (byte)data[offset_in_data];
+            mode9.KeyVersion = data[offset_in_data];
             key_length = 1;
             offset_in_data++;
         }
@@ -551,7 +551,7 @@ public class Parser
         else
         {
             RequireLength(data, offset_in_data + 1, "Not enough data for Mode 9 APL");
-            mode9.EncryptedLength = (byte)data[offset_in_data];
+            mode9.EncryptedLength = data[offset_in_data];
             offset_in_data++;
         }
 
@@ -565,7 +565,7 @@ public class Parser
         else
         {
             RequireLength(data, offset_in_data + 1, "Not enough data for Mode 9 APL");
-            mode9.UnencryptedLength = (byte)data[offset_in_data];
+            mode9.UnencryptedLength = data[offset_in_data];
             offset_in_data++;
         }
 

@@ -266,7 +266,7 @@ namespace MeterBus.Encryption
             var mode5Data = frame.TransportData as Mode5Data;
             if (mode5Data is not null)
             {
-                    byte[]? data = DecryptDataFromBytes_AesCBC(frame.GetEncryptedPayload(), aes_key, mode5Data.GetIV(), (int)mode5Data.EncryptedBlocks * 16, false);
+                    byte[]? data = DecryptDataFromBytes_AesCBC(frame.GetEncryptedPayload(), aes_key, mode5Data.GetIV(), mode5Data.EncryptedBlocks * 16, false);
                     if(data is not null)
                     {
                         frame.IsDecryptable = false;
@@ -340,7 +340,7 @@ namespace MeterBus.Encryption
 
                 // The zero IV relies on the derived key changing per message; it is ZERO when the
                 // derivation is off.
-                var data = DecryptDataFromBytes_AesCBC(frame.GetEncryptedPayload(), derived, ZERO, (int)mode7Data.EncryptedBlocks * 16, false);
+                var data = DecryptDataFromBytes_AesCBC(frame.GetEncryptedPayload(), derived, ZERO, mode7Data.EncryptedBlocks * 16, false);
                 if (data is not null)
                 {
                     frame.IsDecryptable = false;
