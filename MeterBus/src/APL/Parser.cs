@@ -255,8 +255,7 @@ public class Parser
         // saved before being overwritten.
         if (frame.Manufacturer != null)
         {
-            var radioModule = new RadioModule { Serial = frame.Serial.GetValueOrDefault(), Manufacturer = frame.Manufacturer, UniqueAddress = frame.UniqueAddress, Version = frame.Version.GetValueOrDefault(), Device = frame.Device.GetValueOrDefault() };
-            frame.Radio = radioModule;
+            frame.Radio = new RadioModule { Serial = frame.Serial.GetValueOrDefault(), Manufacturer = frame.Manufacturer, UniqueAddress = frame.UniqueAddress, Version = frame.Version.GetValueOrDefault(), Device = frame.Device.GetValueOrDefault() };
         }
         // The manufacturer code is little endian in bytes 4..5.
         frame.ManufacturerCode = (data[5] << 8) + data[4];
@@ -274,8 +273,7 @@ public class Parser
         {
             // For Sensus/Radianse meters: Device and version appear to be swapped
             // Fallback: Use catchall function to generate serial and then replace version and Device
-            var newdata = new[] { data[2], data[3], data[6], data[7] };
-            frame.SetSerialFromBytes(newdata);
+            frame.SetSerialFromBytes(new[] { data[2], data[3], data[6], data[7] });
             frame.Version = data[0];
             frame.Device = data[1];
         }
@@ -314,7 +312,7 @@ public class Parser
             iv2[2] = (byte)frame.Version!.Value;
             iv2[3] = (byte)frame.Device!.Value;
 
-            var realdataTransport = new RealDataTransport
+            frame.TransportData = new RealDataTransport
             {
                 Config = config,
                 Acc = acc,
@@ -325,7 +323,6 @@ public class Parser
                 C = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(iv1)
             };
 
-            frame.TransportData = realdataTransport;
             frame.IsDecryptable = true;
             // Here data[2], the config low byte, is taken as the encrypted byte count.
             RequireLength(data, 4 + data[2], "Not enough data for encrypted payload");
@@ -570,8 +567,7 @@ public class Parser
         }
 
         RequireLength(data, offset_in_data + 4, "Not enough data for Mode 9 APL");
-        uint packet_message_counter = (uint)(data[offset_in_data] | (data[offset_in_data + 1] << 8) | (data[offset_in_data + 2] << 16) | (data[offset_in_data + 3] << 24));
-        mode9.MessageCounter = packet_message_counter;
+        mode9.MessageCounter = (uint)(data[offset_in_data] | (data[offset_in_data + 1] << 8) | (data[offset_in_data + 2] << 16) | (data[offset_in_data + 3] << 24));
         mode9.SetNonce(new byte[]
         {
             (byte)(frame.ManufacturerCode & 0xFF),
