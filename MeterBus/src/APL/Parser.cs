@@ -226,8 +226,8 @@ public class Parser
                 break;
             default:
                 frame.SetEncryptedPayload(data.Slice(6).ToArray());
-                // -1 marks an encryption mode with no enum value; the payload is still kept for
-                // inspection.
+                // UnknownEncryption (-1) marks a security mode not known here; the payload is still
+                // kept for inspection.
                 frame.EncryptionMode = EncryptionMode.UnknownEncryption;
                 frame.ErrorList.Add(new DecryptionFailureException("Unknown encryption mode"));
                 break;
